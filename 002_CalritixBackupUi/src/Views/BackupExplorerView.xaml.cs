@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Calritix.Backup.Ui.Views;
+
+public partial class BackupExplorerView : UserControl
+{
+    /// <summary>
+    /// Has no constructor dependencies, so the view can be created without arguments.
+    /// </summary>
+    public BackupExplorerView()
+    {
+        InitializeComponent();
+    }
+}
