@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Calritix.Platform.Contracts;
 
 namespace Calritix.Platform.ActivationClient;
 

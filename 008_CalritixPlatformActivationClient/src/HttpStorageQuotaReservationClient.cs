@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using Calritix.Platform.Contracts;
 
 namespace Calritix.Platform.ActivationClient;
 

@@ -1,4 +1,4 @@
-namespace Calritix.Ded.Desktop.Activation;
+namespace Calritix.Platform.ActivationClient;
 /// <summary>
 /// Positional record: two settings instances are equal when all eight values match.
 /// </summary>
