@@ -5,7 +5,7 @@ namespace Calritix.Bvas.Services.Bvas;
 
 /// <summary>
 /// Henüz gerçek üreticisi yazılmamış bir tablo için yer tutucu. XML üretmez; sonucu
-/// "Başarısız" olarak döndürür.
+/// "Hata" olarak döndürür.
 /// </summary>
 public sealed class NotImplementedBvasTableExporter : IBvasTableExporter
 {
@@ -20,7 +20,7 @@ public sealed class NotImplementedBvasTableExporter : IBvasTableExporter
     }
 
     /// <summary>
-    /// Always returns Failed with an empty file name and zero rows. fiscalYear, outputFolder, donem
+    /// Always returns Error with an empty file name and zero rows. fiscalYear, outputFolder, donem
     /// and ct are ignored, and nothing is written to disk.
     /// </summary>
     public Task<BvasExportResult> ExportAsync(int fiscalYear, string outputFolder,
@@ -32,7 +32,7 @@ public sealed class NotImplementedBvasTableExporter : IBvasTableExporter
             TableName = TableName,
             FileName = string.Empty,
             RowCount = 0,
-            Status = BvasSubmissionItemStatus.Failed,
+            Status = BvasSubmissionItemStatus.Error,
             ErrorMessage = "Bu veri için üretici henüz yazılmadı."
         });
     }

@@ -10,8 +10,8 @@ namespace Calritix.Bvas.Services.EDefter;
 /// şablonunu izler. Preview, aynı firma + mali yıl içinde aynı KapsamTarihBaslangic/Bitis'e sahip
 /// daha önce içe aktarılmış belgeyi bulur:
 /// <list type="bullet">
-/// <item><description>Hiç yoksa → <see cref="EDefterImportPlanKind.YeniDonem"/>.</description></item>
-/// <item><description>Var ama önceki belge Beratsız → <see cref="EDefterImportPlanKind.Guncelleme"/>:
+/// <item><description>Hiç yoksa → <see cref="EDefterImportPlanKind.YeniIceAktarim"/>.</description></item>
+/// <item><description>Var ama önceki belge Beratsız → <see cref="EDefterImportPlanKind.TaslakDegistiriliyor"/>:
 /// önceki belgenin satırları silinip yerine yeni dosya yazılır.</description></item>
 /// <item><description>Önceki belge Beratlı, yeni dosya Beratsız → <see cref="EDefterImportPlanKind.Cakisma"/>.</description></item>
 /// <item><description>İkisi de Beratlı → satır satır karşılaştırma: aynı Satır No + aynı içerik atlanır,
@@ -66,7 +66,7 @@ public sealed class EDefterImportService : IEDefterImportService
         {
             return new EDefterImportPlan
             {
-                Kind = EDefterImportPlanKind.YeniDonem,
+                Kind = EDefterImportPlanKind.YeniIceAktarim,
                 FileInfo = fileInfo,
                 FiscalYear = fiscalYear,
                 FileName = fileName,
@@ -77,11 +77,11 @@ public sealed class EDefterImportService : IEDefterImportService
 
         // An unsigned earlier import is replaced whatever the new file's own status is. So every
         // parsed line goes into LinesToInsert.
-        if (sameFileMatch.BeratStatus == EDefterBeratStatus.Beratsiz)
+        if (sameFileMatch.BeratStatus == EDefterBeratStatus.Taslak)
         {
             return new EDefterImportPlan
             {
-                Kind = EDefterImportPlanKind.Guncelleme,
+                Kind = EDefterImportPlanKind.TaslakDegistiriliyor,
                 FileInfo = fileInfo,
                 FiscalYear = fiscalYear,
                 FileName = fileName,
@@ -93,7 +93,7 @@ public sealed class EDefterImportService : IEDefterImportService
         }
 
         // Beratlı bir dönemin üzerine imzasız (taslak) dosya yüklenemez.
-        if (fileInfo.BeratStatus == EDefterBeratStatus.Beratsiz)
+        if (fileInfo.BeratStatus == EDefterBeratStatus.Taslak)
         {
             return new EDefterImportPlan
             {
@@ -132,7 +132,7 @@ public sealed class EDefterImportService : IEDefterImportService
         {
             progress?.Report(new EDefterImportProgress
             {
-                Phase = EDefterImportPhase.Comparing,
+                Phase = EDefterImportPhase.Karsilastiriliyor,
                 Processed = 1,
                 Total = 1
             });
@@ -155,7 +155,7 @@ public sealed class EDefterImportService : IEDefterImportService
             {
                 progress.Report(new EDefterImportProgress
                 {
-                    Phase = EDefterImportPhase.Comparing,
+                    Phase = EDefterImportPhase.Karsilastiriliyor,
                     Processed = processed,
                     Total = summaries.Count,
                     CurrentEntryNumber = summary.DocumentUniqueId
@@ -221,7 +221,7 @@ public sealed class EDefterImportService : IEDefterImportService
 
             progress?.Report(new EDefterImportProgress
             {
-                Phase = EDefterImportPhase.Comparing,
+                Phase = EDefterImportPhase.Karsilastiriliyor,
                 Processed = comparedCount,
                 Total = linesTotal,
                 CurrentEntryNumber = incoming.EntryNumber,
@@ -246,7 +246,7 @@ public sealed class EDefterImportService : IEDefterImportService
 
         return new EDefterImportPlan
         {
-            Kind = EDefterImportPlanKind.BeratliEkleme,
+            Kind = EDefterImportPlanKind.BeratliEkYukleme,
             FileInfo = fileInfo,
             FiscalYear = fiscalYear,
             FileName = fileName,
@@ -270,7 +270,7 @@ public sealed class EDefterImportService : IEDefterImportService
     }
 
     /// <summary>
-    /// The batch row is inserted as Completed before any line is written. It is then updated with
+    /// The batch row is inserted as Basarili before any line is written. It is then updated with
     /// the real outcome, so a failed import still leaves a batch row behind.
     /// </summary>
     public async Task<EDefterImportBatchRecord> CommitAsync(
@@ -295,7 +295,7 @@ public sealed class EDefterImportService : IEDefterImportService
             BeratStatus = plan.FileInfo.BeratStatus,
             EntryCount = plan.FileInfo.EntryCount,
             LineCount = plan.LinesToInsert.Count,
-            Status = EDefterImportBatchStatus.Completed,
+            Status = EDefterImportBatchStatus.Basarili,
             ImportedBy = importedBy
         };
         int batchId = await _repository.InsertBatchAsync(companyId, batch, ct).ConfigureAwait(false);
@@ -305,7 +305,7 @@ public sealed class EDefterImportService : IEDefterImportService
             // The earlier unsigned document's lines are deleted before the new ones are inserted.
             // This keeps two versions of the same period from being stored together. This method
             // does not restore those lines if a later step fails.
-            if (plan.Kind == EDefterImportPlanKind.Guncelleme && plan.PreviousDocumentUniqueId != null)
+            if (plan.Kind == EDefterImportPlanKind.TaslakDegistiriliyor && plan.PreviousDocumentUniqueId != null)
             {
                 await _repository.DeleteLinesByDocumentAsync(companyId, plan.PreviousDocumentUniqueId, ct)
                     .ConfigureAwait(false);
@@ -321,7 +321,7 @@ public sealed class EDefterImportService : IEDefterImportService
                 EDefterLedgerLine line = lines[i];
                 progress?.Report(new EDefterImportProgress
                 {
-                    Phase = EDefterImportPhase.Writing,
+                    Phase = EDefterImportPhase.Aktariliyor,
                     Processed = i + 1,
                     Total = total,
                     CurrentEntryNumber = line.EntryNumber,
@@ -340,7 +340,7 @@ public sealed class EDefterImportService : IEDefterImportService
                 .ConfigureAwait(false);
             string summary = plan.BuildSummaryText() + " " + aggregation.BuildSummaryText();
 
-            await _repository.UpdateBatchResultAsync(companyId, batchId, EDefterImportBatchStatus.Completed,
+            await _repository.UpdateBatchResultAsync(companyId, batchId, EDefterImportBatchStatus.Basarili,
                 plan.FileInfo.EntryCount, lines.Count, summary, null, ct).ConfigureAwait(false);
 
             // The Id is set on the returned record only on success.
@@ -351,7 +351,7 @@ public sealed class EDefterImportService : IEDefterImportService
         {
             // Records the failure with zero written lines and the exception message, then rethrows
             // the original exception.
-            await _repository.UpdateBatchResultAsync(companyId, batchId, EDefterImportBatchStatus.Failed,
+            await _repository.UpdateBatchResultAsync(companyId, batchId, EDefterImportBatchStatus.Hata,
                 plan.FileInfo.EntryCount, 0, null, ex.Message, ct).ConfigureAwait(false);
             throw;
         }

@@ -55,8 +55,34 @@ namespace Calritix.Bvas.Integration.Abstractions
             var tokenUrl = GetTokenUrl();
             if (string.IsNullOrWhiteSpace(tokenUrl)) return null;
 
-            await Task.CompletedTask;
-            return null;
+            // OAuth2 token request: the password grant when a user name is set, client credentials
+            // otherwise; the API key and secret go as client id and secret. A relative token URL is
+            // taken under BaseUrl.
+            var form = new Dictionary<string, string>();
+            if (!string.IsNullOrWhiteSpace(UserName))
+            {
+                form["grant_type"] = "password";
+                form["username"] = UserName;
+                form["password"] = Password;
+            }
+            else
+            {
+                form["grant_type"] = "client_credentials";
+            }
+
+            if (!string.IsNullOrWhiteSpace(ApiKey)) form["client_id"] = ApiKey;
+            if (!string.IsNullOrWhiteSpace(ApiSecret)) form["client_secret"] = ApiSecret;
+
+            var url = Uri.IsWellFormedUriString(tokenUrl, UriKind.Absolute) ? tokenUrl : $"{BaseUrl}/{tokenUrl.TrimStart('/')}";
+            using var response = await HttpClient.PostAsync(url, new FormUrlEncodedContent(form), ct);
+            response.EnsureSuccessStatusCode();
+            using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+            var token = json.RootElement.GetProperty("access_token").GetString();
+            // The token is renewed 30 seconds before it expires; without expires_in it is kept an hour.
+            var lifetime = json.RootElement.TryGetProperty("expires_in", out var expiresIn) && expiresIn.TryGetInt32(out var seconds) ? seconds : 3600;
+            _cachedToken = token;
+            _tokenExpiry = DateTime.UtcNow.AddSeconds(Math.Max(0, lifetime - 30));
+            return token;
         }
 
         protected virtual string? GetTokenUrl() => null;

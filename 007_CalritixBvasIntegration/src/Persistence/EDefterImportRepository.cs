@@ -106,7 +106,7 @@ public sealed class EDefterImportRepository : IEDefterImportRepository
     /// so callers can skip duplicates before inserting. The whole key set is loaded into memory.
     /// Duplicate pairs in the table collapse to one entry.
     /// </summary>
-    public async Task<HashSet<(string DocumentUniqueId, string LineNumber)>> GetExistingLineKeysAsync(int companyId, int fiscalYear, CancellationToken ct = default)
+    public async Task<HashSet<(string DocumentUniqueId, string LineIdentity)>> GetExistingLineKeysAsync(int companyId, int fiscalYear, CancellationToken ct = default)
     {
         await using SqlConnection connection = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using SqlCommand command = connection.CreateCommand();
@@ -120,7 +120,7 @@ public sealed class EDefterImportRepository : IEDefterImportRepository
 
         // The tuple uses ordinal, case-sensitive string equality. "A1" and "a1" are therefore
         // different keys here, even if the database collation treats them as equal.
-        var result = new HashSet<(string DocumentUniqueId, string LineNumber)>();
+        var result = new HashSet<(string DocumentUniqueId, string LineIdentity)>();
         await using SqlDataReader reader = await command.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {

@@ -2,6 +2,7 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using Calritix.Bvas.Core.Entities;
+using Calritix.Bvas.Core.Erp;
 using Calritix.Bvas.Core.Interfaces.Persistence;
 using Microsoft.Data.SqlClient;
 
@@ -96,6 +97,27 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         string sourceLabel = "",
         CancellationToken ct = default)
     {
+        // Birleştirilmiş Veriler is read per month (Donem = ay), so a whole-year upload is stored
+        // as one batch per month of its YEVMIYETARIHI; months without rows get an empty batch.
+        if (donem is null && queryId == ManualErpTemplateDefinitions.CombinedJournal.QueryId)
+        {
+            for (var month = 1; month <= 12; month++)
+            {
+                var monthRows = rows.Clone();
+                foreach (DataRow row in rows.Rows)
+                {
+                    if (ConvertCell(row["YEVMIYETARIHI"], typeof(DateTime)) is DateTime date && date.Month == month)
+                    {
+                        monthRows.ImportRow(row);
+                    }
+                }
+
+                await ReplaceAsync(companyId, queryId, fiscalYear, month, monthRows, sourceLabel, ct);
+            }
+
+            return;
+        }
+
         var target = ResolveTarget(queryId);
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
         // Batch row and data rows share one transaction, so a failed bulk copy leaves no batch
@@ -222,74 +244,71 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
             TableName: "ManualErpBalanceSheets",
             HasDonemColumn: false,
             SelectList: "HesapKodu AS HESAP_KODU, HesapAdi AS HESAP_ADI, HesapTipi AS HESAP_TIPI, BolumKodu AS BOLUM_KODU, GrupKodu AS GRUP_KODU, Bakiye AS BAKIYE",
-            Columns: new[]
-            {
-                new ColumnMap("HESAP_KODU", "HesapKodu", typeof(string)),
-                new ColumnMap("HESAP_ADI", "HesapAdi", typeof(string)),
-                new ColumnMap("HESAP_TIPI", "HesapTipi", typeof(string)),
-                new ColumnMap("BOLUM_KODU", "BolumKodu", typeof(string)),
-                new ColumnMap("GRUP_KODU", "GrupKodu", typeof(string)),
-                new ColumnMap("BAKIYE", "Bakiye", typeof(decimal)),
-            }),
+            Columns: Map(ManualErpTemplateDefinitions.BalanceSheet,
+                ("HesapKodu", typeof(string)),
+                ("HesapAdi", typeof(string)),
+                ("HesapTipi", typeof(string)),
+                ("BolumKodu", typeof(string)),
+                ("GrupKodu", typeof(string)),
+                ("Bakiye", typeof(decimal)))),
         "gelir-tablosu" => new Target(
             TableName: "ManualErpIncomeStatements",
             HasDonemColumn: false,
             SelectList: "HesapKodu AS HESAP_KODU, HesapAdi AS HESAP_ADI, GrupAdi AS GRUP_ADI, Tutar AS TUTAR",
-            Columns: new[]
-            {
-                new ColumnMap("HESAP_KODU", "HesapKodu", typeof(string)),
-                new ColumnMap("HESAP_ADI", "HesapAdi", typeof(string)),
-                new ColumnMap("GRUP_ADI", "GrupAdi", typeof(string)),
-                new ColumnMap("TUTAR", "Tutar", typeof(decimal)),
-            }),
+            Columns: Map(ManualErpTemplateDefinitions.IncomeStatement,
+                ("HesapKodu", typeof(string)),
+                ("HesapAdi", typeof(string)),
+                ("GrupAdi", typeof(string)),
+                ("Tutar", typeof(decimal)))),
         "gecici-mizan" => new Target(
             TableName: "ManualErpInterimTrialBalances",
             HasDonemColumn: true,
             SelectList: "HesapKodu AS HESAP_KODU, HesapAdi AS HS_ADI, BorcToplam AS BORC_TOPLAM, AlacakToplam AS ALACAK_TOPLAM, BorcKalan AS BORC_KALAN, AlacakKalan AS ALACAK_KALAN",
-            Columns: new[]
-            {
-                new ColumnMap("HESAP_KODU", "HesapKodu", typeof(string)),
-                new ColumnMap("HS_ADI", "HesapAdi", typeof(string)),
-                new ColumnMap("BORC_TOPLAM", "BorcToplam", typeof(decimal)),
-                new ColumnMap("ALACAK_TOPLAM", "AlacakToplam", typeof(decimal)),
-                new ColumnMap("BORC_KALAN", "BorcKalan", typeof(decimal)),
-                new ColumnMap("ALACAK_KALAN", "AlacakKalan", typeof(decimal)),
-            }),
+            Columns: Map(ManualErpTemplateDefinitions.InterimTrialBalance,
+                ("HesapKodu", typeof(string)),
+                ("HesapAdi", typeof(string)),
+                ("BorcToplam", typeof(decimal)),
+                ("AlacakToplam", typeof(decimal)),
+                ("BorcKalan", typeof(decimal)),
+                ("AlacakKalan", typeof(decimal)))),
         "kesin-mizan" => new Target(
             TableName: "ManualErpFinalTrialBalances",
             HasDonemColumn: false,
             SelectList: "HesapKodu AS HESAP_KODU, HesapAdi AS HS_ADI, BorcToplam AS BORC_TOPLAM, AlacakToplam AS ALACAK_TOPLAM, BorcKalan AS BORC_KALAN, AlacakKalan AS ALACAK_KALAN",
-            Columns: new[]
-            {
-                new ColumnMap("HESAP_KODU", "HesapKodu", typeof(string)),
-                new ColumnMap("HS_ADI", "HesapAdi", typeof(string)),
-                new ColumnMap("BORC_TOPLAM", "BorcToplam", typeof(decimal)),
-                new ColumnMap("ALACAK_TOPLAM", "AlacakToplam", typeof(decimal)),
-                new ColumnMap("BORC_KALAN", "BorcKalan", typeof(decimal)),
-                new ColumnMap("ALACAK_KALAN", "AlacakKalan", typeof(decimal)),
-            }),
+            Columns: Map(ManualErpTemplateDefinitions.FinalTrialBalance,
+                ("HesapKodu", typeof(string)),
+                ("HesapAdi", typeof(string)),
+                ("BorcToplam", typeof(decimal)),
+                ("AlacakToplam", typeof(decimal)),
+                ("BorcKalan", typeof(decimal)),
+                ("AlacakKalan", typeof(decimal)))),
         "birlestirilmis-veriler" => new Target(
             TableName: "ManualErpJournalEntries",
             HasDonemColumn: true,
             SelectList: "YevmiyeTarihi AS YEVMIYETARIHI, YevmiyeMaddeNo AS YEVMIYEMADDENO, HesapAdi AS HESAPADI, HesapKodu AS HESAPKODU, Borc AS BORC, Alacak AS ALACAK, Ilgili AS ILGILI, IlgiliTc AS ILGILITC, IlgiliBankaSube AS ILGILIBANKASUBE, BankaHesapIban AS BANKAHESAPIBAN, IlgiliVergiDairesi AS ILGILIVERGIDAIRESI, Aciklama AS ACIKLAMA, FisTip AS FISTIP",
-            Columns: new[]
-            {
-                new ColumnMap("YEVMIYETARIHI", "YevmiyeTarihi", typeof(DateTime)),
-                new ColumnMap("YEVMIYEMADDENO", "YevmiyeMaddeNo", typeof(string)),
-                new ColumnMap("HESAPADI", "HesapAdi", typeof(string)),
-                new ColumnMap("HESAPKODU", "HesapKodu", typeof(string)),
-                new ColumnMap("BORC", "Borc", typeof(decimal)),
-                new ColumnMap("ALACAK", "Alacak", typeof(decimal)),
-                new ColumnMap("ILGILI", "Ilgili", typeof(string)),
-                new ColumnMap("ILGILITC", "IlgiliTc", typeof(string)),
-                new ColumnMap("ILGILIBANKASUBE", "IlgiliBankaSube", typeof(string)),
-                new ColumnMap("BANKAHESAPIBAN", "BankaHesapIban", typeof(string)),
-                new ColumnMap("ILGILIVERGIDAIRESI", "IlgiliVergiDairesi", typeof(string)),
-                new ColumnMap("ACIKLAMA", "Aciklama", typeof(string)),
-                new ColumnMap("FISTIP", "FisTip", typeof(string)),
-            }),
+            Columns: Map(ManualErpTemplateDefinitions.CombinedJournal,
+                ("YevmiyeTarihi", typeof(DateTime)),
+                ("YevmiyeMaddeNo", typeof(string)),
+                ("HesapAdi", typeof(string)),
+                ("HesapKodu", typeof(string)),
+                ("Borc", typeof(decimal)),
+                ("Alacak", typeof(decimal)),
+                ("Ilgili", typeof(string)),
+                ("IlgiliTc", typeof(string)),
+                ("IlgiliBankaSube", typeof(string)),
+                ("BankaHesapIban", typeof(string)),
+                ("IlgiliVergiDairesi", typeof(string)),
+                ("Aciklama", typeof(string)),
+                ("FisTip", typeof(string)))),
         _ => throw new NotSupportedException($"Manuel ERP veri kaynağı bu sorguyu desteklemiyor: {queryId}"),
     };
+
+    /// <summary>
+    /// Pairs the template's upload headers, in order, with the table's columns, so the Excel
+    /// templates and this mapping share one header list.
+    /// </summary>
+    private static ColumnMap[] Map(ManualErpTemplateDefinition template, params (string DbColumn, Type ClrType)[] columns) =>
+        template.Headers.Select((header, i) => new ColumnMap(header, columns[i].DbColumn, columns[i].ClrType)).ToArray();
 
     private static string DonemWhereClause(string columnRef, int? donem)
         => donem.HasValue ? $" AND {columnRef} = @Donem" : $" AND {columnRef} IS NULL";

@@ -62,4 +62,9 @@ public sealed class EDefterLedgerLine
     /// treated as credit.
     /// </summary>
     public bool IsDebit => string.Equals(DebitCreditCode, "D", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The most detailed account code of the line: the sub account when present, otherwise the main account.
+    /// </summary>
+    public string HesapKodu => string.IsNullOrWhiteSpace(AccountSubId) ? AccountMainId : AccountSubId;
 }

@@ -208,7 +208,7 @@ public static class EDefterXmlParser
                 EntriesComment = entriesComment,
                 // r4.1 "Signature" element'in varlığı kriptografik doğrulama ANLAMINA GELMEZ;
                 // yalnızca imzalı mı algılaması yapılır.
-                BeratStatus = beratVarMi ? EDefterBeratStatus.Var : EDefterBeratStatus.Yok,
+                BeratStatus = beratVarMi ? EDefterBeratStatus.Beratli : EDefterBeratStatus.Taslak,
                 Lines = lines,
             };
         }

@@ -50,7 +50,7 @@ public sealed class AccountingUnitInfoFormExporter : IBvasTableExporter
         const string fileName = "4.1_MuhasebeBirimiBilgiFormu.csv";
         var rowCount = await BvasCsvWriter.WriteAsync(Path.Combine(outputFolder, fileName), headers, [values], ct, settings.BvasIncludeHeaderRow);
         // Status is always Success, even when the company was not found. Tables 4.2 and 4.3 report
-        // Skipped when they have zero rows.
+        // NoData when they have zero rows.
         return new BvasExportResult
         {
             TableCode = TableCode,

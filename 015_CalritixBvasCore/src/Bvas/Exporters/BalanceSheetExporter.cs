@@ -84,9 +84,9 @@ public sealed class BalanceSheetExporter : IBvasTableExporter
 
         const string fileName = "4.3_Bilanco.csv";
         var rowCount = await BvasCsvWriter.WriteAsync(Path.Combine(outputFolder, fileName), data.Headers, data.Rows, ct, settings.BvasIncludeHeaderRow);
-        // When no account exists in any of the three years, the result is Skipped rather than
+        // When no account exists in any of the three years, the result is NoData rather than
         // Success.
-        return new BvasExportResult { TableCode = TableCode, TableName = TableName, FileName = fileName, RowCount = rowCount, Status = rowCount > 0 ? Entities.BvasSubmissionItemStatus.Success : Entities.BvasSubmissionItemStatus.Skipped };
+        return new BvasExportResult { TableCode = TableCode, TableName = TableName, FileName = fileName, RowCount = rowCount, Status = rowCount > 0 ? Entities.BvasSubmissionItemStatus.Success : Entities.BvasSubmissionItemStatus.NoData };
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class BankAccountsInfoFormExporter : IBvasTableExporter
 
         const string fileName = "4.2_BankaHesaplariBilgiFormu.csv";
         var rowCount = await BvasCsvWriter.WriteAsync(Path.Combine(outputFolder, fileName), headers, rows, ct, settings.BvasIncludeHeaderRow);
-        // When no account is selected for this fiscal year, the result is Skipped instead of
+        // When no account is selected for this fiscal year, the result is NoData instead of
         // Success.
         return new BvasExportResult
         {
@@ -68,7 +68,7 @@ public sealed class BankAccountsInfoFormExporter : IBvasTableExporter
             TableName = TableName,
             FileName = fileName,
             RowCount = rowCount,
-            Status = rowCount > 0 ? Entities.BvasSubmissionItemStatus.Success : Entities.BvasSubmissionItemStatus.Skipped
+            Status = rowCount > 0 ? Entities.BvasSubmissionItemStatus.Success : Entities.BvasSubmissionItemStatus.NoData
         };
     }
 }

@@ -117,7 +117,7 @@ public sealed class CombinedJournalExporter : IBvasTableExporter
             TableName = TableName,
             FileName = fileName,
             RowCount = recordCount,
-            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.Skipped
+            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.NoData
         };
     }
 

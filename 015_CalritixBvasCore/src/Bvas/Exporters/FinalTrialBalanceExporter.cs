@@ -92,7 +92,7 @@ public sealed class FinalTrialBalanceExporter : IBvasTableExporter
             TableName = TableName,
             FileName = fileName,
             RowCount = recordCount,
-            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.Skipped
+            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.NoData
         };
     }
 

@@ -89,7 +89,7 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
         return new BvasExportResult
         {
             TableCode = TableCode, TableName = TableName, FileName = fileName, RowCount = recordCount,
-            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.Skipped
+            Status = recordCount > 0 ? BvasSubmissionItemStatus.Success : BvasSubmissionItemStatus.NoData
         };
     }
 

@@ -1,0 +1,3 @@
+namespace Calritix.Bvas.Core.Models.Notification;
+
+public sealed class EmailMessage;
