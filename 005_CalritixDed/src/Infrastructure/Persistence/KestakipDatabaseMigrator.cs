@@ -75,7 +75,7 @@ public static class KestakipDatabaseMigrator
 
         return provider switch
         {
-            KestakipDbProvider.SqlServer => DeployChanges.To
+            KestakipDbProvider.MSSQL => DeployChanges.To
                 .SqlDatabase(connectionString)
                 .WithScriptsEmbeddedInAssembly(assembly, name => Filter(name, provider))
                 .WithTransactionPerScript()
@@ -83,14 +83,14 @@ public static class KestakipDatabaseMigrator
                 .LogToNowhere()
                 .Build(),
 
-            KestakipDbProvider.MySql => DeployChanges.To
+            KestakipDbProvider.MySQL => DeployChanges.To
                 .MySqlDatabase(connectionString)
                 .WithScriptsEmbeddedInAssembly(assembly, name => Filter(name, provider))
                 .WithTransactionPerScript()
                 .LogToNowhere()
                 .Build(),
 
-            KestakipDbProvider.PostgreSql => DeployChanges.To
+            KestakipDbProvider.PostgreSQL => DeployChanges.To
                 .PostgresqlDatabase(connectionString)
                 .WithScriptsEmbeddedInAssembly(assembly, name => Filter(name, provider))
                 .WithTransactionPerScript()
@@ -104,7 +104,7 @@ public static class KestakipDatabaseMigrator
     /// <summary>
     /// Provider-özel script seçimi (ör. *_mysql.sql sadece MySql için).
     /// </summary>
-    private static bool ScriptFilter(string name, KestakipDbProvider provider)
+    internal static bool ScriptFilter(string name, KestakipDbProvider provider)
     {
         // Only embedded .sql resources whose name contains "Migrations" are scripts, which keeps
         // other embedded files out.
@@ -116,9 +116,9 @@ public static class KestakipDatabaseMigrator
 
         return provider switch
         {
-            KestakipDbProvider.SqlServer => !isMysqlVariant && !isPostgresVariant,
-            KestakipDbProvider.MySql => isMysqlVariant,
-            KestakipDbProvider.PostgreSql => isPostgresVariant,
+            KestakipDbProvider.MSSQL => !isMysqlVariant && !isPostgresVariant,
+            KestakipDbProvider.MySQL => isMysqlVariant,
+            KestakipDbProvider.PostgreSQL => isPostgresVariant,
             _ => false,
         };
     }

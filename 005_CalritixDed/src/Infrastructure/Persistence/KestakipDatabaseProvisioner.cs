@@ -20,13 +20,13 @@ public static class KestakipDatabaseProvisioner
     {
         switch (provider)
         {
-            case KestakipDbProvider.SqlServer:
+            case KestakipDbProvider.MSSQL:
                 await EnsureMssqlDatabaseAsync(connectionString, databaseName, ct);
                 break;
-            case KestakipDbProvider.MySql:
+            case KestakipDbProvider.MySQL:
                 await EnsureMysqlDatabaseAsync(connectionString, databaseName, ct);
                 break;
-            case KestakipDbProvider.PostgreSql:
+            case KestakipDbProvider.PostgreSQL:
                 await EnsurePostgresDatabaseAsync(connectionString, databaseName, ct);
                 break;
             default:
@@ -46,16 +46,16 @@ public static class KestakipDatabaseProvisioner
     {
         switch (provider)
         {
-            case KestakipDbProvider.SqlServer:
+            case KestakipDbProvider.MSSQL:
                 // Only opens and closes the connection; a missing database or wrong credentials
                 // surface as the provider's exception.
                 await using (var conn = new SqlConnection(connectionString))
                     await conn.OpenAsync(ct);
                 break;
-            case KestakipDbProvider.MySql:
+            case KestakipDbProvider.MySQL:
                 await VerifyMysqlConnectionAsync(connectionString, ct);
                 break;
-            case KestakipDbProvider.PostgreSql:
+            case KestakipDbProvider.PostgreSQL:
                 await VerifyPostgresConnectionAsync(connectionString, ct);
                 break;
             default:
@@ -158,9 +158,9 @@ public static class KestakipDatabaseProvisioner
     public static string BuildConnectionString(string server, string port, string database, string username, string password, bool useIntegratedSecurity, bool trustServerCertificate, bool encrypt, KestakipDbProvider provider)
         => provider switch
         {
-            KestakipDbProvider.SqlServer => BuildMssqlConnectionString(server, port, database, username, password, useIntegratedSecurity, trustServerCertificate, encrypt),
-            KestakipDbProvider.MySql => BuildMysqlConnectionString(server, port, database, username, password),
-            KestakipDbProvider.PostgreSql => BuildPostgresConnectionString(server, port, database, username, password),
+            KestakipDbProvider.MSSQL => BuildMssqlConnectionString(server, port, database, username, password, useIntegratedSecurity, trustServerCertificate, encrypt),
+            KestakipDbProvider.MySQL => BuildMysqlConnectionString(server, port, database, username, password),
+            KestakipDbProvider.PostgreSQL => BuildPostgresConnectionString(server, port, database, username, password),
             _ => throw new NotSupportedException($"Desteklenmeyen provider: {provider}"),
         };
 

@@ -1,4 +1,6 @@
+using Calritix.Ded.Domain.Settings;
 using Calritix.Ded.Integrations.Abstractions;
+using Calritix.Ded.Integrations.LogoJHROnPremise;
 using Microsoft.Data.SqlClient;
 using System.Data;
 
@@ -134,24 +136,23 @@ public sealed class LogoErpConnector : IErpConnector
         return dt;
     }
 
+    /// <summary>
+    /// The payment list, the comparison report and the period files are shared with the Logo
+    /// j-HR On-Premise connector (the Logo family): same workbook, same query and the j-HR import
+    /// CSV with default export settings.
+    /// </summary>
     public Task ExportOdemeListesiAsync(DataTable table, string filePath, string firmaAdi, string yil, string ay)
-    {
-        throw new NotImplementedException();
-    }
+        => LogoJHROnPremiseErpConnector.WriteOdemeListesiAsync(table, filePath, firmaAdi, yil, ay);
 
 	public Task<DataTable> GetKarsilastirmaRaporuAsync(string yil, string ay)
-	{
-		throw new NotImplementedException();
-	}
+		=> GetPuantajKesintileriAsync(yil, ay);
 
 	public Task CreateErpExportFilesAsync(
 		string yil,
 		string ay,
-		IReadOnlyList<(string DuzenlemeZamani, IReadOnlyList<(string SicilNo, string AdSoyad, decimal Tutar, string TcNo)> Rows)> data,
+		IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
 		string outputRoot,
 		string separator,
 		string sayisalAyrac)
-	{
-		throw new NotImplementedException();
-	}
+		=> LogoJHROnPremiseErpConnector.WriteErpExportFilesAsync(new LogoJhrExportSettings(), yil, ay, data, outputRoot, separator, sayisalAyrac);
 }

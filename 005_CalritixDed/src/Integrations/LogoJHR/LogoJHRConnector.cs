@@ -25,27 +25,27 @@ public sealed class LogoJHRConnector : WebServiceErpConnectorBase
     }
 
     /// <summary>
-    /// Every data method throws NotImplementedException, so callers must not select this connector
-    /// for real data retrieval.
+    /// Every data method GETs its query id from the service, with the caller's values as query
+    /// parameters.
     /// </summary>
     public override Task<DataTable> GetPersonelListesiAsync() =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("personel-listesi");
 
     public override Task<DataTable> GetPersonelBilgiAsync(string tc) =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("personel-bilgi", ("TC", tc));
 
     public override Task<DataTable> GetPuantajNetAsync(string tc, string yil, string ay) =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("puantaj-net", ("TC", tc), ("YIL", yil), ("AY", ay));
 
     public override Task<DataTable> GetKykTanimAsync() =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("kyk-tanim");
 
     public override Task<DataTable> GetKykKesintiTanimAsync() =>
-        throw new NotImplementedException("Dia ERP entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("kyk-kesinti-tanim");
 
     public override Task<DataTable> GetKykBrutOranAsync(string sicilNo, string yil, string ay) =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("kyk-brut-oran", ("SICILNO", sicilNo), ("YIL", yil), ("AY", ay));
 
     public override Task<DataTable> GetPuantajKesintileriAsync(string yil, string ay) =>
-        throw new NotImplementedException("Logo j-HR entegrasyonu henüz tamamlanmadı.");
+        QueryAsync("karsilastirma-raporu", ("YIL", yil), ("AY", ay));
 }

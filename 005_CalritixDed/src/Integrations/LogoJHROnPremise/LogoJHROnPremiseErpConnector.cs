@@ -133,6 +133,9 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
     }
 
     public Task ExportOdemeListesiAsync(DataTable table, string filePath, string firmaAdi, string yil, string ay)
+        => WriteOdemeListesiAsync(table, filePath, firmaAdi, yil, ay);
+
+    internal static Task WriteOdemeListesiAsync(DataTable table, string filePath, string firmaAdi, string yil, string ay)
     {
         // Only null is rejected. An empty table still produces a workbook with the title, the
         // header row and the signature row.
@@ -255,10 +258,20 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
         }
     }
 
-    public async Task CreateErpExportFilesAsync(
+    public Task CreateErpExportFilesAsync(
         string yil,
         string ay,
-        IReadOnlyList<(string DuzenlemeZamani, IReadOnlyList<(string SicilNo, string AdSoyad, decimal Tutar, string TcNo)> Rows)> data,
+        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
+        string outputRoot,
+        string separator,
+        string sayisalAyrac)
+        => WriteErpExportFilesAsync(_exportSettings, yil, ay, data, outputRoot, separator, sayisalAyrac);
+
+    internal static async Task WriteErpExportFilesAsync(
+        LogoJhrExportSettings exportSettings,
+        string yil,
+        string ay,
+        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
         string outputRoot,
         string separator,
         string sayisalAyrac)
@@ -272,9 +285,9 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
 
         // Export ayarları (Logo j-HR On-Premise)
         // Bu alanlar "boş/0" gönderilmesin: şirket bazlı zorunlu parametreler.
-        var s = _exportSettings;
+        var s = exportSettings;
 
-        // Writes one CSV file per DuzenlemeZamani group, named month + year + group. For example,
+        // Writes one CSV file per KesintiTipAdi group, named month + year + group. For example,
         // ay "03", yil "2024" and group "A" give "032024A.csv". A group with no rows still gets a
         // header-only file.
         foreach (var (duzenlemeZamani, rows) in data)

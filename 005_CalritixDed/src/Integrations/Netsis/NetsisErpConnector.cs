@@ -75,7 +75,7 @@ public sealed class NetsisErpConnector : IErpConnector
     /// "032024KES.txt"; an existing file with that name is overwritten, and an empty item list
     /// still writes an empty file.
     /// </summary>
-    public async Task CreateErpExportFilesAsync(string yil, string ay, IReadOnlyList<(string tag, IReadOnlyList<(string code, string desc, decimal amount, string source)> items)> data, string outputRoot, string separator, string sayisalAyrac)
+    public async Task CreateErpExportFilesAsync(string yil, string ay, IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data, string outputRoot, string separator, string sayisalAyrac)
     {
         Directory.CreateDirectory(outputRoot);
 
@@ -84,12 +84,12 @@ public sealed class NetsisErpConnector : IErpConnector
             var lines = items.Select(s =>
             {
                 // Ondalık ayraç sistem ayarına göre
-                var amountStr = s.amount.ToString("F8", CultureInfo.InvariantCulture)
+                var amountStr = s.Tutar.ToString("F8", CultureInfo.InvariantCulture)
                     .Replace(".", sayisalAyrac)
                     .Replace(",", sayisalAyrac);
-                // Code and description are written as they are, so a separator inside either field
+                // Workplace and TC are written as they are, so a separator inside either field
                 // shifts the columns of the import line.
-                return $"{s.code}{separator}{s.desc}{separator}{amountStr}";
+                return $"{s.Isyeri}{separator}{s.TC}{separator}{amountStr}";
             }).ToList();
 
             // Month comes before year in the name; keep this order if the ERP import side depends

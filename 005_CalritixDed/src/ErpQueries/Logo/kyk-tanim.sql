@@ -1,0 +1,4 @@
+-- Kazanç/yardım/kesinti kalem tanımları. Code = TIP + SIRA_NO
+SELECT K.TIP, K.ACIKLAMA, CONCAT(K.TIP, K.SIRA_NO) AS Code
+FROM dbo.LOGO_KAZANC_KESINTI K
+ORDER BY K.TIP, K.SIRA_NO

@@ -1,0 +1,8 @@
+-- Personelin dönemdeki KYK brüt oranı. Parametreler: @SICILNO, @YIL, @AY
+SELECT TOP 1 P.ORN
+FROM dbo.TBLPUANTAJ P
+WHERE P.SICILNO = @SICILNO
+  AND P.YIL = TRY_CAST(@YIL AS int)
+  AND P.AY = TRY_CAST(@AY AS int)
+  AND P.ORN IS NOT NULL
+ORDER BY P.ORN DESC

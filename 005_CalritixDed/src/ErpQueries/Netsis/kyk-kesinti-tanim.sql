@@ -1,0 +1,5 @@
+-- Kesinti kalem tanımları (TIP 3). Code = TIP + SIRA_NO
+SELECT CONCAT(K.TIP, K.SIRA_NO) AS Code, K.ACIKLAMA
+FROM dbo.KYKM_AD K
+WHERE K.TIP = 3
+ORDER BY K.SIRA_NO
