@@ -378,6 +378,15 @@ public sealed partial class ContactPreferencesViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Without an activation there is nothing to load. A running refresh is already kept from
+    /// starting twice by the command itself.
+    /// </summary>
+    private bool CanRefresh()
+    {
+        return _tenantId is not null;
+    }
+
+    /// <summary>
     /// This does not check IsLoading, so Save can start while a refresh or another save is still
     /// running.
     /// </summary>

@@ -970,9 +970,9 @@ public sealed class MembershipViewModel : ViewModelBase
                 resolvedTenantId,
                 catalog.ProductId,
                 storageGigabytesBaseline: IsStorageBased ? SelectedStorageCapacity?.Gb : null,
-                userCount: IsUserBased ? UserCount : null,
+                userLimit: IsUserBased ? UserCount : null,
                 billingCycle: IsUserBased ? SelectedBillingCycle?.Value : null,
-                agreementVersionId: currentAgreement?.Id,
+                acceptedAgreementVersionId: currentAgreement?.Id,
                 regionId: SelectedRegion?.Id,
                 cancellationToken).ConfigureAwait(true);
 

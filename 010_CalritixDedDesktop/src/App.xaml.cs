@@ -46,7 +46,7 @@ public partial class App : System.Windows.Application
     /// </summary>
     public static void UpdateCompatBrushes(bool dark)
     {
-        var res = Application.Current.Resources;
+        var res = System.Windows.Application.Current.Resources;
         if (dark)
         {
             res["PrimaryTextBrush"] = new SolidColorBrush(Color.FromRgb(250, 250, 250));
@@ -92,6 +92,7 @@ public partial class App : System.Windows.Application
             // Tüm eski legacy keyler artık direkt dark token'lara işaret ediyor
             res["TextBrush"] = res["PrimaryTextBrush"];
             res["RegionBrush"] = res["CardBackgroundBrush"];
+            res["SurfaceBrush"] = res["CardBackgroundBrush"];
         }
         else
         {
@@ -138,6 +139,7 @@ public partial class App : System.Windows.Application
             // Tüm eski legacy keyler artık direkt light token'lara işaret ediyor
             res["TextBrush"] = res["PrimaryTextBrush"];
             res["RegionBrush"] = res["CardBackgroundBrush"];
+            res["SurfaceBrush"] = res["CardBackgroundBrush"];
         }
     }
 
@@ -301,8 +303,8 @@ public partial class App : System.Windows.Application
                     s.KestakipDatabaseName, s.KestakipProvider);
                 // Only database mode opens an ERP connection here, and it always uses SQL Server.
                 // Web-service mode only requires a non-blank Base URL and makes no call.
-                if (s.ErpConnectionMode == ErpConnectionMode.DatabaseConnection)
-                    await KestakipDatabaseProvisioner.VerifyConnectionAsync(KestakipDatabaseProvisioner.BuildErpConnectionString(s.SqlErp.ServerName, s.SqlErp.Port, s.SqlErp.DatabaseName, s.SqlErp.UserName, s.SqlErp.Password, s.SqlErp.UseIntegratedSecurity, s.SqlErp.TrustServerCertificate, s.SqlErp.Encrypt), KestakipDbProvider.SqlServer);
+                if (s.ErpConnectionMode == ErpConnectionMode.Sql)
+                    await KestakipDatabaseProvisioner.VerifyConnectionAsync(KestakipDatabaseProvisioner.BuildErpConnectionString(s.SqlErp.ServerName, s.SqlErp.Port, s.SqlErp.DatabaseName, s.SqlErp.UserName, s.SqlErp.Password, s.SqlErp.UseIntegratedSecurity, s.SqlErp.TrustServerCertificate, s.SqlErp.Encrypt), KestakipDbProvider.MSSQL);
                 else if (string.IsNullOrWhiteSpace(s.WebServiceErp.BaseUrl))
                     throw new InvalidOperationException("Web servis ERP için Base URL zorunludur.");
                 break;
@@ -535,11 +537,11 @@ public partial class App : System.Windows.Application
 
     private static KillSwitchOptions BuildKillSwitchOptions(ProvisioningGeneralSettings? provisioningGeneral)
     {
-        // If the policy is missing or cannot be parsed, FailOpenWithGrace is used. The failure
+        // If the policy is missing or cannot be parsed, FailOpen is used. The failure
         // limit falls back to 2 when it is absent, zero or negative: 0 gives 2, and 5 stays 5.
         var policy = Enum.TryParse<KillSwitchPolicy>(provisioningGeneral?.KillSwitchPolicy, ignoreCase: true, out var parsed)
             ? parsed
-            : KillSwitchPolicy.FailOpenWithGrace;
+            : KillSwitchPolicy.FailOpen;
 
         return new KillSwitchOptions
         {
@@ -698,7 +700,7 @@ public partial class App : System.Windows.Application
         {
             ErpType.Netsis => new NetsisErpConnector(KestakipDatabaseProvisioner.BuildErpConnectionString(settings.SqlErp.ServerName, settings.SqlErp.Port, settings.SqlErp.DatabaseName, settings.SqlErp.UserName, settings.SqlErp.Password, settings.SqlErp.UseIntegratedSecurity, settings.SqlErp.TrustServerCertificate, settings.SqlErp.Encrypt)),
             ErpType.Logo => new LogoErpConnector(KestakipDatabaseProvisioner.BuildErpConnectionString(settings.SqlErp.ServerName, settings.SqlErp.Port, settings.SqlErp.DatabaseName, settings.SqlErp.UserName, settings.SqlErp.Password, settings.SqlErp.UseIntegratedSecurity, settings.SqlErp.TrustServerCertificate, settings.SqlErp.Encrypt)),
-            ErpType.LogoJHROnPremis => new LogoJHROnPremiseErpConnector(KestakipDatabaseProvisioner.BuildErpConnectionString(settings.SqlErp.ServerName, settings.SqlErp.Port, settings.SqlErp.DatabaseName, settings.SqlErp.UserName, settings.SqlErp.Password, settings.SqlErp.UseIntegratedSecurity, settings.SqlErp.TrustServerCertificate, settings.SqlErp.Encrypt), settings.LogoJhrExport),
+            ErpType.LogoJHROnPremise => new LogoJHROnPremiseErpConnector(KestakipDatabaseProvisioner.BuildErpConnectionString(settings.SqlErp.ServerName, settings.SqlErp.Port, settings.SqlErp.DatabaseName, settings.SqlErp.UserName, settings.SqlErp.Password, settings.SqlErp.UseIntegratedSecurity, settings.SqlErp.TrustServerCertificate, settings.SqlErp.Encrypt), settings.LogoJhrExport),
             ErpType.LogoBulutErp => new LogoBulutErpConnector(settings.WebServiceErp.BaseUrl, settings.WebServiceErp.CompanyCode, settings.WebServiceErp.UserName, settings.WebServiceErp.Password, settings.WebServiceErp.ApiKey, settings.WebServiceErp.ApiSecret),
             ErpType.LogoJHR => new LogoJHRConnector(settings.WebServiceErp.BaseUrl, settings.WebServiceErp.CompanyCode, settings.WebServiceErp.UserName, settings.WebServiceErp.Password, settings.WebServiceErp.ApiKey, settings.WebServiceErp.ApiSecret),
             ErpType.Dia => new DiaErpConnector(settings.WebServiceErp.BaseUrl, settings.WebServiceErp.CompanyCode, settings.WebServiceErp.UserName, settings.WebServiceErp.Password, settings.WebServiceErp.ApiKey, settings.WebServiceErp.ApiSecret),
@@ -717,6 +719,19 @@ public partial class App : System.Windows.Application
             : provisioningGeneral.ProductCode;
         services.AddActivationRequestUi(new ActivationRequestFormOptions(
             activationFormProductCode, "Calritix Kesinti Takip", DedAppIcon.TryLoad()));
+        // What ActivationRequestControl's view model needs besides AddActivationRequestUi.
+        services.AddHttpClient<IActivationRequestClient, HttpActivationRequestClient>(client =>
+        {
+            if (provisioningGeneral != null && Uri.TryCreate(provisioningGeneral.PlatformApiBaseUrl, UriKind.Absolute, out var platformBaseUri))
+            {
+                client.BaseAddress = platformBaseUri;
+                if (!string.IsNullOrWhiteSpace(provisioningGeneral.PlatformApiKey))
+                    client.DefaultRequestHeaders.Add("X-Api-Key", provisioningGeneral.PlatformApiKey);
+            }
+        }).AddHttpMessageHandler<PlatformApiConnectivityHandler>();
+        services.AddSingleton<IActivationLicenseAcceptor, DedLicenseAcceptor>();
+        services.AddSingleton<IEmailSender, MailKitEmailSender>();
+        services.AddSingleton<IActivationOfflineDeliveryService, DedActivationOfflineDeliveryService>();
 
         services.AddSingleton<Calritix.Platform.Activation.Ui.ICurrentTenantIdProvider, DedCurrentTenantIdProvider>();
         services.AddSingleton<IServiceActivationInfoStore, DedServiceActivationInfoStore>();

@@ -850,7 +850,7 @@ public sealed partial class ActivationRequestViewModel : ViewModelBase
         {
             var retry = System.Windows.MessageBox.Show(
                 "Talep platforma gönderilemedi:\n\n" + ex.Message + "\n\nTalebi e-posta ile göndermeyi deneyeyim mi?",
-                "Chrono Backup - Aktivasyon",
+                $"{options.ProductDisplayName} - Aktivasyon",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning);
 
@@ -1551,7 +1551,7 @@ public sealed partial class ActivationRequestViewModel : ViewModelBase
     {
         var confirmation = System.Windows.MessageBox.Show(
             "Bu cihazdaki bekleyen aktivasyon kaydı silinecek ve aktivasyon talebi baştan başlatılacak. Devam edilsin mi?",
-            "Chrono Backup - Aktivasyon",
+            $"{options.ProductDisplayName} - Aktivasyon",
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);
         if (confirmation != MessageBoxResult.Yes)

@@ -204,26 +204,25 @@ public sealed class TenantActivationRenewalViewModel : ViewModelBase
     StatusMessage = "Yenileniyor...";
     try
     {
-      TenantSelfActivationResult result = await client.VerifyOtpAsync(
+      TenantSelfActivationResult result = await client.ConfirmAsync(
           tenant,
           challenge,
           OtpCode,
+          options.ProductCode,
           fingerprintProvider.GetFingerprint(),
-          Environment.MachineName,
-          Environment.OSVersion.VersionString,
-          options.DefaultAppVersion,
-          options.DefaultHardwareInfo,
           cancellationToken)
           .ConfigureAwait(true);
 
       // The licence is accepted before the key is saved or shown. If acceptance throws, the screen
       // never reaches the complete state.
-      await licenseAcceptor.AcceptAsync(result.License, cancellationToken).ConfigureAwait(true);
+      var license = ActivationLicenseFileFormat.Read(Convert.FromBase64String(result.SignedPayloadBase64));
+      await licenseAcceptor.AcceptAsync(license, cancellationToken).ConfigureAwait(true);
       // The state store is an optional constructor dependency. Without it the key is only
       // displayed, not persisted.
       if (runtimeStateStore is not null)
       {
-        await runtimeStateStore.SaveActivationKeyAsync(result.ActivationKey, cancellationToken).ConfigureAwait(true);
+        var runtime = runtimeStateStore.TryRead() ?? new ActivationRuntimeState(null, 0, null);
+        runtimeStateStore.Save(runtime with { ActivationKey = result.ActivationKey });
       }
       ActivationKeyToDisplay = result.ActivationKey;
       // Setting complete hides code entry and disables both request and verify, so a second
@@ -231,7 +230,7 @@ public sealed class TenantActivationRenewalViewModel : ViewModelBase
       IsComplete = true;
       StatusMessage = "Lisans yenilendi.";
     }
-    catch (InvalidOperationException ex)
+    catch (Exception ex) when (ex is InvalidOperationException or FormatException or InvalidDataException)
     {
       StatusMessage = ex.Message;
     }

@@ -75,7 +75,7 @@ public sealed class AccrualService
     private async Task<decimal> ProcessNafakaAsync(string tc, string yil, string ay, string adSoyad,
         DataTable puantajTable, decimal kalanNet, List<AccrualBaslik> result, CancellationToken cancellationToken)
     {
-        var nafakaDosyalar = await _db.GetActiveCasesByTcAsync(tc, isNafaka: true);
+        var nafakaDosyalar = await _db.GetActiveCasesByTcAsync(tc, onlyPriority: true);
         foreach (DataRow dosya in nafakaDosyalar.Rows)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -148,7 +148,7 @@ public sealed class AccrualService
         // base.
         var icraKesilebilir = Math.Round(kalanNet / 4m, 2);
 
-        var icraDosyalar = await _db.GetActiveCasesByTcAsync(tc, isNafaka: false);
+        var icraDosyalar = await _db.GetActiveCasesByTcAsync(tc, onlyPriority: false);
 
         // KazancTip kümesi: tüm icra dosyalarının yüzde oranlı kurallarındaki
         // farklı KazancTip değerleri toplanır.

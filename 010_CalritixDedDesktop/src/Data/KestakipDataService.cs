@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Calritix.Ded.Desktop.Security;
-using Calritix.Ded.Desktop.ViewModels;
 using Calritix.Ded.Integrations.Abstractions;
 using Microsoft.Data.SqlClient;
 
@@ -1122,13 +1121,13 @@ public sealed class KestakipDataService
     {
         var erpTable = await _erp.GetKarsilastirmaRaporuAsync(yil, ay);
 
-        // Yil and Ay here are aliases in the same select list, which SQL Server does not resolve
-        // inside WHERE, so the filter refers to the table's own columns if they exist.
+        // Yil and Ay are select-list aliases, which WHERE cannot see, so the filter repeats the
+        // expressions on Tarih.
         var localTable = await QueryAsync("""
             select TC, YEAR(Tarih) Yil, MONTH(Tarih) Ay, OdenenTutar
             from dbo.ATA_T_ICRADOSYA_KESTAKIP
-            where try_cast(Yil as int) = try_cast(@yil as int)
-              and try_cast(Ay  as int) = try_cast(@ay  as int)
+            where YEAR(Tarih) = try_cast(@yil as int)
+              and MONTH(Tarih) = try_cast(@ay as int)
             """,
             new Dictionary<string, object?> { ["@yil"] = yil, ["@ay"] = ay });
 

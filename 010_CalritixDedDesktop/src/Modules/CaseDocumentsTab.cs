@@ -294,9 +294,9 @@ public sealed class CaseDocumentsTab : UserControl
         Grid.SetRow(_reflectToPayrollCheckBox, 2);
         Grid.SetColumn(_reflectToPayrollCheckBox, 5);
         form.Children.Add(_reflectToPayrollCheckBox);
-        // Amount and the payroll flag apply only to document type 300. For other types they are
+        // Amount and the payroll flag apply only to document type 3 (payment receipt). For other types they are
         // hidden and still saved with their defaults.
-        if (_documentType != 300)
+        if (_documentType != 3)
         {
             _amountLabel.Visibility = Visibility.Collapsed;
             _amountTextBox.Visibility = Visibility.Collapsed;
@@ -322,8 +322,8 @@ public sealed class CaseDocumentsTab : UserControl
         _grid.AutoGeneratingColumn += (s, e) =>
         {
             // Keeps the grid in line with the form: amount and payroll columns appear only for
-            // type 300.
-            if (_documentType != 300 &&
+            // type 3.
+            if (_documentType != 3 &&
                 (e.Column.MappingName == "Tutar" || e.Column.MappingName == "PuantajYansit"))
             {
                 e.Cancel = true;

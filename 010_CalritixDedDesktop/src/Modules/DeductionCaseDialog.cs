@@ -359,13 +359,13 @@ public partial class DeductionCaseDialog : ChromelessWindow
         _docTable.Clear();
         var typeDescriptors = new (int Type, string TypeName)[]
         {
-            (100, "Gelen Evrak"),
-            (200, "Giden Evrak"),
-            (300, "Ödeme Dekontu")
+            (1, "Gelen Evrak"),
+            (2, "Giden Evrak"),
+            (3, "Ödeme Dekontu")
         };
         foreach (var typeInfo in typeDescriptors)
         {
-            // Queries once per document type, so rows arrive grouped 100, 200, 300, each tagged
+            // Queries once per document type, so rows arrive grouped 1, 2, 3, each tagged
             // with its display name.
             var dt = await _dataService.GetCaseDocumentsAsync(_id.Value, (byte)typeInfo.Type);
             foreach (DataRow src in dt.Rows)
@@ -468,7 +468,7 @@ private async Task<bool> SaveGeneralInfoAsync()
 
     private void RefreshDocFilter()
     {
-        // Builds a DataView filter such as "Tip = 200"; an empty string shows all rows.
+        // Builds a DataView filter such as "Tip = 2"; an empty string shows all rows.
         _docTable.DefaultView.RowFilter = _currentFilterDocType.HasValue
             ? $"Tip = {_currentFilterDocType.Value}"
             : string.Empty;
@@ -523,8 +523,8 @@ private async Task<bool> SaveGeneralInfoAsync()
 
     private async void AddDoc_Click(object sender, RoutedEventArgs e)
     {
-        // Defaults to an incoming document (100) when no type filter is active.
-        var dialog = new DocumentEditDialog(_currentFilterDocType ?? 100) { Owner = this };
+        // Defaults to an incoming document (1) when no type filter is active.
+        var dialog = new DocumentEditDialog(_currentFilterDocType ?? 1) { Owner = this };
         if (dialog.ShowDialog() != true || dialog.Result == null) return;
         var result = dialog.Result;
         var row = _docTable.NewRow();
@@ -599,7 +599,7 @@ RefreshDocFilter();
         {
             int id = Convert.ToInt32(drv.Row["ID"]);
             var info = await _dataService.GetDocumentInfoAsync(id);
-            fileData = info.Data;
+            fileData = info.FileData;
             fileName = info.FileName ?? fileName;
         }
         if (fileData == null || fileData.Length == 0)

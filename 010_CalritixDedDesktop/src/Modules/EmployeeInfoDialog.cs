@@ -38,14 +38,15 @@ public sealed class EmployeeInfoDialog : ChromelessWindow
 
         // Reuses the bank account dialog's grid so both dialogs share the same column layout.
         var grid = BankAccountDialog.FormGrid();
-        // Status codes are mapped case-insensitively to "Aktif" or "Pasif"; any other value is
-        // shown as stored, and an empty value becomes "-".
+        // Status codes (E = aktif, H = pasif, as stored in AktifPasif) are mapped
+        // case-insensitively to "Aktif" or "Pasif"; any other value is shown as stored, and an
+        // empty value becomes "-".
         var status = Text(row, "AP");
         var items = new[]
         {
             ("TC No", Text(row, "TC")),
             ("Ad Soyad", Text(row, "AdSoyad")),
-            ("Durum", status is "A" or "a" or "Aktif" ? "Aktif" : status is "P" or "p" or "Pasif" ? "Pasif" : status),
+            ("Durum", status is "E" or "e" or "Aktif" ? "Aktif" : status is "H" or "h" or "Pasif" ? "Pasif" : status),
             ("Sicil No", Text(row, "SICILNO")),
             ("İşyeri Kodu", Text(row, "ISYERI")),
             ("İşyeri Adı", Text(row, "IsyeriAdi")),

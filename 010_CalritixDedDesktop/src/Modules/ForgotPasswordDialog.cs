@@ -134,7 +134,7 @@ public sealed class ForgotPasswordDialog : ChromelessWindow
                         // effect without restarting.
                         var settings = _settingsStore.Read();
                         var smtp = SmtpEmailServiceFactory.CreateFromSettings(settings);
-                        await smtp.SendAsync(new EmailMessage
+                        await smtp.SendAsync(new Calritix.Ded.Application.Email.EmailMessage
                         {
                             To = email,
                             Subject = "Calritix Kesinti Takip - Parola Sıfırlama Kodu",

@@ -56,7 +56,7 @@ public abstract class ModulePageBase : UserControl
         grid.AutoGeneratingColumn += SfGridOnAutoGeneratingColumn;
         // The style comes from application resources, so the grid has to be created after those
         // resources are loaded.
-        var groupDropAreaStyle = (Style)Application.Current.Resources["GroupDropAreaStyle"];
+        var groupDropAreaStyle = (Style)System.Windows.Application.Current.Resources["GroupDropAreaStyle"];
         grid.GroupDropAreaStyle = groupDropAreaStyle;
 
         // Syncfusion initializes column drag popup placement from the grid's popup canvas.
@@ -337,7 +337,7 @@ public abstract class ModulePageBase : UserControl
             Margin = new Thickness(0, 0, 8, 0),
             Padding = new Thickness(12, 0, 12, 0),
             BorderThickness = new Thickness(1),
-            Style = (Style)Application.Current.Resources["ActionButtonAdvStyle"]
+            Style = (Style)System.Windows.Application.Current.Resources["ActionButtonAdvStyle"]
         };
         btn.SetResourceReference(Control.BackgroundProperty, "ContentBackground");
         btn.SetResourceReference(Control.ForegroundProperty, "ContentForeground");
@@ -394,7 +394,7 @@ public abstract class ModulePageBase : UserControl
             SizeMode = SizeMode.Small,
             DropDirection = DropDirection.BottomLeft,
             Label = string.IsNullOrWhiteSpace(icon) ? text : $"{icon}  {text}",
-            Style = (Style)Application.Current.Resources["ActionSplitButtonAdvStyle"]
+            Style = (Style)System.Windows.Application.Current.Resources["ActionSplitButtonAdvStyle"]
         };
         button.SetResourceReference(Control.BackgroundProperty, "ContentBackground");
         button.SetResourceReference(Control.ForegroundProperty, "PrimaryTextBrush");

@@ -64,5 +64,5 @@ public sealed class ApplicationSettingsStore
     }
 
     private static bool IsWebServiceErp(ErpType erpType)
-        => erpType is ErpType.ZirveLogo or ErpType.Netsis or ErpType.Dia;
+        => erpType.IsWebService();
 }

@@ -239,22 +239,22 @@ order by doc.Tarih desc
                            ?? row["TC"]?.ToString()
                            ?? string.Empty;
         _summaryContent.Children.Clear();
-        AddSummaryLine(_summaryContent, "Personel", registryName, bold: true);
-        AddSummaryLine(_summaryContent, "Dosya No",       row["DosyaNo"],  bold: true);
+        AddSummaryLine(_summaryContent, "Personel", registryName, emphasize: true);
+        AddSummaryLine(_summaryContent, "Dosya No",       row["DosyaNo"],  emphasize: true);
         // Oncelik is optional in the summary result, and a missing column or DBNull shows "-". The
         // other fields are read without that check, so a missing column throws and the catch in
         // LoadSummaryAsync shows it as "Hata".
-        AddSummaryLine(_summaryContent, "Öncelik",        row.Table.Columns.Contains("Oncelik") && row["Oncelik"] != DBNull.Value ? row["Oncelik"] : "-", bold: true);
+        AddSummaryLine(_summaryContent, "Öncelik",        row.Table.Columns.Contains("Oncelik") && row["Oncelik"] != DBNull.Value ? row["Oncelik"] : "-", emphasize: true);
         AddSummaryLine(_summaryContent, "Kesinti Tipi",   row["KesintiTip"]);
         AddSummaryLine(_summaryContent, "İcra Dairesi",   row["IcraDai"]);
         AddSummaryLine(_summaryContent, "Banka",           row["Banka"]);
         AddSummaryLine(_summaryContent, "Gelen Evrak",    row["GelenEvrakAdedi"]);
         AddSummaryLine(_summaryContent, "Giden Evrak",    row["GidenEvrakAdedi"]);
         AddSummaryLine(_summaryContent, "Dekont",         row["OdemeDekontAdedi"]);
-        AddSummaryLine(_summaryContent, "Borç",           row["BorcTutar"],   bold: true);
+        AddSummaryLine(_summaryContent, "Borç",           row["BorcTutar"],   emphasize: true);
         AddSummaryLine(_summaryContent, "Ek Tutar",       row["EkTutar"]);
         AddSummaryLine(_summaryContent, "Ödenen",         row["OdenenTutar"]);
-        AddSummaryLine(_summaryContent, "Kalan",          row["KalanTutar"],  bold: true);
+        AddSummaryLine(_summaryContent, "Kalan",          row["KalanTutar"],  emphasize: true);
         AddSummaryLine(_summaryContent, "Not",            row["DosyaNot"]);
     }
 }

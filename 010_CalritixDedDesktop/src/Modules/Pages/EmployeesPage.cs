@@ -1,3 +1,11 @@
+using System.Data;
+using System.Windows;
+using System.Windows.Controls;
+using Calritix.Ded.Desktop.Data;
+using Calritix.Platform.MessageBox.Ui;
+using Syncfusion.UI.Xaml.Grid;
+using Syncfusion.Windows.Tools.Controls;
+
 namespace Calritix.Ded.Desktop.Modules.Pages;
 
 public sealed class EmployeesPage : ModulePageBase

@@ -22,8 +22,8 @@ public sealed class ManualSyncPage : ModulePageBase
 
         var root = Root();
         root.Children.Add(GridHeader(_searchBox,
-            extraActions: new[] { run },
-            trailingActions: new[]
+            leftButtons: new[] { run },
+            rightButtons: new[]
             {
                 ColumnButton(_grid),
                 PrintButton(_grid, "SenkronizasyonGecmisi"),

@@ -28,8 +28,8 @@ public sealed class SimpleDefinitionPage : ModulePageBase
         var file = kind == DefinitionKind.DeductionType ? "KesintiTipleri" : "IcraDaireleri";
         var root = Root();
         root.Children.Add(GridHeader(_searchBox,
-            extraActions: new[] { add, edit, del },
-            trailingActions: new[]
+            leftButtons: new[] { add, edit, del },
+            rightButtons: new[]
             {
                 ColumnButton(_grid),
                 PrintButton(_grid, file),

@@ -17,8 +17,8 @@ public sealed class SyncHistoryPage : ModulePageBase
         // An empty action list keeps the header layout the same as on the other pages while
         // offering no editing actions.
         root.Children.Add(GridHeader(_searchBox,
-            extraActions: Array.Empty<SplitButtonAdv>(),
-            trailingActions: new[]
+            leftButtons: Array.Empty<SplitButtonAdv>(),
+            rightButtons: new[]
             {
                 ColumnButton(_grid),
                 PrintButton(_grid, "SenkronizasyonGecmisi"),

@@ -29,8 +29,8 @@ public sealed class UsersPage : ModulePageBase
 
         var root = Root();
         root.Children.Add(GridHeader(_searchBox,
-            extraActions: new[] { add, edit, del },
-            trailingActions: new[]
+            leftButtons: new[] { add, edit, del },
+            rightButtons: new[]
             {
                 ColumnButton(_grid),
                 PrintButton(_grid, "Kullanicilar"),
