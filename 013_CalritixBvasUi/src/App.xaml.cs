@@ -64,7 +64,7 @@ public partial class App : Application
 
             Host = HostBuilderFactory.Create(
                 provisioningGeneral: provisioningGeneral,
-                consecutiveConnectivityFailures: consecutiveFailures);
+                initialConsecutiveConnectivityFailures: consecutiveFailures);
             ExceptionManager.Register(this);
             await Host.StartAsync();
 
@@ -267,6 +267,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             AppMessageBox.Show(ex.ToString(), "Başlama Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
         }
     }
 
@@ -339,6 +340,59 @@ public partial class App : Application
         string SubscriptionStatus,
         DateTimeOffset? SubscriptionEndDate,
         int RenewalReminderLeadDays = 14);
+
+    /// <summary>
+    /// Asks the platform (through <see cref="KillSwitchEnforcer"/>) whether this licence may keep
+    /// running, stores the connectivity-failure streak in the runtime state so it survives a
+    /// restart, and returns the verdict with the subscription details. Without a verified licence
+    /// tenant nothing can be validated, so the application does not continue.
+    /// </summary>
+    private static async Task<KillSwitchCheckResult> RunKillSwitchCheckAsync(
+        BvsaActivationRuntimeStateStore runtimeStateStore,
+        ProvisioningGeneralSettings? provisioningGeneral,
+        bool developerModeEnabled)
+    {
+        var tenantId = Host.Services.GetRequiredService<ICurrentTenantIdProvider>().TryGetCurrentTenantId();
+        if (tenantId is null)
+        {
+            return new KillSwitchCheckResult(false, "Unknown", null);
+        }
+
+        // Same product code fallback as the activation form registered in DependencyInjection.
+        var productCode = string.IsNullOrWhiteSpace(provisioningGeneral?.ProductCode) ? "bvas" : provisioningGeneral.ProductCode;
+
+        var persisted = runtimeStateStore.TryRead();
+        var serviceActivationInfo = Host.Services.GetRequiredService<IServiceActivationInfoStore>().TryRead();
+        var request = new PlatformValidationRequest(
+            productCode,
+            tenantId.Value,
+            Host.Services.GetRequiredService<Calritix.Platform.Common.Activation.IMachineFingerprintProvider>().GetFingerprint(),
+            persisted?.ActivatedUserEmail,
+            serviceActivationInfo?.SubscriptionId);
+
+        var enforcer = Host.Services.GetRequiredService<KillSwitchEnforcer>();
+        var decision = await enforcer.CheckAsync(request).ConfigureAwait(true);
+
+        // Read again: the state may have been written meanwhile (activation, provisioning update).
+        var current = runtimeStateStore.TryRead() ?? persisted ?? new ActivationRuntimeState();
+        runtimeStateStore.Save(current with { ConsecutiveConnectivityFailures = enforcer.ConsecutiveConnectivityFailures });
+
+        if (!decision.ShouldContinue)
+        {
+            Log.Warning("Kill-switch blocked the application: {Reason} (subscription {Status})", decision.Reason, decision.SubscriptionStatus);
+            AppMessageBox.Show(
+                $"Calritix BVAS lisansı doğrulanamadı:\n\n{decision.Reason}",
+                "Lisans Doğrulama",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
+
+        return new KillSwitchCheckResult(
+            decision.ShouldContinue,
+            decision.SubscriptionStatus,
+            decision.SubscriptionEndDate,
+            decision.RenewalReminderLeadDays);
+    }
 
     private static async Task<ProvisioningUpdateResult> CheckProvisioningUpdateAsync(
         BvsaActivationRuntimeStateStore runtimeStateStore,

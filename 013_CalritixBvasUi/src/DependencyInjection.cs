@@ -55,7 +55,7 @@ public static class DependencyInjection
     /// </summary>
     public static IServiceCollection AddApplication(
         this IServiceCollection services,
-        Activation.ProvisioningGeneralSettings provisioningGeneral,
+        Platform.ActivationClient.ProvisioningGeneralSettings provisioningGeneral,
         int initialConsecutiveConnectivityFailures = 0)
     {
         // This registers IHttpClientFactory itself, which the typed clients below rely on.
@@ -166,7 +166,7 @@ public static class DependencyInjection
                     ? "bvas"
                     : provisioningGeneral!.ProductCode!,
                 ProductDisplayName: "Calritix BVAS",
-                IconSource: Activation.BvsaAppIcon.TryLoad()));
+                LogoImageSource: Activation.BvsaAppIcon.TryLoad()));
 
         services.AddSingleton<Activation.BvsaProvisioningSettingsReader>();
         services.AddSingleton<Calritix.Platform.Activation.Ui.IActivationLicenseAcceptor, Activation.BvsaLicenseAcceptor>();
@@ -194,8 +194,8 @@ public static class DependencyInjection
         services.AddSingleton<Calritix.Platform.Activation.Ui.ICurrentTenantIdProvider, Activation.BvsaCurrentTenantIdProvider>();
         services.AddTenantActivationRenewalUi(
             new Calritix.Platform.Activation.Ui.TenantActivationRenewalDialogOptions(
-                IconSource: Activation.BvsaAppIcon.TryLoad(),
-                HeaderBackgroundResourceKey: "HeaderBackgroundBrush"));
+                Icon: Activation.BvsaAppIcon.TryLoad(),
+                TitleBarBrushResourceKey: "HeaderBackgroundBrush"));
 
         services.AddHttpClient<Platform.ActivationClient.ISelfServiceMembershipClient, Platform.ActivationClient.HttpSelfServiceMembershipClient>(client =>
             {
@@ -370,11 +370,11 @@ public static class DependencyInjection
     /// Missing or unparseable settings never throw here. Each value falls back to its own default,
     /// so a partial or absent provisioning file still gives usable options.
     /// </summary>
-    private static Calritix.Platform.ActivationClient.KillSwitchOptions BuildKillSwitchOptions(Activation.ProvisioningGeneralSettings provisioningGeneral)
+    private static Calritix.Platform.ActivationClient.KillSwitchOptions BuildKillSwitchOptions(Platform.ActivationClient.ProvisioningGeneralSettings provisioningGeneral)
     {
-        // Guarded is the policy when the setting is null, empty or not a member name. Parsing
-        // ignores case, so "guarded" and "GUARDED" both match.
-        var policy = Calritix.Platform.ActivationClient.KillSwitchPolicy.Guarded;
+        // FailOpen is the policy when the setting is null, empty or not a member name. Parsing
+        // ignores case, so "failclosed" and "FAILCLOSED" both match.
+        var policy = Calritix.Platform.ActivationClient.KillSwitchPolicy.FailOpen;
         if (Enum.TryParse<Calritix.Platform.ActivationClient.KillSwitchPolicy>(provisioningGeneral?.KillSwitchPolicy, ignoreCase: true, out var parsed))
         {
             policy = parsed;

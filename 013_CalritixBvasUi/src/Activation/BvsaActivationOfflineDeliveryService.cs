@@ -54,7 +54,7 @@ public sealed class BvsaActivationOfflineDeliveryService : IActivationOfflineDel
 				Recipients = new List<EmailRecipient> { new EmailRecipient(recipient) },
 				Attachments = new List<EmailAttachment>
 				{
-					new EmailAttachment($"aktivasyon-talebi-{DateTimeOffset.Now:yyyy-MM-dd-HHmmss}.json", "application/json", data: attachmentBytes),
+					new EmailAttachment($"aktivasyon-talebi-{DateTimeOffset.Now:yyyy-MM-dd-HHmmss}.json", "application/json", Content: attachmentBytes),
 				},
 			};
 
@@ -96,7 +96,7 @@ public sealed class BvsaActivationOfflineDeliveryService : IActivationOfflineDel
 				Recipients = new List<EmailRecipient> { new EmailRecipient(recipient) },
 				Attachments = new List<EmailAttachment>
 				{
-					new EmailAttachment($"aktivasyon-otp-{DateTimeOffset.Now:yyyy-MM-dd-HHmmss}.json", "application/json", data: attachmentBytes),
+					new EmailAttachment($"aktivasyon-otp-{DateTimeOffset.Now:yyyy-MM-dd-HHmmss}.json", "application/json", Content: attachmentBytes),
 				},
 			};
 
@@ -157,9 +157,9 @@ public sealed class BvsaActivationOfflineDeliveryService : IActivationOfflineDel
 				Host = settings.ActivationSmtpHost,
 				Port = settings.ActivationSmtpPort,
 				SecurityMode = settings.ActivationSmtpPort == 465
-					? EmailSecurityMode.ImplicitSsl
+					? EmailSecurityMode.SslOnConnect
 					: settings.ActivationSmtpUseSsl ? EmailSecurityMode.StartTls : EmailSecurityMode.None,
-				AuthenticationMode = string.IsNullOrWhiteSpace(settings.ActivationSmtpUsername) ? EmailAuthenticationMode.None : EmailAuthenticationMode.UserNameAndPassword,
+				AuthenticationMode = string.IsNullOrWhiteSpace(settings.ActivationSmtpUsername) ? EmailAuthenticationMode.None : EmailAuthenticationMode.Password,
 				UserName = settings.ActivationSmtpUsername,
 				Password = settings.ActivationSmtpPassword,
 			},

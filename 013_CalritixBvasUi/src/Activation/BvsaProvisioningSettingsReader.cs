@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
+using Calritix.Platform.ActivationClient;
 using Calritix.Platform.Common.Paths;
 
 namespace Calritix.Bvas.Ui.Activation;

@@ -8,7 +8,6 @@ using Calritix.Bvas.Core.Interfaces.Companies;
 using Calritix.Bvas.Core.Interfaces.EDefter;
 using Calritix.Bvas.Core.Interfaces.Persistence;
 using Calritix.Bvas.Ui.Services;
-using Calritix.Bvas.Ui.Services.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -101,13 +100,13 @@ public partial class EDefterImportHistoryViewModel : ObservableObject
             batch.FileName,
             batch.DocumentUniqueId,
             $"{batch.PeriodCoveredStart:dd.MM.yyyy} - {batch.PeriodCoveredEnd:dd.MM.yyyy}",
-            batch.BeratStatus == EDefterBeratStatus.BeratlıOnaylı ? "Beratlı (İmzalı/Kesinleşmiş)" : "Taslak (İmzasız)",
-            batch.Status == EDefterImportBatchStatus.Success ? "Başarılı" : "Hata",
+            batch.BeratStatus == EDefterBeratStatus.Beratli ? "Beratlı (İmzalı/Kesinleşmiş)" : "Taslak (İmzasız)",
+            batch.Status == EDefterImportBatchStatus.Basarili ? "Başarılı" : "Hata",
             batch.EntryCount,
             batch.LineCount,
             batch.ImportedAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture),
             string.IsNullOrWhiteSpace(batch.ImportedBy) ? "-" : batch.ImportedBy!,
-            batch.Status != EDefterImportBatchStatus.Failed ? batch.Summary ?? string.Empty : batch.ErrorMessage ?? string.Empty);
+            batch.Status != EDefterImportBatchStatus.Hata ? batch.Summary ?? string.Empty : batch.ErrorMessage ?? string.Empty);
     }
 
     [RelayCommand]

@@ -1,4 +1,4 @@
-using Calritix.Bvas.Ui.Activation;
+using Calritix.Platform.ActivationClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Serilog;

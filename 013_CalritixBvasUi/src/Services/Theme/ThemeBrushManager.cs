@@ -14,7 +14,7 @@ internal static class ThemeBrushManager
     {
         // Keys are written into the application dictionary itself, so they take precedence over
         // the same keys in its merged dictionaries.
-        var resources = Application.Current.Resources;
+        var resources = System.Windows.Application.Current.Resources;
         // Both branches must set the same keys; a key set only by one branch keeps the colour of
         // the previous theme after switching.
         if (dark)

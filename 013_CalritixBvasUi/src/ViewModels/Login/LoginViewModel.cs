@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Calritix.Bvas.Core.Entities;
 using Calritix.Bvas.Core.Interfaces.Companies;
 using Calritix.Bvas.Core.Interfaces.Authentication;
-using Calritix.Bvas.Core.Interfaces.Locations;
 using Calritix.Bvas.Core.Interfaces.Persistence;
 using Calritix.Bvas.Core.Interfaces.Settings;
 using Calritix.Bvas.Ui.Dialogs;
@@ -260,6 +259,46 @@ public partial class LoginViewModel : ObservableObject
 
         _companyContext.SetCurrentCompany(companyToUse.Id, companyToUse.CompanyName);
         return true;
+    }
+
+    /// <summary>
+    /// Signs in with the typed name and password, makes the chosen (or only) company current,
+    /// stores the remember-me choice and tells the window the sign-in succeeded.
+    /// </summary>
+    [RelayCommand]
+    private async Task LoginAsync()
+    {
+        if (IsBusy) return;
+        if (string.IsNullOrWhiteSpace(UserName) || string.IsNullOrEmpty(Password))
+        {
+            Status = "Kullanıcı adı ve şifre zorunludur.";
+            return;
+        }
+
+        IsBusy = true;
+        Status = "Giriş yapılıyor...";
+        try
+        {
+            if (!await _authenticationService.LoginAsync(UserName.Trim(), Password))
+            {
+                Status = "Kullanıcı adı veya şifre hatalı ya da kullanıcı pasif.";
+                return;
+            }
+
+            if (!await ResolveCompanyForCurrentUserAsync())
+                return;
+
+            SaveSettings();
+            LoginSucceeded?.Invoke();
+        }
+        catch (Exception ex)
+        {
+            Status = "Giriş yapılamadı: " + ex.Message;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     [RelayCommand]

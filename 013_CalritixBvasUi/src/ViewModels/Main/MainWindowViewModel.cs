@@ -151,7 +151,7 @@ public partial class MainWindowViewModel : ObservableObject
         var picked = await _companyPickerDialogService.ShowAsync(
             AccessibleCompanies,
             current,
-            allowOverview: true);
+            allowCancel: true);
 
         // null = Vazgeç; seçim yoksa ya da aynı şirket seçildiyse hiçbir şey yapma
         if (picked is null || picked.Id == _companyContext.CompanyId)

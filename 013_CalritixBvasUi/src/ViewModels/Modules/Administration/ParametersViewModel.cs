@@ -37,6 +37,31 @@ public partial class ParametersViewModel : BaseViewModel
 
     public Calritix.Platform.ContactPreferences.Ui.ContactPreferencesControl ContactPreferencesControl { get; }
 
+    public ParametersViewModel(
+        IApplicationSettingsStore settingsStore,
+        IApplicationDatabaseProvisioner databaseProvisioner,
+        IDialogService dialogService,
+        IFileDialogService fileDialogService,
+        IThemeManager themeManager,
+        Calritix.Bvas.Core.Interfaces.Connectivity.IConnectivityState connectivityState,
+        Calritix.Platform.Common.Activation.ActivationClaimsCache activationClaimsCache,
+        ApplicationConfigCloudBackupService cloudBackupService,
+        Calritix.Platform.ContactPreferences.Ui.ContactPreferencesControl contactPreferencesControl)
+    {
+        _settingsStore = settingsStore;
+        _databaseProvisioner = databaseProvisioner;
+        _dialogService = dialogService;
+        _fileDialogService = fileDialogService;
+        _themeManager = themeManager;
+        _connectivityState = connectivityState;
+        _activationClaimsCache = activationClaimsCache;
+        _cloudBackupService = cloudBackupService;
+        ContactPreferencesControl = contactPreferencesControl;
+        Themes = BuildOptions(Enum.GetValues<AppTheme>());
+        DatabaseProviders = BuildOptions([DatabaseProvider.SqlServer, DatabaseProvider.PostgreSql, DatabaseProvider.MySql]);
+        Title = "Parametreler";
+    }
+
     /// <summary>
     /// One option is built per value, in the given order, labelled by EnumDisplayNameConverter.
     /// </summary>
@@ -122,7 +147,7 @@ public partial class ParametersViewModel : BaseViewModel
     {
         // A missing provider falls back to SQL Server, so the screen always has a concrete
         // selection and the port default below applies.
-        if (Settings.Database.Provider == DatabaseProvider.Unknown)
+        if (Settings.Database.Provider == DatabaseProvider.None)
             Settings.Database.Provider = DatabaseProvider.SqlServer;
 
         // Windows authentication exists only for SQL Server. Clearing it here keeps stored data
@@ -150,8 +175,8 @@ public partial class ParametersViewModel : BaseViewModel
 
     public void DatabaseProviderChanged(DatabaseProvider provider)
     {
-        // Unknown is ignored so an empty selection does not touch the stored provider or port.
-        if (provider == DatabaseProvider.Unknown)
+        // None is ignored so an empty selection does not touch the stored provider or port.
+        if (provider == DatabaseProvider.None)
             return;
 
         Settings.Database.Provider = provider;
@@ -535,7 +560,7 @@ public partial class ParametersViewModel : BaseViewModel
     {
         var errors = new List<string>();
 
-        if (Settings.Database.Provider == DatabaseProvider.Unknown)
+        if (Settings.Database.Provider == DatabaseProvider.None)
             errors.Add("Uygulama veritabanı türü seçilmelidir.");
         if (string.IsNullOrWhiteSpace(Settings.Database.ServerName))
             errors.Add("Uygulama veritabanı sunucusu girilmelidir.");
@@ -619,6 +644,8 @@ public partial class ParametersViewModel : BaseViewModel
         ActivationSmtpFrom = source.ActivationSmtpFrom,
         ActivationRequestRecipient = source.ActivationRequestRecipient,
         ActivationSupportRecipient = source.ActivationSupportRecipient,
+        PlatformApiBaseUrl = source.PlatformApiBaseUrl,
+        PlatformApiKey = source.PlatformApiKey,
         AccountingUnitCompanyName = source.AccountingUnitCompanyName,
         AccountingUnitInstitutionCode = source.AccountingUnitInstitutionCode,
         AccountingUnitName = source.AccountingUnitName,

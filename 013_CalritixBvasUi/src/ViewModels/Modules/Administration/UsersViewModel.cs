@@ -86,8 +86,8 @@ public partial class UsersViewModel : CrudViewModel<User>
     private async Task ImportFromExcelAsync()
     {
         var selection = await _importSourceDialogService.ShowAsync(
-            filter: "Excel Dosyaları (*.xlsx;*.xls)|*.xlsx;*.xls",
-            dialogTitle: "Kullanıcılar İçe Aktar");
+            fileFilter: "Excel Dosyaları (*.xlsx;*.xls)|*.xlsx;*.xls",
+            title: "Kullanıcılar İçe Aktar");
         if (selection == null) return;
 
         var filePath = selection.FilePath;
@@ -193,7 +193,7 @@ public partial class UsersViewModel : CrudViewModel<User>
         var filePath = _fileDialogService.SaveFile(
             filter: "Excel Dosyaları (*.xlsx)|*.xlsx",
             defaultFileName: "KullanicilarSablon.xlsx",
-            dialogTitle: "Kullanıcılar Şablonu Kaydet");
+            title: "Kullanıcılar Şablonu Kaydet");
         if (string.IsNullOrEmpty(filePath)) return;
 
         try

@@ -280,7 +280,7 @@ public partial class InventoryBookViewModel : CrudViewModel<InventoryBookEntry>
 
             Status = result.Status switch
             {
-                BvasSubmissionItemStatus.Ready => $"BVAS çıktısı oluşturuldu: {result.FileName}.",
+                BvasSubmissionItemStatus.Success => $"BVAS çıktısı oluşturuldu: {result.FileName}.",
                 BvasSubmissionItemStatus.NoData => $"BVAS çıktısı oluşturulamadı: {fiscalYear} mali yılı için envanter kaydı yok.",
                 _ => $"BVAS çıktısı oluşturulamadı: {result.ErrorMessage}",
             };
@@ -292,8 +292,8 @@ public partial class InventoryBookViewModel : CrudViewModel<InventoryBookEntry>
                     FiscalYear = fiscalYear,
                     PeriodLabel = Title,
                     Version = version,
-                    Status = result.Status == BvasSubmissionItemStatus.Error ? BvasSubmissionBatchStatus.Partial : BvasSubmissionBatchStatus.Completed,
-                    BatchType = BvasSubmissionBatchType.Normal,
+                    Status = result.Status == BvasSubmissionItemStatus.Error ? BvasSubmissionBatchStatus.Failed : BvasSubmissionBatchStatus.Created,
+                    BatchType = BvasSubmissionBatchType.Tekli,
                     OutputFolderPath = outputFolder,
                     CreatedAtUtc = DateTime.UtcNow,
                     CreatedBy = Environment.UserName,

@@ -286,12 +286,12 @@ public partial class NotesViewModel : BaseViewModel
 
             var result = await _exporter.ExportAsync(fiscalYear, outputFolder);
 
-            // Warning is reported with the same "could not be created" text as Error, yet only
+            // NoData is reported with the same "could not be created" text as Error, yet only
             // Error counts as a failed batch below.
             Status = result.Status switch
             {
                 BvasSubmissionItemStatus.Success => $"BVAS çıktısı oluşturuldu: {result.FileName}.",
-                BvasSubmissionItemStatus.Warning => $"BVAS çıktısı oluşturulamadı: {result.ErrorMessage}",
+                BvasSubmissionItemStatus.NoData => $"BVAS çıktısı oluşturulamadı: {result.ErrorMessage}",
                 _ => $"BVAS çıktısı oluşturulamadı: {result.ErrorMessage}",
             };
 
@@ -306,8 +306,8 @@ public partial class NotesViewModel : BaseViewModel
                     Version = version,
                     Status = result.Status == BvasSubmissionItemStatus.Error
                         ? BvasSubmissionBatchStatus.Failed
-                        : BvasSubmissionBatchStatus.Generated,
-                    BatchType = BvasSubmissionBatchType.SingleTable,
+                        : BvasSubmissionBatchStatus.Created,
+                    BatchType = BvasSubmissionBatchType.Tekli,
                     OutputFolderPath = outputFolder,
                     CreatedAtUtc = DateTime.UtcNow,
                     CreatedBy = Environment.UserName,

@@ -21,7 +21,7 @@ namespace Calritix.Bvas.Ui.ViewModels.Modules.MasterData
     /// Mali Yıl bu ekranda GÖRÜNMEZ; her zaman Genel Ayarlar'daki Aktif Mali Yıl'a
     /// kaydedilir.
     /// </summary>
-    public class BankAccountsViewModel : CrudViewModel<BankAccount>
+    public partial class BankAccountsViewModel : CrudViewModel<BankAccount>
     {
         private readonly IBankAccountRepository _repository;
         private readonly IBankAccountEditDialogService _editDialogService;
@@ -275,7 +275,7 @@ namespace Calritix.Bvas.Ui.ViewModels.Modules.MasterData
                 Status = result.Status switch
                 {
                     BvasSubmissionItemStatus.Success => $"BVAS çıktısı oluşturuldu: {result.FileName}.",
-                    BvasSubmissionItemStatus.WarningEmptyData => $"BVAS çıktısı oluşturulamadı: {fiscalYear} mali yılı için banka hesabı yok.",
+                    BvasSubmissionItemStatus.NoData => $"BVAS çıktısı oluşturulamadı: {fiscalYear} mali yılı için banka hesabı yok.",
                     _ => $"BVAS çıktısı oluşturulamadı: {result.ErrorMessage}"
                 };
 
@@ -290,8 +290,8 @@ namespace Calritix.Bvas.Ui.ViewModels.Modules.MasterData
                         Version = version,
                         Status = result.Status == BvasSubmissionItemStatus.Error
                             ? BvasSubmissionBatchStatus.Failed
-                            : BvasSubmissionBatchStatus.Completed,
-                        BatchType = BvasSubmissionBatchType.ManualTable,
+                            : BvasSubmissionBatchStatus.Created,
+                        BatchType = BvasSubmissionBatchType.Tekli,
                         OutputFolderPath = outputFolder,
                         CreatedAtUtc = DateTime.UtcNow,
                         CreatedBy = Environment.UserName

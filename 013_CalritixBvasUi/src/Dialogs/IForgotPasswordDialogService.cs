@@ -1,0 +1,7 @@
+
+namespace Calritix.Bvas.Ui.Dialogs;
+
+public interface IForgotPasswordDialogService
+{
+    Task<string?> ShowAsync();
+}
