@@ -731,7 +731,7 @@ public partial class SettingsView : UserControl, INotifyPropertyChanged
                 new BackupTargetResult(
                     "test-target",
                     "Test hedef",
-                    StorageProviderKind.LocalDisk,
+                    StorageProviderKind.LocalFileSystem,
                     BackupTargetStatus.Succeeded,
                     "Test bildirimi başarıyla oluşturuldu.",
                     "chrono-backup-test.bak",
