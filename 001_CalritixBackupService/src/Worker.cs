@@ -225,17 +225,17 @@ public class Worker : BackgroundService
     }
 
     /// <summary>
-    /// CannotBeAccessed gets its own advice about running as a Windows service or as administrator.
-    /// NotFound and DecryptionFailed share a message. Any other failure is described as corrupted
+    /// AccessDenied gets its own advice about running as a Windows service or as administrator.
+    /// KeyMissing and KeyMismatch share a message. Any other failure is described as corrupted
     /// settings.
     /// </summary>
     private static string DescribeSecretFailure(Calritix.Platform.Common.Security.LocalSecretKeyException ex) =>
         ex.Failure switch
         {
-            Calritix.Platform.Common.Security.LocalSecretKeyFailure.CannotBeAccessed =>
+            Calritix.Platform.Common.Security.LocalSecretKeyFailure.AccessDenied =>
                 "Kayıtlı ayarların anahtarına erişilemedi. Servisi Windows hizmeti olarak (ya da yönetici olarak) çalıştırın.",
-            Calritix.Platform.Common.Security.LocalSecretKeyFailure.NotFound or
-            Calritix.Platform.Common.Security.LocalSecretKeyFailure.DecryptionFailed =>
+            Calritix.Platform.Common.Security.LocalSecretKeyFailure.KeyMissing or
+            Calritix.Platform.Common.Security.LocalSecretKeyFailure.KeyMismatch =>
                 "Kayıtlı ayarlar bu kurulumun anahtarıyla açılamadı (dosya başka bir kurulumdan/hesaptan gelmiş olabilir). backup-settings.enc dosyasını kaldırıp servisi yeniden başlatın; ayarlar buluttan geri yüklenebilir ya da yeniden girilebilir.",
             _ => "Kayıtlı ayarlar bozulmuş görünüyor. backup-settings.enc dosyasını kaldırıp servisi yeniden başlatın; ayarlar buluttan geri yüklenebilir ya da yeniden girilebilir.",
         };

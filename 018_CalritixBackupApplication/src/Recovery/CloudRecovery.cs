@@ -10,4 +10,11 @@ public sealed record CloudRecoveryOffer(bool HasSettingsOffer, bool HasHistoryOf
 public interface ICloudRecoveryGate
 {
     Task WaitForResolutionAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The licence check hands over the platform storage this installation may use (null when the
+    /// platform gave none) and the client API key its snapshots are sealed with; with nothing to
+    /// offer from it the gate resolves.
+    /// </summary>
+    Task UsePlatformStorageAsync(Calritix.Platform.Common.Activation.ActivationLicenseClaims? storageClaims, string? clientApiKey, CancellationToken cancellationToken);
 }

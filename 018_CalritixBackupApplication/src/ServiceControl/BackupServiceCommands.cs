@@ -73,7 +73,8 @@ public sealed record BackupServicePipeResponse(
     BackupServiceCommandResult CommandResult,
     BackupServiceStatus? ServiceStatus = null,
     BackupConfiguration? Configuration = null,
-    CloudRecoveryOffer? CloudRecoveryOffer = null);
+    CloudRecoveryOffer? CloudRecoveryOffer = null,
+    IReadOnlyList<BackupRunHistoryItem>? History = null);
 
 public static class BackupServicePipeEndpoint
 {

@@ -1,0 +1,3 @@
+using Calritix.Backup.Service;
+
+await BackupServiceHost.CreateBuilder(args).Build().RunAsync().ConfigureAwait(false);
