@@ -40,7 +40,7 @@ public sealed class CloudRecoveryStartupChecker
     public async Task CheckAsync(Window ownerWindow, CancellationToken cancellationToken = default)
     {
         busyOverlay.Show("Bulutta geri yüklenecek bir şey olup olmadığı kontrol ediliyor...");
-        CloudRecoveryOffer offer;
+        CloudRecoveryOffer? offer;
         try
         {
             // Any failure while asking for the offer ends the check silently, with no prompt and
@@ -57,8 +57,9 @@ public sealed class CloudRecoveryStartupChecker
             busyOverlay.Hide();
         }
 
-        // Even with nothing to restore, an apply request with both flags false is still sent.
-        if (!offer.HasAnyOffer)
+        // Even with nothing to restore (or no answer), an apply request with both flags false is
+        // still sent.
+        if (offer is null || !offer.HasAnyOffer)
         {
             await SafeApplyAsync(applySettings: false, applyHistory: false, cancellationToken).ConfigureAwait(true);
             return;

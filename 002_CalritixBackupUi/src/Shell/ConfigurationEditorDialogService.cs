@@ -34,7 +34,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new PasswordPromptWindow(expected, title, message)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true;
@@ -46,16 +46,15 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new DecryptionPasswordWindow(fileLabel, message)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
-        // The result is read from Choice rather than the DialogResult, so every way of closing is
-        // passed back as a choice.
-        window.ShowDialog();
+        // Closing without a true DialogResult (title-bar X, Esc) counts as Cancel.
+        var choice = window.ShowDialog() == true ? window.Choice : DecryptionPromptChoice.Cancel;
 
         return new DecryptionPromptResult(
-            window.Choice,
-            window.Choice == DecryptionPromptChoice.Decrypt ? window.Password : null);
+            choice,
+            choice == DecryptionPromptChoice.Decrypt ? window.Password : string.Empty);
     }
 
     /// <summary>Mevcut sifreyi dogrulayip yeni sifre belirletilmesini saglar.</summary>
@@ -63,7 +62,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new ChangeEncryptionPasswordWindow(currentPassword)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
 
@@ -74,7 +73,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
 
     public string? PromptPlainPassword(string title, string message)
     {
-        var window = new PlainPasswordPromptWindow(title, message) { Owner = Application.Current.MainWindow };
+        var window = new PlainPasswordPromptWindow(title, message) { Owner = System.Windows.Application.Current.MainWindow };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true ? window.Password : null;
     }
@@ -108,7 +107,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var dialog = new SelectRestoreItemsWindow(targetLabel, fileRelativePaths, emptyFolderRelativePaths)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(dialog);
         // Null means cancelled; an empty set is a valid selection of nothing.
@@ -119,7 +118,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new EditBackupJobWindow(viewModel)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true;
@@ -129,7 +128,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new EditDatabaseSourceWindow(viewModel)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true;
@@ -139,7 +138,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new EditFileSourceWindow(viewModel)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true;
@@ -149,7 +148,7 @@ public sealed class ConfigurationEditorDialogService : IConfigurationEditorDialo
     {
         var window = new EditStorageTargetWindow(viewModel)
         {
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         themeManager.ApplyCurrent(window);
         return window.ShowDialog() == true;

@@ -31,7 +31,7 @@ public sealed class GlobalExceptionHandler
         this.crashNotificationService = crashNotificationService;
     }
 
-    public void Attach(Application application)
+    public void Attach(System.Windows.Application application)
     {
         ArgumentNullException.ThrowIfNull(application);
         application.DispatcherUnhandledException += OnDispatcherUnhandledException;

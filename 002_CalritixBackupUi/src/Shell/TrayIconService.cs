@@ -256,7 +256,18 @@ public sealed class TrayIconService : IDisposable
         });
     }
 
-    private void ShowHistory() => System.Windows.Application.Current.Dispatcher.Invoke(() => ShowWindow());
+    private void ShowHistory()
+    {
+        // The run history is listed on the dashboard.
+        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+        {
+            ShowWindow();
+            serviceProvider
+                .GetRequiredService<MainWindowViewModel>()
+                .NavigateDashboardCommand
+                .Execute(null);
+        });
+    }
 
     /// <summary>
     /// The menu item stays disabled while the request is in flight, so repeated clicks cannot queue

@@ -12,7 +12,6 @@ using Calritix.Backup.Ui.Backup;
 using Calritix.Backup.Ui.History;
 using Calritix.Backup.Ui.Databases;
 using Calritix.Backup.Ui.Shell;
-using Calritix.Platform.Common.Licensing;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
@@ -328,7 +327,7 @@ public sealed class DashboardViewModel : ViewModelBase
         WindowsBackupServiceState.StopPending => "Durduruluyor…",
         WindowsBackupServiceState.NotInstalled => "Kurulu değil",
         WindowsBackupServiceState.AccessDenied => "Yönetici izni gerekiyor",
-        WindowsBackupServiceState.RunningUnmanaged => "Çalışıyor (Debug/konsol modu)",
+        WindowsBackupServiceState.UnknownProcessDetected => "Çalışıyor (Debug/konsol modu)",
         _ => "Bilinmiyor"
     };
 
@@ -336,7 +335,7 @@ public sealed class DashboardViewModel : ViewModelBase
     /// StartPending counts as running so the toggle offers Stop while the service is still coming
     /// up.
     /// </summary>
-    public bool IsWindowsServiceRunning => WindowsServiceState is WindowsBackupServiceState.Running or WindowsBackupServiceState.StartPending or WindowsBackupServiceState.RunningUnmanaged;
+    public bool IsWindowsServiceRunning => WindowsServiceState is WindowsBackupServiceState.Running or WindowsBackupServiceState.StartPending or WindowsBackupServiceState.UnknownProcessDetected;
 
     public string ServiceToggleButtonToolTip => IsWindowsServiceRunning ? "Servisi Durdur" : "Servisi Başlat";
 
@@ -369,7 +368,7 @@ public sealed class DashboardViewModel : ViewModelBase
         WindowsBackupServiceState.StartPending or
         WindowsBackupServiceState.Running or
         WindowsBackupServiceState.AccessDenied or
-        WindowsBackupServiceState.RunningUnmanaged);
+        WindowsBackupServiceState.UnknownProcessDetected);
 
     /// <summary>
     /// Stop is likewise blocked when stopped, already stopping, not installed, without admin
@@ -380,7 +379,7 @@ public sealed class DashboardViewModel : ViewModelBase
         WindowsBackupServiceState.Stopped or
         WindowsBackupServiceState.StopPending or
         WindowsBackupServiceState.AccessDenied or
-        WindowsBackupServiceState.RunningUnmanaged);
+        WindowsBackupServiceState.UnknownProcessDetected);
 
     /// <summary>
     /// The toggle follows the same rule as the button it stands for, so it is disabled exactly when
@@ -493,38 +492,30 @@ public sealed class DashboardViewModel : ViewModelBase
     {
         try
         {
-            // Without an activation client id there is nothing to query, so null makes the caller
-            // fall back to the last saved state.
-            var activationClientId = (await serviceActivationInfoStore.LoadAsync(cancellationToken).ConfigureAwait(true))?.ActivationClientId;
-            if (string.IsNullOrWhiteSpace(activationClientId))
+            // Without a subscription id there is nothing to query, so null makes the caller fall
+            // back to the last saved state.
+            var subscriptionId = serviceActivationInfoStore.TryRead()?.SubscriptionId;
+            if (subscriptionId is null)
             {
                 return null;
             }
 
-            var fingerprint = fingerprintProvider.GetFingerprint(new MachineFingerprintRequest(null, WorkerMachineFingerprintKind.Service));
-            var result = await storageUsageClient.GetLatestAsync(activationClientId!, fingerprint, cancellationToken).ConfigureAwait(true);
-            if (!result.IsSuccess || result.Value is null)
+            var fingerprint = fingerprintProvider.GetFingerprint();
+            var result = await storageUsageClient.GetStorageUsageAsync(subscriptionId.Value, fingerprint, cancellationToken).ConfigureAwait(true);
+            if (result is null)
             {
                 return null;
             }
-
-            // The backup quota and used arguments are passed as zero because only replication
-            // figures come from the live result.
-            var replicationStatus = StorageUsage.StorageUsageCalculator.DeriveStatus(
-                result.Value.ReplicationQuotaBytes,
-                0,
-                result.Value.ReplicationUsedBytes,
-                0);
 
             return new StorageUsageState(
-                true,
-                result.Value.CalculatedAtUtc,
-                result.Value.ReplicationQuotaBytes,
-                0,
-                result.Value.ReplicationUsedBytes,
-                0,
-                replicationStatus,
-                result.Value.OverflowBehavior.ToString());
+                result.HasMeasurement,
+                result.SyncQuotaBytes,
+                result.SyncUsedBytes,
+                result.BackupQuotaBytes,
+                result.BackupUsedBytes,
+                result.MeasuredAtUtc,
+                result.Status ?? string.Empty,
+                DateTimeOffset.UtcNow);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -545,9 +536,7 @@ public sealed class DashboardViewModel : ViewModelBase
             return;
         }
 
-        // Sync and backup figures are summed into one bar. A live fetch stores replication values
-        // in the sync slots and zero in the backup slots, so the sum equals the replication
-        // figures.
+        // Sync and backup figures are summed into one bar.
         var quotaBytes = state.SyncQuotaBytes + state.BackupQuotaBytes;
         var usedBytes = state.SyncUsedBytes + state.BackupUsedBytes;
         // A state without a measurement still shows the quota when one is known, with used shown

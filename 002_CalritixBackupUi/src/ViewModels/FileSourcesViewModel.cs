@@ -179,7 +179,7 @@ public sealed class FileSourcesViewModel : ViewModelBase
             return;
         }
 
-        FileSourceEditorViewModel editor = new(dialogService, existing: detail);
+        FileSourceEditorViewModel editor = new(dialogService, detail: detail);
 
         if (!dialogService.ShowFileSourceEditor(editor))
         {

@@ -75,6 +75,82 @@ public sealed class StorageTargetEditorViewModel : ValidatableViewModelBase
 	private string objectKeyTenantId = string.Empty;
 	private string objectKeyApplicationSegment = string.Empty;
 
+	public StorageTargetEditorViewModel(
+		IConfigurationEditorDialogService dialogService,
+		IStorageProviderResolver storageProviderResolver,
+		IStorageProviderCapabilityRegistry capabilityRegistry,
+		StorageTargetDefaultsOptions targetDefaults,
+		StorageTargetDetail? detail)
+	{
+		this.dialogService = dialogService;
+		this.storageProviderResolver = storageProviderResolver;
+		this.capabilityRegistry = capabilityRegistry;
+		this.targetDefaults = targetDefaults;
+		this.ProviderOptions = Enum.GetValues<StorageProviderKind>();
+		this.ImmutabilityModeOptions = Enum.GetValues<StorageImmutabilityMode>();
+		this.BrowseLocalFolderCommand = new RelayCommand(this.BrowseLocalFolder);
+		this.BrowseNetworkFolderCommand = new RelayCommand(this.BrowseNetworkFolder);
+		this.ToggleSecretAccessKeyVisibilityCommand = new RelayCommand(this.ToggleSecretAccessKeyVisibility);
+		this.TestConnectionCommand = new AsyncRelayCommand(this.TestConnectionAsync, this.CanTestConnection);
+		this.ConnectAccountCommand = new AsyncRelayCommand(this.ConnectAccountAsync, this.CanConnectAccount);
+
+		if (detail is null)
+		{
+			// A new target starts with the general transfer defaults of the default provider and
+			// the default object key template.
+			this.Title = "Yeni Depolama Hedefi";
+			this.objectKeyTemplate = new ObjectKeyOptions().Template;
+			this.ApplyTransferDefaults(this.provider);
+			this.RunValidation();
+			return;
+		}
+
+		this.Id = detail.Id;
+		this.Title = "Depolama Hedefini Düzenle";
+		this.name = detail.Name;
+		this.isEnabled = detail.IsEnabled;
+		this.provider = detail.Provider;
+		this.localDirectoryPath = detail.LocalDirectoryPath;
+		this.networkSharePath = detail.NetworkSharePath;
+		this.networkUserName = detail.NetworkUserName;
+		this.networkPassword = detail.NetworkPassword;
+		this.networkDomain = detail.NetworkDomain;
+		this.serviceUrl = detail.ServiceUrl;
+		this.region = detail.Region;
+		this.bucketName = detail.BucketName;
+		this.prefix = detail.Prefix;
+		this.accessKeyId = detail.AccessKeyId;
+		this.secretAccessKey = detail.SecretAccessKey;
+		this.useSsl = detail.UseSsl;
+		this.forcePathStyle = detail.ForcePathStyle;
+		this.maxParallelism = detail.MaxParallelism;
+		this.immutabilityMode = detail.ImmutabilityMode;
+		this.objectLockRetentionDays = detail.ObjectLockRetentionDays;
+		this.azureAccountName = detail.AzureAccountName;
+		this.azureAccountKey = detail.AzureAccountKey ?? string.Empty;
+		this.azureContainerName = detail.AzureContainerName;
+		this.azureBlobPrefix = detail.AzureBlobPrefix;
+		this.cloudRootFolderId = detail.CloudRootFolderId;
+		this.cloudFolderPath = detail.CloudFolderPath;
+		this.cloudAccountLabel = detail.CloudAccountLabel ?? string.Empty;
+		this.cloudClientId = detail.CloudClientId ?? string.Empty;
+		this.cloudClientSecret = detail.CloudClientSecret ?? string.Empty;
+		this.cloudTenantId = detail.CloudTenantId ?? string.Empty;
+		this.storedCloudRefreshToken = detail.CloudRefreshToken;
+		this.storedCloudTokenExpiresAtUtc = detail.CloudTokenExpiresAtUtc;
+		this.useGeneralTransferSettings = detail.UseGeneralTransferSettings;
+		this.multipartSizeMegabytes = detail.MultipartSizeMegabytes;
+		this.retryCount = detail.RetryCount;
+		this.retryDelaySeconds = detail.RetryDelaySeconds;
+		this.timeoutSeconds = detail.TimeoutSeconds;
+		this.useChunkedUpload = detail.UseChunkedUpload;
+		this.objectKeyTemplate = detail.ObjectKeyTemplate;
+		this.objectKeyUseTenantPartition = detail.ObjectKeyUseTenantPartition;
+		this.objectKeyTenantId = detail.ObjectKeyTenantId;
+		this.objectKeyApplicationSegment = detail.ObjectKeyApplicationSegment;
+		this.RunValidation();
+	}
+
 	public string? Id { get; }
 	public string Title { get; }
 	public IReadOnlyCollection<StorageProviderKind> ProviderOptions { get; }

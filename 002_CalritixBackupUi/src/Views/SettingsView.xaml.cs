@@ -961,12 +961,12 @@ public partial class SettingsView : UserControl, INotifyPropertyChanged
         ResetApplicationBackupCheckState("Bulutta uygulama yedeği aranıyor...");
         try
         {
-            CloudRecoveryOffer offer = await serviceControlClient.GetCloudRecoveryOfferAsync(includeHistory: true).ConfigureAwait(true);
+            CloudRecoveryOffer? offer = await serviceControlClient.GetCloudRecoveryOfferAsync(forceCheck: true).ConfigureAwait(true);
             lastApplicationBackupOffer = offer;
 
             // With nothing found, both selections are cleared, and restore stays unavailable
             // because of the reset above.
-            if (!offer.HasAnyOffer)
+            if (offer is null || !offer.HasAnyOffer)
             {
                 ApplicationBackupStatusText = "Bulutta uygulama yedeği bulunamadı.";
                 RestoreConfigSelected = false;
