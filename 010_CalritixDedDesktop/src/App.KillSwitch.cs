@@ -13,8 +13,7 @@ public partial class App
     /// Asks the platform whether this installation may keep running. The tenant comes from the
     /// verified licence (or the stored service activation info), the machine from its fingerprint.
     /// The enforcer's failure streak is persisted so it carries over restarts, and the licence
-    /// claims are put into the claims cache. Developer mode is only logged: it does not override
-    /// the platform's answer.
+    /// claims are put into the claims cache. Developer mode does not override the platform's answer.
     /// </summary>
     private static async Task<KillSwitchCheckResult> RunKillSwitchCheckAsync(
         IServiceProvider activationServices,

@@ -57,7 +57,7 @@ public sealed class UsersPage : ModulePageBase
             return;
         }
 
-        var row = _grid.SelectedItem as DataRowView;
+        var row = id is null ? null : _grid.SelectedItem as DataRowView;
         var dialog = new UserEditDialog(row) { Owner = Window.GetWindow(this) };
         if (dialog.ShowDialog() != true) return;
 

@@ -82,7 +82,6 @@ CREATE TABLE dbo.ATA_T_ISYERI_ESLESTIRME
 );
 
 -- KalanTutar/OdenenTutar/Durum belgeler değiştikçe ATA_TRG_DOSYA_DURUM_GUNCELLE ile güncellenir.
--- Yil/Ay dosya tarihinden hesaplanır (ERP karşılaştırma raporu bu kolonlarla süzer).
 CREATE TABLE dbo.ATA_T_ICRADOSYA_KESTAKIP
 (
     ID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -103,9 +102,7 @@ CREATE TABLE dbo.ATA_T_ICRADOSYA_KESTAKIP
     DosyaNot nvarchar(max) NULL,
     Durum bit NULL CONSTRAINT DF_ICRADOSYA_Durum DEFAULT 1,
     ManuelKapatildi bit NULL CONSTRAINT DF_ICRADOSYA_ManuelKapatildi DEFAULT 0,
-    KayTarihi datetime NOT NULL CONSTRAINT DF_ICRADOSYA_KayTarihi DEFAULT getdate(),
-    Yil AS YEAR(Tarih),
-    Ay AS MONTH(Tarih)
+    KayTarihi datetime NOT NULL CONSTRAINT DF_ICRADOSYA_KayTarihi DEFAULT getdate()
 );
 CREATE INDEX IX_ICRADOSYA_TC ON dbo.ATA_T_ICRADOSYA_KESTAKIP (TC);
 CREATE INDEX IX_ICRADOSYA_DosyaNo ON dbo.ATA_T_ICRADOSYA_KESTAKIP (DosyaNo);
