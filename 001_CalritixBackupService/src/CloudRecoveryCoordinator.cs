@@ -26,6 +26,7 @@ public sealed class CloudRecoveryCoordinator : ICloudRecoveryGate
     private readonly IBackupRunHistoryStore historyStore;
     private readonly ApplicationConfigCloudBackupService cloudBackupService;
     private readonly string configurationFilePath;
+    private readonly bool settingsMissingAtStart;
     private readonly ILogger<CloudRecoveryCoordinator> logger;
     private readonly TaskCompletionSource resolution = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource offerKnown = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -48,7 +49,8 @@ public sealed class CloudRecoveryCoordinator : ICloudRecoveryGate
         this.logger = logger;
 
         // Settings already on this machine: there is nothing to recover at start.
-        if (File.Exists(this.configurationFilePath))
+        this.settingsMissingAtStart = !File.Exists(this.configurationFilePath);
+        if (!this.settingsMissingAtStart)
         {
             this.resolution.TrySetResult();
         }
@@ -192,7 +194,9 @@ public sealed class CloudRecoveryCoordinator : ICloudRecoveryGate
             return new CloudRecoveryOffer(false, false);
         }
 
-        var settingsWanted = !onlyMissingLocally || !File.Exists(this.configurationFilePath);
+        // The licence check may already have written the "Platform Depolama" target into a new
+        // settings file, so what counts is whether settings were there when the service started.
+        var settingsWanted = !onlyMissingLocally || this.settingsMissingAtStart;
         var historyWanted = !onlyMissingLocally
             || (await this.historyStore.GetRecentAsync(1, cancellationToken).ConfigureAwait(false)).Count == 0;
         return new CloudRecoveryOffer(

@@ -13,9 +13,9 @@ namespace Calritix.Backup.Ui.Backup;
 /// <summary>
 /// Fallback used when the service's command channel does not answer: reads the status, history and
 /// settings files the service writes. Commands that only the running service can carry out are
-/// answered with <see cref="BackupServiceCommandStatus.ServiceUnreachable"/>. Reads the settings
-/// file through <see cref="BackupConfigurationFileStore"/> directly, never through the UI's
-/// service-backed configuration store.
+/// answered with <see cref="BackupServiceCommandStatus.ServiceUnreachable"/>, and settings are not
+/// saved. Reads the settings file through <see cref="BackupConfigurationFileStore"/> directly,
+/// never through the UI's service-backed configuration store.
 /// </summary>
 public sealed class LocalBackupServiceControlClient : IBackupServiceControlClient
 {
@@ -107,19 +107,14 @@ public sealed class LocalBackupServiceControlClient : IBackupServiceControlClien
         }
     }
 
-    /// <summary>Writes the settings file itself; the service reads it on its next start.</summary>
-    public async Task<bool> SetConfigurationAsync(BackupConfiguration configuration, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Settings are saved only through the running service: the file is sealed with the service
+    /// account's key, so a copy written here would leave the service unable to read its settings.
+    /// </summary>
+    public Task<bool> SetConfigurationAsync(BackupConfiguration configuration, CancellationToken cancellationToken = default)
     {
-        try
-        {
-            await configurationFileStore.SaveAsync(configuration, cancellationToken).ConfigureAwait(false);
-            return true;
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            logger.LogWarning(exception, "Yedekleme ayarları yerel dosyaya yazılamadı ({Path}).", configurationFileStore.FilePath);
-            return false;
-        }
+        logger.LogWarning("Yedekleme servisine ulaşılamadığı için ayarlar kaydedilmedi ({Path}).", configurationFileStore.FilePath);
+        return Task.FromResult(false);
     }
 
     private static BackupServiceCommandResult Unreachable()
