@@ -41,7 +41,9 @@ public sealed class ApplicationDatabaseProvisioner : IApplicationDatabaseProvisi
         }
         catch (SqlException ex) when (ex.Number == LoginFailed)
         {
-            return new DatabaseConnectionTestResult(false, true, false, false, false,
+            // The database was not found missing (it could not be looked up), so callers do not
+            // offer to create it over a rejected login.
+            return new DatabaseConnectionTestResult(false, true, true, false, false,
                 $"Sunucuya ulaşıldı ancak oturum açılamadı: {ex.Message}");
         }
         catch (SqlException ex)

@@ -352,6 +352,12 @@ public partial class App : Application
         ProvisioningGeneralSettings? provisioningGeneral,
         bool developerModeEnabled)
     {
+        // The verified licence's claims are what the settings cloud backup (Parameters) works with.
+        if (TryReadLicenseClaims(provisioningGeneral) is { } claims)
+        {
+            Host.Services.GetRequiredService<ActivationClaimsCache>().Set(claims);
+        }
+
         var tenantId = Host.Services.GetRequiredService<ICurrentTenantIdProvider>().TryGetCurrentTenantId();
         if (tenantId is null)
         {
@@ -392,6 +398,29 @@ public partial class App : Application
             decision.SubscriptionStatus,
             decision.SubscriptionEndDate,
             decision.RenewalReminderLeadDays);
+    }
+
+    /// <summary>
+    /// Claims of the stored licence, only when its signature verifies against the provisioned key.
+    /// </summary>
+    private static ActivationLicenseClaims? TryReadLicenseClaims(ProvisioningGeneralSettings? provisioningGeneral)
+    {
+        try
+        {
+            if (provisioningGeneral is null || string.IsNullOrWhiteSpace(provisioningGeneral.ActivationPublicKeyPem)
+                || !File.Exists(ActivationFileLocator.FilePath))
+            {
+                return null;
+            }
+
+            var license = ActivationLicenseFileFormat.Read(File.ReadAllBytes(ActivationFileLocator.FilePath));
+            using var verifier = new RsaActivationLicenseVerifier(provisioningGeneral.ActivationPublicKeyPem);
+            return verifier.Verify(license) ? ActivationLicenseClaims.FromJsonBytes(license.Payload) : null;
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     private static async Task<ProvisioningUpdateResult> CheckProvisioningUpdateAsync(

@@ -12,8 +12,6 @@ public abstract class Behavior : Animatable
 
     protected DependencyObject? AssociatedObject { get; private set; }
 
-    protected Type AssociatedType => _associatedType;
-
     public void Attach(DependencyObject dependencyObject)
     {
         if (ReferenceEquals(dependencyObject, AssociatedObject)) return;

@@ -80,6 +80,22 @@ public sealed class ValidatorAndIntegrationTests
     }
 
     [Fact]
+    public async Task Erp_connection_test_passes_manual_sources_and_refuses_incomplete_or_non_sql_server_settings()
+    {
+        var tester = new ErpConnectionTester();
+
+        Assert.True((await tester.TestAsync(new FiscalYearErpSetting { ErpType = ErpType.EDefter, ErpConnectionMode = ErpConnectionMode.Sql })).Success);
+        var incomplete = await tester.TestAsync(new FiscalYearErpSetting { ErpType = ErpType.Logo, ErpConnectionMode = ErpConnectionMode.Sql, ServerName = "erp" });
+        Assert.Equal((false, "Sunucu ve veritabanı adı girilmelidir."), (incomplete.Success, incomplete.Message));
+        var postgres = await tester.TestAsync(new FiscalYearErpSetting
+        {
+            ErpType = ErpType.Netsis, ErpConnectionMode = ErpConnectionMode.Sql, DatabaseProvider = DatabaseProvider.PostgreSql, ServerName = "erp", DatabaseName = "PER9",
+        });
+        Assert.False(postgres.Success);
+        Assert.Contains("yalnızca MS SQL Server", postgres.Message);
+    }
+
+    [Fact]
     public void Application_connection_string_is_built_for_sql_server_only()
     {
         var provisioner = new ApplicationDatabaseProvisioner();

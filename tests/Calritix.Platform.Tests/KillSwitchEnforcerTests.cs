@@ -6,31 +6,34 @@ namespace Calritix.Platform.Tests;
 
 public class KillSwitchEnforcerTests
 {
-    private sealed class ScriptedHandler(params Func<HttpRequestMessage, HttpResponseMessage>[] steps) : HttpMessageHandler
+    internal sealed class ScriptedHandler(params Func<HttpRequestMessage, HttpResponseMessage>[] steps) : HttpMessageHandler
     {
         private int next;
         public List<string> Requests { get; } = [];
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {await request.Content!.ReadAsStringAsync(cancellationToken)}");
+            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {(request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken))}");
             return steps[next++](request);
         }
     }
 
     private static readonly PlatformValidationRequest Request = new("CALRITIX-BVAS", Guid.Parse("11111111-2222-3333-4444-555555555555"), "fp-1");
 
-    private static Func<HttpRequestMessage, HttpResponseMessage> Json(string body, HttpStatusCode status = HttpStatusCode.OK)
+    internal static Func<HttpRequestMessage, HttpResponseMessage> Json(string body, HttpStatusCode status = HttpStatusCode.OK)
         => _ => new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
-    private static readonly Func<HttpRequestMessage, HttpResponseMessage> Unreachable
+    internal static readonly Func<HttpRequestMessage, HttpResponseMessage> Unreachable
         = _ => throw new HttpRequestException("connection refused");
 
     private static (KillSwitchEnforcer Enforcer, ScriptedHandler Handler) Build(KillSwitchOptions options, params Func<HttpRequestMessage, HttpResponseMessage>[] steps)
+        => Build(options, 0, steps);
+
+    private static (KillSwitchEnforcer Enforcer, ScriptedHandler Handler) Build(KillSwitchOptions options, int persistedFailures, params Func<HttpRequestMessage, HttpResponseMessage>[] steps)
     {
         var handler = new ScriptedHandler(steps);
         var client = new HttpPlatformValidationClient(new HttpClient(handler) { BaseAddress = new Uri("http://platform.test") });
-        return (new KillSwitchEnforcer(client, options), handler);
+        return (new KillSwitchEnforcer(client, options, persistedFailures), handler);
     }
 
     [Fact]
@@ -60,6 +63,17 @@ public class KillSwitchEnforcerTests
         Assert.Equal(0, enforcer.ConsecutiveConnectivityFailures);
         Assert.True((await enforcer.CheckAsync(Request)).ShouldContinue);
         Assert.Equal(1, enforcer.ConsecutiveConnectivityFailures);
+    }
+
+    [Fact]
+    public async Task PersistedStreakCarriesOverRestart()
+    {
+        // The hosts seed the count stored in ActivationRuntimeState: one failure before the restart
+        // plus one now reaches the limit of 2.
+        var (enforcer, _) = Build(new KillSwitchOptions { Policy = KillSwitchPolicy.FailOpen, MaxConsecutiveFailuresBeforeStop = 2 }, 1, Unreachable);
+
+        Assert.False((await enforcer.CheckAsync(Request)).ShouldContinue);
+        Assert.Equal(2, enforcer.ConsecutiveConnectivityFailures);
     }
 
     [Fact]

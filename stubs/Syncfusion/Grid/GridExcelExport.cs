@@ -35,16 +35,9 @@ public class ExportCellStyle
 
 public class GridExcelExportingEventArgs : EventArgs
 {
-    internal GridExcelExportingEventArgs(ExportCellType cellType, string columnName, object? cellValue)
-    {
-        CellType = cellType;
-        ColumnName = columnName;
-        CellValue = cellValue;
-    }
+    internal GridExcelExportingEventArgs(ExportCellType cellType) => CellType = cellType;
 
     public ExportCellType CellType { get; }
-    public string ColumnName { get; }
-    public object? CellValue { get; }
     public ExportCellStyle CellStyle { get; } = new();
     public bool Handled { get; set; }
 }
@@ -67,7 +60,7 @@ public static class GridExcelExportExtension
         {
             var cell = sheet[row, c + 1];
             cell.Text = columns[c].HeaderText;
-            if (!Raise(grid, options, cell, ExportCellType.HeaderCell, columns[c], columns[c].HeaderText)) cell.CellStyle.Font.Bold = true;
+            if (!Raise(grid, options, cell, ExportCellType.HeaderCell)) cell.CellStyle.Font.Bold = true;
         }
 
         foreach (var item in (System.Collections.IEnumerable?)view ?? (System.Collections.IEnumerable?)grid.View ?? Array.Empty<object>())
@@ -78,7 +71,7 @@ public static class GridExcelExportExtension
                 var value = columns[c].ValueOf(item);
                 var cell = sheet[row, c + 1];
                 Write(cell, columns[c], value);
-                Raise(grid, options, cell, ExportCellType.RecordCell, columns[c], value);
+                Raise(grid, options, cell, ExportCellType.RecordCell);
             }
         }
 
@@ -109,10 +102,10 @@ public static class GridExcelExportExtension
         }
     }
 
-    private static bool Raise(SfDataGrid grid, ExcelExportingOptions options, IRange cell, ExportCellType cellType, GridColumn column, object? value)
+    private static bool Raise(SfDataGrid grid, ExcelExportingOptions options, IRange cell, ExportCellType cellType)
     {
         if (options.ExportingEventHandler is null) return false;
-        var args = new GridExcelExportingEventArgs(cellType, column.MappingName, value);
+        var args = new GridExcelExportingEventArgs(cellType);
         options.ExportingEventHandler(grid, args);
         if (!args.Handled) return false;
 

@@ -223,7 +223,7 @@ public class SfDataGrid : DataGrid
         base.OnSelectionChanged(e);
         foreach (var item in e.RemovedItems) _selectedItems.Remove(item);
         foreach (var item in e.AddedItems) if (!_selectedItems.Contains(item)) _selectedItems.Add(item);
-        SelectionChanged?.Invoke(this, new GridSelectionChangedEventArgs(e.AddedItems, e.RemovedItems));
+        SelectionChanged?.Invoke(this, new GridSelectionChangedEventArgs());
     }
 
     protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
@@ -243,12 +243,12 @@ public class SfDataGrid : DataGrid
     {
         base.OnCellEditEnding(e);
         if (e.Cancel) return;
-        var args = CellArgs(e.Column, e.Row.Item);
+        var args = CellArgs(e.Column);
         var committed = e.EditAction == DataGridEditAction.Commit;
         Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             if (committed) CurrentCellValueChanged?.Invoke(this, args);
-            CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs(args.RowColumnIndex));
+            CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
         });
     }
 
@@ -256,14 +256,14 @@ public class SfDataGrid : DataGrid
     {
         var cell = FindAncestor<DataGridCell>(e.OriginalSource as DependencyObject);
         if (cell is null || !cell.IsEditing) return;
-        var args = CellArgs(cell.Column, cell.DataContext);
+        var args = CellArgs(cell.Column);
         Dispatcher.BeginInvoke(DispatcherPriority.Background, () => CurrentCellValueChanged?.Invoke(this, args));
     }
 
-    private CurrentCellValueChangedEventArgs CellArgs(DataGridColumn column, object? item)
+    private CurrentCellValueChangedEventArgs CellArgs(DataGridColumn column)
     {
         var columnIndex = Columns.Select(c => c.Column).ToList().IndexOf(column) + (ShowRowHeader ? 1 : 0);
-        return new CurrentCellValueChangedEventArgs(new RowColumnIndex(Items.IndexOf(item) + 1, columnIndex), item);
+        return new CurrentCellValueChangedEventArgs(new RowColumnIndex(columnIndex));
     }
 
     private void OnColumnsChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -321,14 +321,6 @@ public class SearchHelper
 
 public class GridSelectionChangedEventArgs : EventArgs
 {
-    public GridSelectionChangedEventArgs(IList addedItems, IList removedItems)
-    {
-        AddedItems = addedItems;
-        RemovedItems = removedItems;
-    }
-
-    public IList AddedItems { get; }
-    public IList RemovedItems { get; }
 }
 
 public class AutoGeneratingColumnArgs : CancelEventArgs
@@ -340,33 +332,23 @@ public class AutoGeneratingColumnArgs : CancelEventArgs
 
 public readonly struct RowColumnIndex
 {
-    public RowColumnIndex(int rowIndex, int columnIndex)
-    {
-        RowIndex = rowIndex;
-        ColumnIndex = columnIndex;
-    }
+    public RowColumnIndex(int columnIndex) => ColumnIndex = columnIndex;
 
-    public int RowIndex { get; }
     public int ColumnIndex { get; }
 }
 
 public class CurrentCellValueChangedEventArgs : EventArgs
 {
-    internal CurrentCellValueChangedEventArgs(RowColumnIndex rowColumnIndex, object? record)
-    {
-        RowColumnIndex = rowColumnIndex;
-        Record = record;
-    }
+    internal CurrentCellValueChangedEventArgs(RowColumnIndex rowColumnIndex) => RowColumnIndex = rowColumnIndex;
 
     public RowColumnIndex RowColumnIndex { get; }
-    public object? Record { get; }
 }
 
 public class CurrentCellEndEditEventArgs : EventArgs
 {
-    internal CurrentCellEndEditEventArgs(RowColumnIndex rowColumnIndex) => RowColumnIndex = rowColumnIndex;
-
-    public RowColumnIndex RowColumnIndex { get; }
+    internal CurrentCellEndEditEventArgs()
+    {
+    }
 }
 
 public static class GridIndexResolver
