@@ -17,19 +17,28 @@ public abstract class WebServiceErpConnectorBase : Calritix.Bvas.Integration.Abs
     {
     }
 
-    public abstract Task<DataTable> GetPersonelListesiAsync();
+    // Every data method GETs its query id from the service, with the caller's values as query
+    // parameters.
+    public virtual Task<DataTable> GetPersonelListesiAsync() =>
+        QueryAsync("personel-listesi");
 
-    public abstract Task<DataTable> GetPersonelBilgiAsync(string tc);
+    public virtual Task<DataTable> GetPersonelBilgiAsync(string tc) =>
+        QueryAsync("personel-bilgi", ("TC", tc));
 
-    public abstract Task<DataTable> GetPuantajNetAsync(string tc, string yil, string ay);
+    public virtual Task<DataTable> GetPuantajNetAsync(string tc, string yil, string ay) =>
+        QueryAsync("puantaj-net", ("TC", tc), ("YIL", yil), ("AY", ay));
 
-    public abstract Task<DataTable> GetKykTanimAsync();
+    public virtual Task<DataTable> GetKykTanimAsync() =>
+        QueryAsync("kyk-tanim");
 
-    public abstract Task<DataTable> GetKykKesintiTanimAsync();
+    public virtual Task<DataTable> GetKykKesintiTanimAsync() =>
+        QueryAsync("kyk-kesinti-tanim");
 
-    public abstract Task<DataTable> GetKykBrutOranAsync(string sicilNo, string yil, string ay);
+    public virtual Task<DataTable> GetKykBrutOranAsync(string sicilNo, string yil, string ay) =>
+        QueryAsync("kyk-brut-oran", ("SICILNO", sicilNo), ("YIL", yil), ("AY", ay));
 
-    public abstract Task<DataTable> GetPuantajKesintileriAsync(string yil, string ay);
+    public virtual Task<DataTable> GetPuantajKesintileriAsync(string yil, string ay) =>
+        QueryAsync("karsilastirma-raporu", ("YIL", yil), ("AY", ay));
 
     public virtual Task<DataTable> GetKarsilastirmaRaporuAsync(string yil, string ay) => GetPuantajKesintileriAsync(yil, ay);
 

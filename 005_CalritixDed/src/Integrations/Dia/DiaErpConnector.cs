@@ -1,5 +1,4 @@
 using Calritix.Ded.Integrations.Abstractions;
-using System.Data;
 
 namespace Calritix.Ded.Integrations.Dia;
 
@@ -17,25 +16,4 @@ public sealed class DiaErpConnector : WebServiceErpConnectorBase
 
     protected override string? GetTokenUrl() =>
         string.IsNullOrWhiteSpace(BaseUrl) ? null : $"{BaseUrl}/oauth/token";
-
-    public override Task<DataTable> GetPersonelListesiAsync() =>
-        QueryAsync("personel-listesi");
-
-    public override Task<DataTable> GetPersonelBilgiAsync(string tc) =>
-        QueryAsync("personel-bilgi", ("TC", tc));
-
-    public override Task<DataTable> GetPuantajNetAsync(string tc, string yil, string ay) =>
-        QueryAsync("puantaj-net", ("TC", tc), ("YIL", yil), ("AY", ay));
-
-    public override Task<DataTable> GetKykTanimAsync() =>
-        QueryAsync("kyk-tanim");
-
-    public override Task<DataTable> GetKykKesintiTanimAsync() =>
-        QueryAsync("kyk-kesinti-tanim");
-
-    public override Task<DataTable> GetKykBrutOranAsync(string sicilNo, string yil, string ay) =>
-        QueryAsync("kyk-brut-oran", ("SICILNO", sicilNo), ("YIL", yil), ("AY", ay));
-
-    public override Task<DataTable> GetPuantajKesintileriAsync(string yil, string ay) =>
-        QueryAsync("karsilastirma-raporu", ("YIL", yil), ("AY", ay));
 }

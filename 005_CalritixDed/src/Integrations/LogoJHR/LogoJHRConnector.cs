@@ -23,29 +23,4 @@ public sealed class LogoJHRConnector : WebServiceErpConnectorBase
         // Logo j-HR bulut: BaseUrl zaten https://erpapi.logo.com.tr ise tam URL'yi verelim
         return string.IsNullOrWhiteSpace(BaseUrl) ? (string?)null : $"{BaseUrl}/oauth/token";
     }
-
-    /// <summary>
-    /// Every data method GETs its query id from the service, with the caller's values as query
-    /// parameters.
-    /// </summary>
-    public override Task<DataTable> GetPersonelListesiAsync() =>
-        QueryAsync("personel-listesi");
-
-    public override Task<DataTable> GetPersonelBilgiAsync(string tc) =>
-        QueryAsync("personel-bilgi", ("TC", tc));
-
-    public override Task<DataTable> GetPuantajNetAsync(string tc, string yil, string ay) =>
-        QueryAsync("puantaj-net", ("TC", tc), ("YIL", yil), ("AY", ay));
-
-    public override Task<DataTable> GetKykTanimAsync() =>
-        QueryAsync("kyk-tanim");
-
-    public override Task<DataTable> GetKykKesintiTanimAsync() =>
-        QueryAsync("kyk-kesinti-tanim");
-
-    public override Task<DataTable> GetKykBrutOranAsync(string sicilNo, string yil, string ay) =>
-        QueryAsync("kyk-brut-oran", ("SICILNO", sicilNo), ("YIL", yil), ("AY", ay));
-
-    public override Task<DataTable> GetPuantajKesintileriAsync(string yil, string ay) =>
-        QueryAsync("karsilastirma-raporu", ("YIL", yil), ("AY", ay));
 }
