@@ -17,24 +17,9 @@ public sealed class BankAccountDialog:ChromelessWindow
  public BankAccountDialog(System.Data.DataTable offices, System.Data.DataRowView? row, int officeId)
  {
   Title = "Banka Hesabı";
-  Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Resources/Icons/appico.ico"));
   Width = 640;
   SizeToContent = SizeToContent.Height;
-  ResizeMode = ResizeMode.NoResize;
-  ShowTitle = true;
-  TitleBarHeight = 38;
-  ShowMinimizeButton = false;
-  ShowMaximizeButton = false;
-  CloseButtonTemplate = DialogChrome.CloseButtonTemplate();
-  CornerRadius = new CornerRadius(0);
-  ResizeBorderThickness = new Thickness(0);
-  BorderThickness = new Thickness(0);
-  WindowStartupLocation = WindowStartupLocation.CenterOwner;
-  SetResourceReference(BackgroundProperty, "DialogBackgroundBrush");
-  SetResourceReference(ForegroundProperty, "PrimaryTextBrush");
-  SetResourceReference(TitleBarBackgroundProperty, "HeaderBackgroundBrush");
-  SetResourceReference(TitleBarForegroundProperty, "PrimaryTextBrush");
-  SetResourceReference(ResizeBorderBrushProperty, "BorderBrush");
+  DialogChrome.ApplyWindowLook(this, titleBarHeight: 38);
 
   _officeComboBox = new ComboBoxAdv { ItemsSource = offices.DefaultView, DisplayMemberPath = "IcraDai", SelectedValuePath = "ID" };
   _titleTextBox = new SfTextBoxExt();

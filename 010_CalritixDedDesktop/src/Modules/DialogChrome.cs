@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using System.Windows.Media.Imaging;
+using Syncfusion.Windows.Shared;
 
 namespace Calritix.Ded.Desktop.Modules;
 
@@ -32,6 +34,30 @@ internal static class DialogChrome
             </ControlTemplate.Triggers>
         </ControlTemplate>
         """);
+
+    /// <summary>
+    /// The fixed, themed look of a code-built dialog window: app icon, no resize, title bar without
+    /// minimize/maximize, the flat close button, centred on its owner.
+    /// </summary>
+    public static void ApplyWindowLook(ChromelessWindow window, double titleBarHeight)
+    {
+        window.Icon = new BitmapImage(new Uri("pack://application:,,,/Resources/Icons/appico.ico"));
+        window.ResizeMode = ResizeMode.NoResize;
+        window.ShowTitle = true;
+        window.TitleBarHeight = titleBarHeight;
+        window.ShowMinimizeButton = false;
+        window.ShowMaximizeButton = false;
+        window.CloseButtonTemplate = CloseButtonTemplate();
+        window.CornerRadius = new CornerRadius(0);
+        window.ResizeBorderThickness = new Thickness(0);
+        window.BorderThickness = new Thickness(0);
+        window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        window.SetResourceReference(Control.BackgroundProperty, "DialogBackgroundBrush");
+        window.SetResourceReference(Control.ForegroundProperty, "PrimaryTextBrush");
+        window.SetResourceReference(ChromelessWindow.TitleBarBackgroundProperty, "HeaderBackgroundBrush");
+        window.SetResourceReference(ChromelessWindow.TitleBarForegroundProperty, "PrimaryTextBrush");
+        window.SetResourceReference(ChromelessWindow.ResizeBorderBrushProperty, "BorderBrush");
+    }
 
     public static TextBox DialogTextBox(double height)
     {
