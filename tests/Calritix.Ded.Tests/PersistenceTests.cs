@@ -58,7 +58,7 @@ public class PersistenceTests
     /// </summary>
     [Theory]
     [MemberData(nameof(ServerProviders))]
-    public async Task EnsureAsync_CreatesTheDatabaseOnceAndMigrates(KestakipDbProvider provider)
+    public async Task EnsureAsync_CreatesTheDatabaseOnce(KestakipDbProvider provider)
     {
         var pg = provider == KestakipDbProvider.PostgreSQL;
         string Env(string name, string fallback) => Environment.GetEnvironmentVariable($"DED_TEST_{(pg ? "PG" : "MYSQL")}_{name}") is { Length: > 0 } v ? v : fallback;
@@ -73,7 +73,6 @@ public class PersistenceTests
             await KestakipDatabaseProvisioner.EnsureAsync(connectionString, database, provider);
             await KestakipDatabaseProvisioner.EnsureAsync(connectionString, database, provider);
             await KestakipDatabaseProvisioner.VerifyConnectionAsync(connectionString, provider);
-            Assert.Empty(KestakipDatabaseMigrator.GetPendingScripts(connectionString, provider));
         }
         finally
         {

@@ -21,7 +21,7 @@ public sealed class AccrualCalculationPage : ModulePageBase
     private readonly TextBox _searchBox = SearchBox();
     private readonly ComboBox _year = new() { Width = 90, Height = 34, Margin = new Thickness(0, 0, 8, 0), VerticalContentAlignment = VerticalAlignment.Center };
     private readonly ComboBox _month = new() { Width = 70, Height = 34, Margin = new Thickness(0, 0, 8, 0), VerticalContentAlignment = VerticalAlignment.Center };
-    private readonly TextBox _tc = new() { Width = 130, Height = 34, Margin = new Thickness(0, 0, 8, 0), VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Boş bırakılırsa tüm personel hesaplanır" };
+    private readonly TextBox _tc = new() { Width = 130, Height = 34, Margin = new Thickness(0, 0, 8, 0), VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Boş bırakılırsa tüm personel hesaplanır; TC girilirse yalnızca önizleme yapılır" };
     private readonly TextBlock _gridTitle = new() { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) };
     private readonly BusyOverlay _overlay = new();
 
@@ -119,7 +119,7 @@ public sealed class AccrualCalculationPage : ModulePageBase
             ShowWarning($"{year}/{month} dönemi zaten kapatılmış. Yeniden hesaplamak için önce Hakediş Geçmişi sayfasından dönemi silin.");
             return;
         }
-        if (AppMessageBox.Show($"{year}/{month} dönemi için borç hakediş hesaplaması yapılsın mı?" + (tc is null ? string.Empty : $"\n\nYalnızca TC: {tc}"),
+        if (AppMessageBox.Show($"{year}/{month} dönemi için borç hakediş hesaplaması yapılsın mı?" + (tc is null ? string.Empty : $"\n\nYalnızca TC: {tc} (önizleme; dönem kaydedilmez)"),
                 "Borç Hakediş Hesaplama", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
 
@@ -142,12 +142,15 @@ public sealed class AccrualCalculationPage : ModulePageBase
         _overlay.Hide();
 
         var preview = new AccrualPreviewDialog(result, year, month) { Owner = Window.GetWindow(this) };
+        // One person's lines cannot close the period for everyone: a TC calculation is a preview only.
+        if (tc is not null)
+            preview.btnYukle.Visibility = Visibility.Collapsed;
         preview.ShowDialog();
-        if (!preview.IsConfirmed)
+        if (tc is not null || !preview.IsConfirmed)
         {
-            // Nothing is kept from a cancelled calculation.
+            // Nothing is kept from a cancelled calculation or a TC preview.
             await DataService.DeleteHakedisVerileriAsync(year, month);
-            PublishMessage("Hesaplama iptal edildi; kayıt yapılmadı.");
+            PublishMessage(tc is null ? "Hesaplama iptal edildi; kayıt yapılmadı." : "TC önizlemesi gösterildi; dönem kaydedilmedi.");
             return;
         }
 
