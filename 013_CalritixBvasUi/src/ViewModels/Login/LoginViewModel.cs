@@ -285,6 +285,13 @@ public partial class LoginViewModel : ObservableObject
                 return;
             }
 
+            if (await GetPlatformRefusalAsync() is { } refusal)
+            {
+                Status = refusal;
+                await _authenticationService.LogoutAsync();
+                return;
+            }
+
             if (!await ResolveCompanyForCurrentUserAsync())
                 return;
 
@@ -298,6 +305,32 @@ public partial class LoginViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Asks the platform whether this installation may sign in; returns the platform's message when
+    /// it refuses. An unreachable platform does not stop the sign-in: the kill-switch check at start
+    /// and every hour applies the policy to connection failures.
+    /// </summary>
+    private async Task<string?> GetPlatformRefusalAsync()
+    {
+        var productCode = _provisioningReader.TryReadGeneralSettings()?.ProductCode;
+        var activation = _serviceActivationInfoStore.TryRead();
+        var request = new PlatformValidationRequest(
+            string.IsNullOrWhiteSpace(productCode) ? "bvas" : productCode,
+            _tenantIdProvider.TryGetCurrentTenantId() ?? Guid.Empty,
+            _fingerprintProvider.GetFingerprint(),
+            activation?.ActivatedUserEmail,
+            activation?.SubscriptionId);
+        try
+        {
+            var result = await _validationClient.ValidateAsync(request);
+            return result.IsValid ? null : result.Message ?? "Sunucu lisansı geçersiz olarak işaretledi.";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException or InvalidOperationException)
+        {
+            return null;
         }
     }
 

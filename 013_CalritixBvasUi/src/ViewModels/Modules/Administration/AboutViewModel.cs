@@ -34,7 +34,10 @@ public partial class AboutViewModel : BaseViewModel
     [ObservableProperty] private string licenseExpiryText = "-";
     [ObservableProperty] private bool licenseExpiryIsWarning;
     [ObservableProperty] private bool licenseExpiryIsExpired;
-    [ObservableProperty] private string? activationKey;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RenewActivationCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CopyActivationKeyCommand))]
+    private string? activationKey;
     [ObservableProperty] private string companyText = "-";
     [ObservableProperty] private string authorizedText = "-";
     [ObservableProperty] private string phoneText = "-";
