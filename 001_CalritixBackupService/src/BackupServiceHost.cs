@@ -3,6 +3,7 @@ using Calritix.Backup.Application.Recovery;
 using Calritix.Backup.Application.Security;
 using Calritix.Backup.Infrastructure;
 using Calritix.Backup.Infrastructure.Logging;
+using Calritix.Backup.Infrastructure.Platform;
 using Calritix.Platform.ActivationClient;
 using Calritix.Platform.Common.Activation;
 using Calritix.Platform.Common.Backup;
@@ -43,9 +44,13 @@ public static class BackupServiceHost
         services.AddHttpClient<IPlatformStorageUsageClient, HttpPlatformStorageUsageClient>(ConfigurePlatformApiClient)
             .AddHttpMessageHandler<PlatformApiConnectivityHandler>();
         services.AddSingleton(provider => BuildKillSwitchOptions(provider.GetRequiredService<IProvisioningSettingsReader>().TryReadGeneralSettings()));
+        // The connection-failure streak carries over restarts, as the applications keep theirs.
+        services.AddSingleton<IActivationRuntimeStateStore>(provider => new ActivationRuntimeStateFileStore(
+            Path.Combine(provider.GetRequiredService<BackupInfrastructureOptions>().DataRoot, "activation-runtime-state.json")));
         services.AddSingleton(provider => new KillSwitchEnforcer(
             provider.GetRequiredService<IPlatformValidationClient>(),
-            provider.GetRequiredService<KillSwitchOptions>()));
+            provider.GetRequiredService<KillSwitchOptions>(),
+            provider.GetRequiredService<IActivationRuntimeStateStore>().TryRead()?.ConsecutiveConnectivityFailures ?? 0));
 
         services.AddSingleton<ApplicationConfigCloudBackupService>();
         services.AddSingleton<CloudRecoveryCoordinator>();
@@ -54,9 +59,11 @@ public static class BackupServiceHost
         services.AddSingleton<IWindowsDefenderExclusionCoordinator, WindowsDefenderExclusionCoordinator>();
         services.AddSingleton<BackupServicePipeCommandDispatcher>();
 
-        // The command channel opens first, so the UI can reach the service while it starts.
-        services.AddHostedService<BackupServiceIpcServer>();
+        // The Worker records an interrupted run while it starts, before the command channel opens;
+        // the channel then opens while the Worker waits for the gate, so the UI can reach the
+        // service while it starts.
         services.AddHostedService<Worker>();
+        services.AddHostedService<BackupServiceIpcServer>();
         services.AddHostedService<KillSwitchBackgroundCheckService>();
         services.AddHostedService<DatabaseCoverageBackgroundCheckService>();
         services.AddHostedService<DefenderExclusionStartupService>();

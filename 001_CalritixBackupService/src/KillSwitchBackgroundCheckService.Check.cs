@@ -11,9 +11,11 @@ public sealed partial class KillSwitchBackgroundCheckService
     /// <summary>
     /// Asks the platform (through the enforcer and its policy) whether this installation may go on,
     /// then keeps the service's platform states, the "Platform Depolama" target and the storage usage
-    /// in step with the answer. Without an answer only a block is written: a tolerated connection
-    /// failure never lifts a block the platform set. The cloud recovery gate hears about the
-    /// platform storage after every check, also a failed one.
+    /// in step with the answer. Without the provisioning file or the service activation new backups
+    /// are blocked at once, with no platform call. Without an answer only a block is written: a
+    /// tolerated connection failure never lifts a block the platform set. The failure streak is
+    /// saved after each check. The cloud recovery gate hears about the platform storage after every
+    /// check, also a failed one.
     /// </summary>
     private async Task RunCheckAsync(CancellationToken cancellationToken)
     {
@@ -23,13 +25,23 @@ public sealed partial class KillSwitchBackgroundCheckService
         {
             var general = this.provisioningSettingsReader.TryReadGeneralSettings();
             ServiceActivationInfo? activation = this.serviceActivationInfoStore.TryRead();
-            var productCode = string.IsNullOrWhiteSpace(general?.ProductCode) ? DefaultProductCode : general.ProductCode;
+            if (general is null || activation is null)
+            {
+                // Nothing to ask the platform about: an install that was never activated makes no new backups.
+                this.logger.LogWarning("Kill-switch: provisioning dosyası veya servis aktivasyonu yok; yeni yedeklemeler engellendi.");
+                this.subscriptionAccessStateStore.Save(new SubscriptionAccessState(true, "Servis etkinleştirilmemiş."));
+                return;
+            }
+
+            var productCode = string.IsNullOrWhiteSpace(general.ProductCode) ? DefaultProductCode : general.ProductCode;
             var fingerprint = this.fingerprintProvider.GetFingerprint();
 
             var decision = await this.killSwitchEnforcer.CheckAsync(
-                new PlatformValidationRequest(productCode, activation?.TenantId ?? Guid.Empty, fingerprint, activation?.ActivatedUserEmail, activation?.SubscriptionId),
+                new PlatformValidationRequest(productCode, activation.TenantId, fingerprint, activation.ActivatedUserEmail, activation.SubscriptionId),
                 cancellationToken).ConfigureAwait(false);
             var platformAnswered = this.killSwitchEnforcer.ConsecutiveConnectivityFailures == 0;
+            var runtimeState = this.runtimeStateStore.TryRead() ?? new ActivationRuntimeState();
+            this.runtimeStateStore.Save(runtimeState with { ConsecutiveConnectivityFailures = this.killSwitchEnforcer.ConsecutiveConnectivityFailures });
 
             if (decision.ShouldContinue)
             {
@@ -59,7 +71,7 @@ public sealed partial class KillSwitchBackgroundCheckService
                 this.subscriptionAccessStateStore.Save(new SubscriptionAccessState(blocked, reason));
             }
 
-            if (!platformAnswered || activation is null || general is null || string.IsNullOrWhiteSpace(general.PlatformApiKey))
+            if (!platformAnswered || string.IsNullOrWhiteSpace(general.PlatformApiKey))
             {
                 return;
             }

@@ -19,6 +19,7 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
     private readonly IServiceActivationInfoStore serviceActivationInfoStore;
     private readonly IProvisioningSettingsReader provisioningSettingsReader;
     private readonly KillSwitchEnforcer killSwitchEnforcer;
+    private readonly IActivationRuntimeStateStore runtimeStateStore;
     private readonly IMachineFingerprintProvider fingerprintProvider;
     private readonly IMaintenanceModeStateStore maintenanceModeStateStore;
     private readonly IStorageMigrationStateStore storageMigrationStateStore;
@@ -34,6 +35,7 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
         IServiceActivationInfoStore serviceActivationInfoStore,
         IProvisioningSettingsReader provisioningSettingsReader,
         KillSwitchEnforcer killSwitchEnforcer,
+        IActivationRuntimeStateStore runtimeStateStore,
         IMachineFingerprintProvider fingerprintProvider,
         IMaintenanceModeStateStore maintenanceModeStateStore,
         IStorageMigrationStateStore storageMigrationStateStore,
@@ -48,6 +50,7 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
         this.serviceActivationInfoStore = serviceActivationInfoStore;
         this.provisioningSettingsReader = provisioningSettingsReader;
         this.killSwitchEnforcer = killSwitchEnforcer;
+        this.runtimeStateStore = runtimeStateStore;
         this.fingerprintProvider = fingerprintProvider;
         this.maintenanceModeStateStore = maintenanceModeStateStore;
         this.storageMigrationStateStore = storageMigrationStateStore;

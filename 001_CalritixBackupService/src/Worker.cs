@@ -43,16 +43,23 @@ public class Worker : BackgroundService
     }
 
     /// <summary>
+    /// The interrupted run is recorded while the host starts this service, before it starts the
+    /// command channel registered after it, so no command of this process is taken for a run of
+    /// the previous one. Any exception it lets through fails the start.
+    /// </summary>
+    public override async Task StartAsync(CancellationToken cancellationToken)
+    {
+        this.statusStore.SetState(BackupServiceState.Starting, "Yedekleme servisi başlatılıyor.");
+        await this.DetectInterruptedRunAsync(cancellationToken).ConfigureAwait(false);
+        await base.StartAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Startup order matters. An interrupted run is recorded before the cloud recovery wait, and
     /// jobs are scheduled only after recovery is resolved.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        this.statusStore.SetState(BackupServiceState.Starting, "Yedekleme servisi başlatılıyor.");
-        // This runs outside the try block. Any exception it lets through skips all the status
-        // handling below, including the Stopped state in the finally block.
-        await this.DetectInterruptedRunAsync(stoppingToken).ConfigureAwait(false);
-
         try
         {
             // If cancellation arrives during this wait, the OperationCanceledException is caught

@@ -31,16 +31,17 @@ public partial class App
         var tenantId = claims?.TenantId ?? serviceInfo?.TenantId;
         var persisted = runtimeStateStore.TryRead();
 
-        if (provisioningGeneral is null || string.IsNullOrWhiteSpace(provisioningGeneral.ProductCode) || tenantId is null || tenantId == Guid.Empty)
+        if (provisioningGeneral is null || tenantId is null || tenantId == Guid.Empty)
         {
-            logger.LogWarning("Kill-switch kontrolü yapılamadı: ürün kodu veya tenant bilgisi yok (geliştirici modu: {DeveloperMode}).", developerModeEnabled);
+            logger.LogWarning("Kill-switch kontrolü yapılamadı: provisioning veya tenant bilgisi yok (geliştirici modu: {DeveloperMode}).", developerModeEnabled);
             return new KillSwitchCheckResult(false, "Unknown", null);
         }
 
         var fingerprintProvider = services.GetRequiredService<IMachineFingerprintProvider>();
         var fingerprint = await Task.Run(fingerprintProvider.GetFingerprint).ConfigureAwait(true);
         var request = new PlatformValidationRequest(
-            provisioningGeneral.ProductCode,
+            // Same product code fallback as the activation form and the service.
+            string.IsNullOrWhiteSpace(provisioningGeneral.ProductCode) ? "yedekleme" : provisioningGeneral.ProductCode,
             tenantId.Value,
             fingerprint,
             persisted?.ActivatedUserEmail ?? serviceInfo?.ActivatedUserEmail,

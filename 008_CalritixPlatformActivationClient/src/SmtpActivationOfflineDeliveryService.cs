@@ -88,7 +88,7 @@ public abstract class SmtpActivationOfflineDeliveryService : IActivationOfflineD
     /// SMTP settings as every host maps them: port 465 is implicit TLS, otherwise the SSL flag asks
     /// for STARTTLS; a blank user name means no authentication.
     /// </summary>
-    protected static SmtpEmailSettings BuildSmtpSettings(string host, int port, bool useSsl, string? userName, string? password) => new()
+    public static SmtpEmailSettings BuildSmtpSettings(string host, int port, bool useSsl, string? userName, string? password) => new()
     {
         Host = host,
         Port = port,

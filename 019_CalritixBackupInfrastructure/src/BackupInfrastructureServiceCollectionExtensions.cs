@@ -77,7 +77,7 @@ public static class BackupInfrastructureServiceCollectionExtensions
         services.TryAddSingleton<IBackupRestorePlanner, BackupRestorePlanner>();
         services.TryAddSingleton<IDownloadedFileRansomwareScanner, DownloadedFileRansomwareScanner>();
 
-        services.TryAddSingleton<IEmailSender, MailKitEmailSender>();
+        services.TryAddSingleton<IEmailSender, ProvisioningSmtpEmailSender>();
         services.TryAddSingleton<LoggingMessageGateway>();
         services.TryAddSingleton<ISmsGateway>(provider => provider.GetRequiredService<LoggingMessageGateway>());
         services.TryAddSingleton<IWhatsAppGateway>(provider => provider.GetRequiredService<LoggingMessageGateway>());

@@ -230,25 +230,26 @@ public sealed class BackupRunTests
 
         public override DateTimeOffset GetUtcNow() => Now;
     }
+}
 
-    private sealed class BlockingStorageProvider : IStorageProvider
+/// <summary>A storage target whose upload waits until the run is cancelled.</summary>
+internal sealed class BlockingStorageProvider : IStorageProvider
+{
+    public TaskCompletionSource UploadStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public IReadOnlyCollection<StorageProviderKind> SupportedKinds { get; } = [StorageProviderKind.LocalFileSystem];
+
+    public async Task UploadAsync(StorageTargetOptions target, string objectKey, string sourceFilePath, CancellationToken cancellationToken = default)
     {
-        public TaskCompletionSource UploadStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public IReadOnlyCollection<StorageProviderKind> SupportedKinds { get; } = [StorageProviderKind.LocalFileSystem];
-
-        public async Task UploadAsync(StorageTargetOptions target, string objectKey, string sourceFilePath, CancellationToken cancellationToken = default)
-        {
-            UploadStarted.TrySetResult();
-            await Task.Delay(Timeout.Infinite, cancellationToken);
-        }
-
-        public Task TestAsync(StorageTargetOptions target, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task DownloadAsync(StorageTargetOptions target, string objectKey, string destinationFilePath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task DeleteAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task<bool> ExistsAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.FromResult(false);
+        UploadStarted.TrySetResult();
+        await Task.Delay(Timeout.Infinite, cancellationToken);
     }
+
+    public Task TestAsync(StorageTargetOptions target, CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+    public Task DownloadAsync(StorageTargetOptions target, string objectKey, string destinationFilePath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+    public Task DeleteAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+    public Task<bool> ExistsAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.FromResult(false);
 }

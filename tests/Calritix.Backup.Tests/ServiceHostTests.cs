@@ -11,6 +11,7 @@ using Calritix.Backup.Shared.Configuration;
 using Calritix.Backup.Shared.Scheduling;
 using Calritix.Backup.Shared.Storage;
 using Calritix.Platform.ActivationClient;
+using Calritix.Platform.Common.Email;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -89,25 +90,51 @@ public sealed class ServiceHostTests
     [Fact]
     public async Task Blocked_subscription_from_the_platform_refuses_run_now()
     {
-        var platform = new BlockingPlatform();
+        var platform = new FakePlatform("""{"isValid":false,"message":"Abonelik süresi doldu.","subscriptionStatus":"Expired"}""");
         await using var service = await ServiceUnderTest.StartAsync(services =>
-        {
-            services.AddSingleton<IProvisioningSettingsReader>(new ProvisionedSettings());
-            services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() => platform));
-        });
-        var access = service.Host.Services.GetRequiredService<ISubscriptionAccessStateStore>();
-        for (var attempt = 0; attempt < 300 && access.TryRead() is not { IsNewBackupBlocked: true }; attempt++)
+            services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() => platform)));
+
+        var run = await service.RunNowOnceBlockedAsync();
+
+        Assert.Equal("test-key", platform.ApiKey);
+        Assert.False(run.CommandResult.Accepted);
+        Assert.Contains("Abonelik süresi doldu.", run.CommandResult.Message);
+    }
+
+    [Fact]
+    public async Task Run_now_is_refused_while_the_service_is_not_activated()
+    {
+        await using var service = await ServiceUnderTest.StartAsync(activated: false);
+
+        var run = await service.RunNowOnceBlockedAsync();
+
+        Assert.False(run.CommandResult.Accepted);
+        Assert.Contains("Servis etkinleştirilmemiş.", run.CommandResult.Message);
+    }
+
+    [Fact]
+    public async Task Run_report_reaches_the_smtp_server_of_the_provisioning_file()
+    {
+        using var smtp = netDumbster.smtp.Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
+        await using var service = await ServiceUnderTest.StartAsync(services =>
+            services.AddSingleton<IProvisioningSettingsReader>(new ProvisionedSettings(smtp.Configuration.Port)));
+        var configuration = service.Configuration();
+        configuration.Email.IsEnabled = true;
+        configuration.Email.FromAddress = "yedek@ornek.test";
+        configuration.Email.DefaultRecipients = [new EmailRecipient("bilgi@ornek.test")];
+        await service.SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.SetConfiguration, Configuration: configuration));
+
+        var started = await service.SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.RunNow, RunNow: new BackupServiceRunNowCommand("job-1", "test", false, false)));
+        Assert.True(started.CommandResult.Accepted, started.CommandResult.Message);
+        for (var attempt = 0; attempt < 300 && smtp.ReceivedEmailCount == 0; attempt++)
         {
             await Task.Delay(100);
         }
 
-        await service.SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.SetConfiguration, Configuration: service.Configuration()));
-        var run = await service.SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.RunNow, RunNow: new BackupServiceRunNowCommand("job-1", "test", false, false)));
-
-        Assert.Equal("test-key", platform.ApiKey);
-        Assert.True(access.TryRead()!.IsNewBackupBlocked);
-        Assert.False(run.CommandResult.Accepted);
-        Assert.Contains("Abonelik", run.CommandResult.Message);
+        var mail = Assert.Single(smtp.ReceivedEmail);
+        Assert.Equal("bilgi@ornek.test", Assert.Single(mail.ToAddresses).Address);
+        Assert.Equal("yedek@ornek.test", mail.FromAddress.Address);
+        Assert.Contains("Yedekleme", mail.Subject);
     }
 
     private sealed class ServiceUnderTest : IAsyncDisposable
@@ -115,7 +142,11 @@ public sealed class ServiceHostTests
         private readonly TempDirectory temp = new();
         private readonly string socketPath;
 
-        private ServiceUnderTest(Action<IServiceCollection>? configure)
+        /// <summary>
+        /// An activated install has a provisioning file, the service activation and a platform that
+        /// accepts it; without them the licence check blocks new backups.
+        /// </summary>
+        private ServiceUnderTest(Action<IServiceCollection>? configure, bool activated)
         {
             socketPath = temp.Combine("ipc.sock");
             Environment.SetEnvironmentVariable(BackupServicePipeEndpoint.UnixSocketPathVariable, socketPath);
@@ -124,8 +155,20 @@ public sealed class ServiceHostTests
                 options.DataRoot = temp.Combine("data");
                 options.SecretKeyDirectory = temp.Combine("keys");
             });
+            if (activated)
+            {
+                builder.Services.AddSingleton<IProvisioningSettingsReader>(new ProvisionedSettings());
+                builder.Services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() =>
+                    new FakePlatform("""{"isValid":true,"message":"Geçerli.","subscriptionStatus":"Active"}""")));
+            }
+
             configure?.Invoke(builder.Services);
             Host = builder.Build();
+            if (activated)
+            {
+                Host.Services.GetRequiredService<IServiceActivationInfoStore>().Save(new ServiceActivationInfo(Guid.NewGuid(), "yonetici@ornek.test"));
+            }
+
             SourceDirectory = Directory.CreateDirectory(temp.Combine("kaynak")).FullName;
             File.WriteAllText(System.IO.Path.Combine(SourceDirectory, "rapor.txt"), "yedeklenecek içerik");
             TargetDirectory = temp.Combine("hedef");
@@ -137,9 +180,9 @@ public sealed class ServiceHostTests
 
         public string TargetDirectory { get; }
 
-        public static async Task<ServiceUnderTest> StartAsync(Action<IServiceCollection>? configure = null)
+        public static async Task<ServiceUnderTest> StartAsync(Action<IServiceCollection>? configure = null, bool activated = true)
         {
-            var service = new ServiceUnderTest(configure);
+            var service = new ServiceUnderTest(configure, activated);
             await service.Host.StartAsync();
             return service;
         }
@@ -184,6 +227,19 @@ public sealed class ServiceHostTests
             }
         }
 
+        /// <summary>Waits for the licence check to block new backups, then asks for a run of the one job.</summary>
+        public async Task<BackupServicePipeResponse> RunNowOnceBlockedAsync()
+        {
+            var access = Host.Services.GetRequiredService<ISubscriptionAccessStateStore>();
+            for (var attempt = 0; attempt < 300 && access.TryRead() is not { IsNewBackupBlocked: true }; attempt++)
+            {
+                await Task.Delay(100);
+            }
+
+            await SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.SetConfiguration, Configuration: Configuration()));
+            return await SendAsync(new BackupServicePipeRequest(BackupServicePipeCommand.RunNow, RunNow: new BackupServiceRunNowCommand("job-1", "test", false, false)));
+        }
+
         public async ValueTask DisposeAsync()
         {
             await Host.StopAsync();
@@ -192,16 +248,18 @@ public sealed class ServiceHostTests
         }
     }
 
-    private sealed class ProvisionedSettings : IProvisioningSettingsReader
+    /// <summary>A provisioning file naming the test platform and, with a port, an SMTP server on this machine.</summary>
+    private sealed class ProvisionedSettings(int smtpPort = 0) : IProvisioningSettingsReader
     {
         public ProvisioningGeneralSettings? TryReadGeneralSettings()
             => new("https://platform.test", "test-key", string.Empty, "FailOpen", 2, string.Empty, "yedekleme", "1.0.0");
 
-        public ProvisioningDiagnosticsResult Diagnose() => throw new NotSupportedException();
+        public ProvisioningDiagnosticsResult Diagnose() => new(true, "test", null, TryReadGeneralSettings(),
+            smtpPort > 0 ? new ProvisioningEmailSettings("127.0.0.1", smtpPort, false, string.Empty, string.Empty, "aktivasyon@ornek.test") : null, null);
     }
 
-    /// <summary>The platform API answering every validation with an expired, refused subscription.</summary>
-    private sealed class BlockingPlatform : HttpMessageHandler
+    /// <summary>The platform API answering every validation with the given JSON.</summary>
+    private sealed class FakePlatform(string answer) : HttpMessageHandler
     {
         public string? ApiKey { get; private set; }
 
@@ -215,29 +273,8 @@ public sealed class ServiceHostTests
             ApiKey = request.Headers.GetValues("X-Api-Key").Single();
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new StringContent("""{"isValid":false,"message":"Abonelik süresi doldu.","subscriptionStatus":"Expired"}""", Encoding.UTF8, "application/json"),
+                Content = new StringContent(answer, Encoding.UTF8, "application/json"),
             });
         }
-    }
-
-    private sealed class BlockingStorageProvider : IStorageProvider
-    {
-        public TaskCompletionSource UploadStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public IReadOnlyCollection<StorageProviderKind> SupportedKinds { get; } = [StorageProviderKind.LocalFileSystem];
-
-        public async Task UploadAsync(StorageTargetOptions target, string objectKey, string sourceFilePath, CancellationToken cancellationToken = default)
-        {
-            UploadStarted.TrySetResult();
-            await Task.Delay(Timeout.Infinite, cancellationToken);
-        }
-
-        public Task TestAsync(StorageTargetOptions target, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task DownloadAsync(StorageTargetOptions target, string objectKey, string destinationFilePath, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task DeleteAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        public Task<bool> ExistsAsync(StorageTargetOptions target, string objectKey, CancellationToken cancellationToken = default) => Task.FromResult(false);
     }
 }

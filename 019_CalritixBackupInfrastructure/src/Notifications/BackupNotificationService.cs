@@ -83,20 +83,30 @@ public sealed class CrashNotificationService : ICrashNotificationService
         this.emailSender = emailSender;
     }
 
+    /// <summary>
+    /// Never fails: the crash is already logged, and a failing report (settings unreachable, mail
+    /// refused) must not come back as another unobserved exception.
+    /// </summary>
     public async Task NotifyCrashAsync(string applicationName, Exception exception, CancellationToken cancellationToken = default)
     {
-        var email = (await configurationStore.LoadAsync(cancellationToken).ConfigureAwait(false)).Email;
-        if (!email.IsEnabled || !email.NotifyOnFailure || email.DefaultRecipients.Count == 0)
+        try
         {
-            return;
-        }
+            var email = (await configurationStore.LoadAsync(cancellationToken).ConfigureAwait(false)).Email;
+            if (!email.IsEnabled || !email.NotifyOnFailure || email.DefaultRecipients.Count == 0)
+            {
+                return;
+            }
 
-        await emailSender.SendAsync(email, new EmailMessage
+            await emailSender.SendAsync(email, new EmailMessage
+            {
+                Subject = $"{email.ProductDisplayName} - Beklenmeyen hata ({applicationName})",
+                Body = $"<html><body><h3>{WebUtility.HtmlEncode(applicationName)} beklenmeyen bir hatayla karşılaştı</h3><p>Makine: {WebUtility.HtmlEncode(Environment.MachineName)}<br/>Zaman: {DateTimeOffset.Now:dd.MM.yyyy HH:mm:ss}</p><pre>{WebUtility.HtmlEncode(exception.ToString())}</pre></body></html>",
+                IsBodyHtml = true,
+                Recipients = email.DefaultRecipients.ToList(),
+            }, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception)
         {
-            Subject = $"{email.ProductDisplayName} - Beklenmeyen hata ({applicationName})",
-            Body = $"<html><body><h3>{WebUtility.HtmlEncode(applicationName)} beklenmeyen bir hatayla karşılaştı</h3><p>Makine: {WebUtility.HtmlEncode(Environment.MachineName)}<br/>Zaman: {DateTimeOffset.Now:dd.MM.yyyy HH:mm:ss}</p><pre>{WebUtility.HtmlEncode(exception.ToString())}</pre></body></html>",
-            IsBodyHtml = true,
-            Recipients = email.DefaultRecipients.ToList(),
-        }, cancellationToken).ConfigureAwait(false);
+        }
     }
 }

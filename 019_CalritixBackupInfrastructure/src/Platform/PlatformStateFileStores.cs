@@ -44,3 +44,6 @@ public sealed class StorageUsageStateFileStore(string filePath)
 
 public sealed class ServiceActivationInfoFileStore(string filePath)
     : JsonStateFileStore<ServiceActivationInfo>(filePath), IServiceActivationInfoStore;
+
+public sealed class ActivationRuntimeStateFileStore(string filePath)
+    : JsonStateFileStore<ActivationRuntimeState>(filePath), IActivationRuntimeStateStore;
