@@ -1,23 +1,22 @@
 // Stand-in for dbup-mysql (DbUp's MySQL provider), which is not served here.
+using DbUp.Builder;
 using DbUp.Engine;
-using DbUp.Engine.Output;
-using DbUp.Engine.Transactions;
 using DbUp.Support;
 using MySqlConnector;
 
 namespace DbUp.MySql;
 
-/// <summary>Runs scripts against MySQL and logs the server's error details when a command fails.</summary>
+/// <summary>Runs the scripts of one upgrade against MySQL; a failing command is logged with the server's error before it is rethrown.</summary>
 public class MySqlScriptExecutor : ScriptExecutor
 {
-    public MySqlScriptExecutor(Func<IConnectionManager> connectionManagerFactory, Func<IUpgradeLog> log, string? schema,
-        Func<bool> variablesEnabled, IEnumerable<IScriptPreprocessor> scriptPreprocessors, Func<IJournal> journalFactory)
-        : base(connectionManagerFactory, new MySqlObjectParser(), log, schema, variablesEnabled, scriptPreprocessors, journalFactory)
+    public MySqlScriptExecutor(UpgradeConfiguration configuration)
+        : base(() => configuration.ConnectionManager, new MySqlObjectParser(), () => configuration.Log, null,
+            () => configuration.VariablesEnabled, configuration.ScriptPreprocessors, () => configuration.Journal)
     {
     }
 
     protected override string GetVerifySchemaSql(string schema)
-        => $"CREATE SCHEMA IF NOT EXISTS {QuoteSqlObjectName(schema)}";
+        => $"CREATE DATABASE IF NOT EXISTS {QuoteSqlObjectName(schema)}";
 
     protected override void ExecuteCommandsWithinExceptionHandler(int index, SqlScript script, Action executeCommand)
     {
@@ -27,9 +26,8 @@ public class MySqlScriptExecutor : ScriptExecutor
         }
         catch (MySqlException exception)
         {
-            Log().LogInformation("MySql exception has occurred in script: '{0}'", script.Name);
-            Log().LogError("Script block number: {0}; MySql error code: {1}; SQL state: {2}; Message: {3}",
-                index, exception.ErrorCode, exception.SqlState ?? string.Empty, exception.Message);
+            Log().LogError("{0}: command {1} refused by the MySQL server (error {2}, SQLSTATE {3}): {4}",
+                script.Name, index, exception.ErrorCode, exception.SqlState ?? "-", exception.Message);
             throw;
         }
     }

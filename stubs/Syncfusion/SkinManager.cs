@@ -1,5 +1,5 @@
 // Stand-in for Syncfusion WPF (SfSkinManager, Windows 11 theme settings, licensing), which is not available here.
-// The apps publish their own light/dark brushes, so choosing a theme here only records it; no theme styles are applied.
+// The apps publish their own light/dark brushes, so no theme styles or theme settings are applied here.
 using System.Windows;
 using System.Windows.Media;
 
@@ -12,9 +12,9 @@ namespace Syncfusion.SfSkinManager
 
     public class Theme
     {
-        public Theme(string themeName) => ThemeName = themeName;
-
-        public string ThemeName { get; }
+        public Theme(string themeName)
+        {
+        }
     }
 
     public static class SfSkinManager
@@ -22,19 +22,17 @@ namespace Syncfusion.SfSkinManager
         public static readonly DependencyProperty ThemeProperty = DependencyProperty.RegisterAttached(
             "Theme", typeof(Theme), typeof(SfSkinManager), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
-        private static readonly Dictionary<string, IThemeSetting> Settings = new(StringComparer.OrdinalIgnoreCase);
-
         public static Theme? ApplicationTheme { get; set; }
 
         public static bool ApplyStylesOnApplication { get; set; }
 
         public static bool ApplyThemeAsDefaultStyle { get; set; }
 
-        public static void RegisterThemeSettings(string themeName, IThemeSetting themeSetting) => Settings[themeName] = themeSetting;
+        public static void RegisterThemeSettings(string themeName, IThemeSetting themeSetting)
+        {
+        }
 
         public static void SetTheme(DependencyObject obj, Theme theme) => obj.SetValue(ThemeProperty, theme);
-
-        public static Theme? GetTheme(DependencyObject obj) => (Theme?)obj.GetValue(ThemeProperty);
     }
 }
 

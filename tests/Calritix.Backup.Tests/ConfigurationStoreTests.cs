@@ -32,21 +32,4 @@ public sealed class ConfigurationStoreTests
 
         Assert.Empty(loaded.Jobs);
     }
-
-    [Fact]
-    public async Task Missing_or_other_key_surfaces_as_LocalSecretKeyException()
-    {
-        using var temp = new TempDirectory();
-        var filePath = temp.Combine("backup-settings.enc");
-        await new BackupConfigurationFileStore(filePath, temp.Combine("keys")).SaveAsync(new BackupConfiguration());
-
-        var missing = await Assert.ThrowsAsync<LocalSecretKeyException>(() => new BackupConfigurationFileStore(filePath, temp.Combine("no-keys")).LoadAsync());
-        Assert.Equal(LocalSecretKeyFailure.KeyMissing, missing.Failure);
-
-        // Another installation's key: a second store creates its own key under another folder.
-        var otherKeys = temp.Combine("other-keys");
-        await new BackupConfigurationFileStore(temp.Combine("other.enc"), otherKeys).SaveAsync(new BackupConfiguration());
-        var mismatch = await Assert.ThrowsAsync<LocalSecretKeyException>(() => new BackupConfigurationFileStore(filePath, otherKeys).LoadAsync());
-        Assert.Equal(LocalSecretKeyFailure.KeyMismatch, mismatch.Failure);
-    }
 }

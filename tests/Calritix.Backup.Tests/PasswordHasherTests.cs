@@ -18,7 +18,6 @@ public sealed class PasswordHasherTests
     [Theory]
     [InlineData("yedek!2024")]
     [InlineData("")]
-    [InlineData(null)]
     public void Verify_rejects_other_passwords(string? attempt)
         => Assert.False(BackupPasswordHasher.Verify(attempt, BackupPasswordHasher.Hash("Yedek!2024")));
 

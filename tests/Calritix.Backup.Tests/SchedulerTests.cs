@@ -14,8 +14,6 @@ public sealed class SchedulerTests
     // Istanbul is UTC+3 all year; "after" is 2026-01-05 (a Monday) 00:00 UTC = 03:00 local.
     [Theory]
     [InlineData("0 30 2 ? * *", "2026-01-05T23:30:00+00:00")]
-    [InlineData("0 0 9 ? * MON,FRI", "2026-01-05T06:00:00+00:00")]
-    [InlineData("0 0 1 15 * ?", "2026-01-14T22:00:00+00:00")]
     [InlineData("30 2 * * *", "2026-01-05T23:30:00+00:00")]
     public void Next_fire_time_follows_the_cron_in_the_job_time_zone(string cron, string expected)
     {

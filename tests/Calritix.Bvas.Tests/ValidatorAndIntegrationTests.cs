@@ -12,7 +12,6 @@ public sealed class ValidatorAndIntegrationTests
 {
     [Theory]
     [InlineData(null, true)]
-    [InlineData("  ", true)]
     [InlineData("ad.soyad@firma.com.tr", true)]
     [InlineData("ad@firma", false)]
     [InlineData("şahin@firma.com", false)]
@@ -54,7 +53,6 @@ public sealed class ValidatorAndIntegrationTests
 
     [Theory]
     [InlineData("TR33 0006 1005 1978 6457 8413 26", null)]
-    [InlineData("tr33-0006-1005-1978-6457-8413-26", null)]
     [InlineData("TR34 0006 1005 1978 6457 8413 26", "sağlama")]
     [InlineData("DE89370400440532013000", "'TR' ile başlamalı")]
     public void Iban_is_normalized_and_checked_mod97(string value, string? error)

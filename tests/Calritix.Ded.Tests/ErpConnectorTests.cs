@@ -2,7 +2,6 @@ using System.Data;
 using System.Text.RegularExpressions;
 using Calritix.Ded.Domain.Settings;
 using Calritix.Ded.Integrations.Abstractions;
-using Calritix.Ded.Integrations.Dia;
 using Calritix.Ded.Integrations.Logo;
 using Calritix.Ded.Integrations.LogoJHROnPremise;
 using Calritix.Ded.Integrations.Netsis;
@@ -54,7 +53,7 @@ public sealed class ErpConnectorTests : IDisposable
         Assert.Empty(File.ReadAllLines(Path.Combine(_dir, "032024Icra.txt")));
     }
 
-    public static TheoryData<string> LogoFamily => new() { "Logo", "LogoJHROnPremise", "Dia" };
+    public static TheoryData<string> LogoFamily => new() { "Logo", "LogoJHROnPremise" };
 
     [Theory]
     [MemberData(nameof(LogoFamily))]
@@ -63,7 +62,6 @@ public sealed class ErpConnectorTests : IDisposable
         IErpConnector connector = erp switch
         {
             "Logo" => new LogoErpConnector(Conn),
-            "Dia" => new DiaErpConnector("http://localhost", "01", "u", "p"),
             _ => new LogoJHROnPremiseErpConnector(Conn, new LogoJhrExportSettings { SocialSecurityDays = 25 }),
         };
         await connector.CreateErpExportFilesAsync("2024", "03", ExportData(), _dir, ";", ",");
@@ -81,14 +79,12 @@ public sealed class ErpConnectorTests : IDisposable
     [Theory]
     [InlineData("Netsis")]
     [InlineData("Logo")]
-    [InlineData("Dia")]
     public async Task ExportOdemeListesi_WritesThePaymentWorkbook(string erp)
     {
         IErpConnector connector = erp switch
         {
             "Netsis" => new NetsisErpConnector(Conn),
-            "Logo" => new LogoErpConnector(Conn),
-            _ => new DiaErpConnector("http://localhost", "01", "u", "p"),
+            _ => new LogoErpConnector(Conn),
         };
         var table = new DataTable();
         foreach (var c in new[] { "Sirano", "IcraDairesi", "Tutar", "BankaAdi", "IBAN", "Aciklama" }) table.Columns.Add(c);

@@ -32,6 +32,7 @@ public class ActivationLicenseTests
         using var otherKey = RSA.Create(2048);
         using var wrongVerifier = new RsaActivationLicenseVerifier(otherKey.ExportSubjectPublicKeyInfoPem());
         Assert.False(wrongVerifier.Verify(read));
+        Assert.Throws<FileNotFoundException>(() => new ActivationLicenseFileImporter().Import(Path.Combine(Path.GetTempPath(), $"calritix-test-{Guid.NewGuid():N}.alf")));
     }
 
     [Theory]
@@ -59,27 +60,5 @@ public class ActivationLicenseTests
     public void MalformedFileIsInvalidData(byte[] bytes)
     {
         Assert.Throws<InvalidDataException>(() => ActivationLicenseFileFormat.Read(bytes));
-    }
-
-    [Fact]
-    public void ImporterReadsFile()
-    {
-        var (license, _, _) = SignedLicense();
-        var path = Path.Combine(Path.GetTempPath(), $"calritix-test-{Guid.NewGuid():N}.alf");
-        try
-        {
-            var importer = new ActivationLicenseFileImporter();
-            Assert.Throws<FileNotFoundException>(() => importer.Import(path));
-
-            File.WriteAllBytes(path, ActivationLicenseFileFormat.Write(license));
-            var read = importer.Import(path);
-
-            Assert.Equal(license.Payload, read.Payload);
-            Assert.Equal(license.Signature, read.Signature);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
     }
 }

@@ -18,7 +18,7 @@ public sealed class Db2DatabaseBackupProvider : DatabaseBackupProviderBase
         var names = new List<string>();
         foreach (var database in source.Connection.DatabaseNames)
         {
-            await RunScriptAsync(source, Path.GetTempPath(), $"CONNECT TO {database} USER {source.Connection.UserName} USING {Quote(source.Connection.Password)};\nCONNECT RESET;\n", ConnectTimeoutSeconds(source) * 2, cancellationToken).ConfigureAwait(false);
+            await RunScriptAsync(Path.GetTempPath(), $"CONNECT TO {database} USER {source.Connection.UserName} USING {Quote(source.Connection.Password)};\nCONNECT RESET;\n", ConnectTimeoutSeconds(source) * 2, cancellationToken).ConfigureAwait(false);
             names.Add(database);
         }
 
@@ -31,7 +31,6 @@ public sealed class Db2DatabaseBackupProvider : DatabaseBackupProviderBase
         Directory.CreateDirectory(workingDirectory);
         var startedUtc = DateTime.UtcNow.AddSeconds(-1);
         await RunScriptAsync(
-            source,
             workingDirectory,
             $"BACKUP DATABASE {databaseName} USER {source.Connection.UserName} USING {Quote(source.Connection.Password)} ONLINE TO \"{folder}\" COMPRESS WITHOUT PROMPTING;\n",
             source.BackupCommandTimeoutSeconds,
@@ -49,7 +48,7 @@ public sealed class Db2DatabaseBackupProvider : DatabaseBackupProviderBase
     /// <summary>The CLP takes a password with special characters in single quotes.</summary>
     private static string Quote(string password) => "'" + password.Replace("'", "''") + "'";
 
-    private static async Task RunScriptAsync(DatabaseSourceOptions source, string directory, string script, int timeoutSeconds, CancellationToken cancellationToken)
+    private static async Task RunScriptAsync(string directory, string script, int timeoutSeconds, CancellationToken cancellationToken)
     {
         var scriptFile = DatabaseToolProcess.WriteSecretFile(directory, ".db2", script);
         try
