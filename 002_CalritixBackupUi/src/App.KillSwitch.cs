@@ -12,6 +12,9 @@ namespace Calritix.Backup.Ui;
 
 public partial class App
 {
+    /// <summary>Product code the activation form and the kill-switch check use when the provisioning file names none, as the service does.</summary>
+    private const string DefaultProductCode = "yedekleme";
+
     /// <summary>
     /// Asks the platform whether this installation may keep running. The tenant comes from the
     /// verified licence (or the stored service activation info), the machine from its fingerprint.
@@ -40,8 +43,7 @@ public partial class App
         var fingerprintProvider = services.GetRequiredService<IMachineFingerprintProvider>();
         var fingerprint = await Task.Run(fingerprintProvider.GetFingerprint).ConfigureAwait(true);
         var request = new PlatformValidationRequest(
-            // Same product code fallback as the activation form and the service.
-            string.IsNullOrWhiteSpace(provisioningGeneral.ProductCode) ? "yedekleme" : provisioningGeneral.ProductCode,
+            string.IsNullOrWhiteSpace(provisioningGeneral.ProductCode) ? DefaultProductCode : provisioningGeneral.ProductCode,
             tenantId.Value,
             fingerprint,
             persisted?.ActivatedUserEmail ?? serviceInfo?.ActivatedUserEmail,

@@ -30,10 +30,7 @@ public sealed class KillSwitchEnforcer
         {
             result = await validationClient.ValidateAsync(request, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is HttpRequestException
-            or TaskCanceledException
-            or System.Net.Sockets.SocketException
-            or InvalidOperationException)
+        catch (Exception ex) when (IsConnectivityFailure(ex))
         {
             // Only these four exception types count as connectivity failures; any other exception
             // propagates and leaves the counter unchanged. A cancelled token usually surfaces as
@@ -48,6 +45,12 @@ public sealed class KillSwitchEnforcer
             ? KillSwitchDecision.Allow("Sunucu doğruladı.", result.SubscriptionStatus, result.SubscriptionEndDate, result.RenewalReminderLeadDays, result.IsMaintenanceModeActive, result.ScheduledMaintenanceAtUtc, result.IsStorageMigrationActive, result.ScheduledStorageMigrationAtUtc, result.EncryptedStorageCredentials, result.SubscriptionPausedByPlatform, result.SubscriptionPauseReason, result.IsPlatformMaintenanceActive, result.ScheduledPlatformMaintenanceAtUtc, result.PlatformMaintenanceMessage, result.TenantMachineId, result.SubscriptionId)
             : KillSwitchDecision.Block(result.Message ?? "Sunucu lisansı geçersiz olarak işaretledi.", result.SubscriptionStatus, result.SubscriptionEndDate, result.RenewalReminderLeadDays, result.IsMaintenanceModeActive, result.ScheduledMaintenanceAtUtc, result.IsStorageMigrationActive, result.ScheduledStorageMigrationAtUtc, result.EncryptedStorageCredentials, result.SubscriptionPausedByPlatform, result.SubscriptionPauseReason, result.IsPlatformMaintenanceActive, result.ScheduledPlatformMaintenanceAtUtc, result.PlatformMaintenanceMessage, result.TenantMachineId, result.SubscriptionId);
     }
+
+    /// <summary>The exceptions a validation call ends with when the platform could not be reached.</summary>
+    public static bool IsConnectivityFailure(Exception exception) => exception is HttpRequestException
+        or TaskCanceledException
+        or System.Net.Sockets.SocketException
+        or InvalidOperationException;
 
     private KillSwitchDecision HandleConnectivityFailure()
     {

@@ -364,8 +364,7 @@ public partial class App : Application
             return new KillSwitchCheckResult(false, "Unknown", null);
         }
 
-        // Same product code fallback as the activation form registered in DependencyInjection.
-        var productCode = string.IsNullOrWhiteSpace(provisioningGeneral?.ProductCode) ? "bvas" : provisioningGeneral.ProductCode;
+        var productCode = string.IsNullOrWhiteSpace(provisioningGeneral?.ProductCode) ? BvsaProvisioningSettingsReader.DefaultProductCode : provisioningGeneral.ProductCode;
 
         var persisted = runtimeStateStore.TryRead();
         var serviceActivationInfo = Host.Services.GetRequiredService<IServiceActivationInfoStore>().TryRead();

@@ -163,7 +163,7 @@ public static class DependencyInjection
         services.AddActivationRequestUi(
             new Calritix.Platform.Activation.Ui.ActivationRequestFormOptions(
                 ProductCode: string.IsNullOrWhiteSpace(provisioningGeneral?.ProductCode)
-                    ? "bvas"
+                    ? Activation.BvsaProvisioningSettingsReader.DefaultProductCode
                     : provisioningGeneral!.ProductCode!,
                 ProductDisplayName: "Calritix BVAS",
                 LogoImageSource: Activation.BvsaAppIcon.TryLoad()));

@@ -16,6 +16,9 @@ namespace Calritix.Bvas.Ui.Activation;
 /// </summary>
 public sealed class BvsaProvisioningSettingsReader
 {
+	/// <summary>Product code the application uses when the provisioning file names none.</summary>
+	public const string DefaultProductCode = "bvas";
+
 	private static readonly byte[] MasterKey = Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=");
 	private static readonly byte[] MagicBytes = Encoding.ASCII.GetBytes("APV1");
 	private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };

@@ -318,7 +318,7 @@ public partial class LoginViewModel : ObservableObject
         var productCode = _provisioningReader.TryReadGeneralSettings()?.ProductCode;
         var activation = _serviceActivationInfoStore.TryRead();
         var request = new PlatformValidationRequest(
-            string.IsNullOrWhiteSpace(productCode) ? "bvas" : productCode,
+            string.IsNullOrWhiteSpace(productCode) ? Bvas.Ui.Activation.BvsaProvisioningSettingsReader.DefaultProductCode : productCode,
             _tenantIdProvider.TryGetCurrentTenantId() ?? Guid.Empty,
             _fingerprintProvider.GetFingerprint(),
             activation?.ActivatedUserEmail,
@@ -328,7 +328,7 @@ public partial class LoginViewModel : ObservableObject
             var result = await _validationClient.ValidateAsync(request);
             return result.IsValid ? null : result.Message ?? "Sunucu lisansı geçersiz olarak işaretledi.";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException or InvalidOperationException)
+        catch (Exception ex) when (KillSwitchEnforcer.IsConnectivityFailure(ex))
         {
             return null;
         }
