@@ -1306,18 +1306,19 @@ public sealed class KestakipDataService
         return id.Value;
     }
 
-    public Task SoftDeleteAsync(string tableName, int id)
+    public async Task SoftDeleteAsync(string tableName, int id)
     {
         // The table name is bracket-quoted with ] doubled, then single quotes are doubled again
         // for the N'' literal inside col_length.
         var quotedName = "[" + (tableName ?? string.Empty).Replace("]", "]]") + "]";
         var literalName = quotedName.Replace("'", "''");
-        return ExecuteAsync($"""
-            if col_length(N'dbo.{literalName}', N'IsDelete') is not null
-                update dbo.{quotedName} set IsDelete = 1 where ID = @id;
-            else
-                delete from dbo.{quotedName} where ID = @id;
-            """,
+        // SQL Server compiles a whole batch first and stops at a missing IsDelete column, so the
+        // column test runs as its own query and only the statement it chooses is sent.
+        var hasIsDelete = await ExecuteScalarIntAsync(
+            $"select case when col_length(N'dbo.{literalName}', N'IsDelete') is not null then 1 else 0 end") == 1;
+        await ExecuteAsync(hasIsDelete
+                ? $"update dbo.{quotedName} set IsDelete = 1 where ID = @id;"
+                : $"delete from dbo.{quotedName} where ID = @id;",
             new Dictionary<string, object?> { ["@id"] = id });
     }
 
