@@ -1,6 +1,10 @@
 // Stand-in for Syncfusion XlsIO (part of Syncfusion WPF), which is not available here.
-// The XlsIO-shaped API hands every call on to ClosedXML.
+// The XlsIO-shaped API hands every call on to ClosedXML; an Excel 97-2003 (.xls) file is read
+// through ExcelDataReader and its sheets' values copied into a ClosedXML workbook.
+using System.IO;
+using System.Text;
 using ClosedXML.Excel;
+using ExcelDataReader;
 using DrawingColor = System.Drawing.Color;
 
 namespace Syncfusion.XlsIO;
@@ -126,7 +130,30 @@ internal sealed class ExcelApplication : IApplication, IWorkbooks
         return Add(workbook);
     }
 
-    public IWorkbook Open(string fileName) => Add(new XLWorkbook(fileName));
+    // ExcelDataReader needs the legacy code pages of .xls files.
+    static ExcelApplication() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    public IWorkbook Open(string fileName) =>
+        Add(string.Equals(Path.GetExtension(fileName), ".xls", StringComparison.OrdinalIgnoreCase)
+            ? ReadLegacyWorkbook(fileName)
+            : new XLWorkbook(fileName));
+
+    private static XLWorkbook ReadLegacyWorkbook(string fileName)
+    {
+        using var stream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var reader = ExcelReaderFactory.CreateBinaryReader(stream);
+        var workbook = new XLWorkbook();
+        do
+        {
+            var sheet = workbook.AddWorksheet(reader.Name);
+            for (var row = 1; reader.Read(); row++)
+            {
+                for (var column = 0; column < reader.FieldCount; column++)
+                    sheet.Cell(row, column + 1).Value = XLCellValue.FromObject(reader.GetValue(column));
+            }
+        } while (reader.NextResult());
+        return workbook;
+    }
 
     internal ExcelWorkbook Add(XLWorkbook workbook)
     {
