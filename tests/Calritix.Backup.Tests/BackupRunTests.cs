@@ -224,6 +224,26 @@ public sealed class BackupRunTests
         Assert.Empty(history.TargetResults);
     }
 
+    [Fact]
+    public async Task Target_using_the_general_transfer_settings_uploads_with_their_current_values()
+    {
+        var blocking = new BlockingStorageProvider();
+        using var harness = new BackupEngineHarness(after: services => services.AddSingleton<IStorageProvider>(blocking));
+        harness.WriteSource("a.txt", "veri");
+        var jobId = await harness.CreateJobAsync();
+        var store = harness.Get<IBackupConfigurationStore>();
+        var configuration = await store.LoadAsync();
+        configuration.StorageTargetDefaults.Transfer = new TransferOptions { MultipartSizeMegabytes = 64, RetryCount = 9 };
+        await store.SaveAsync(configuration);
+
+        var started = await harness.Orchestrator.RunNowAsync(new BackupServiceRunNowCommand(jobId, "test", false, false));
+        var transfer = (await blocking.UploadStarted.Task.WaitAsync(TimeSpan.FromSeconds(30))).Transfer;
+        await harness.Orchestrator.CancelAsync(new BackupServiceCancelCommand(started.RunId!, "test"));
+        await harness.Orchestrator.WaitForRunAsync(started.RunId!);
+
+        Assert.Equal((64, 9), (transfer.MultipartSizeMegabytes, transfer.RetryCount));
+    }
+
     private sealed class ManualTimeProvider(DateTimeOffset now) : TimeProvider
     {
         public DateTimeOffset Now { get; set; } = now;
@@ -232,16 +252,16 @@ public sealed class BackupRunTests
     }
 }
 
-/// <summary>A storage target whose upload waits until the run is cancelled.</summary>
+/// <summary>A storage target whose upload hands on the target it was given and waits until the run is cancelled.</summary>
 internal sealed class BlockingStorageProvider : IStorageProvider
 {
-    public TaskCompletionSource UploadStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public TaskCompletionSource<StorageTargetOptions> UploadStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public IReadOnlyCollection<StorageProviderKind> SupportedKinds { get; } = [StorageProviderKind.LocalFileSystem];
 
     public async Task UploadAsync(StorageTargetOptions target, string objectKey, string sourceFilePath, CancellationToken cancellationToken = default)
     {
-        UploadStarted.TrySetResult();
+        UploadStarted.TrySetResult(target);
         await Task.Delay(Timeout.Infinite, cancellationToken);
     }
 

@@ -1,6 +1,9 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.ServiceProcess;
+using Calritix.Platform.Common.Paths;
 
 namespace Calritix.Backup.Ui.Backup;
 
@@ -75,8 +78,26 @@ public static class BackupServiceInstaller
 
         RunSc($"description \"{ServiceName}\" \"Chrono Backup veritabanı ve dosya yedekleme servisi\"");
         RunSc($"failure \"{ServiceName}\" reset= 86400 actions= restart/60000/restart/60000/restart/60000");
+        GrantUsersModifyOnDataRoot();
         StartIfInstalledNoElevation();
         return 0;
+    }
+
+    /// <summary>
+    /// Gives the built-in Users group modify rights on the data root, inherited by its files and
+    /// folders, so the UI can rewrite the files it shares with the service (history, activation).
+    /// </summary>
+    private static void GrantUsersModifyOnDataRoot()
+    {
+        var dataRoot = Directory.CreateDirectory(CalritixAppPaths.GetServicePersistentDataRoot("Backup"));
+        var security = dataRoot.GetAccessControl();
+        security.AddAccessRule(new FileSystemAccessRule(
+            new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+            FileSystemRights.Modify,
+            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+            PropagationFlags.None,
+            AccessControlType.Allow));
+        dataRoot.SetAccessControl(security);
     }
 
     /// <summary>Stops and deletes the service; a service that is not installed counts as removed.</summary>

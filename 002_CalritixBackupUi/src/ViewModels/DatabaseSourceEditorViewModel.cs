@@ -329,7 +329,10 @@ public sealed class DatabaseSourceEditorViewModel : ValidatableViewModelBase
         _ = int.TryParse(Port, out var parsedPort);
         _ = int.TryParse(BackupCommandTimeoutSeconds, out var parsedTimeout);
 
-        var database = DatabaseItems.Where(item => item.IsSelected).Select(item => item.Name).ToList();
+        // A single-database engine's name is the one typed in; the multi-select engines send the ticked items.
+        List<string> database = IsMultiSelectProvider
+            ? DatabaseItems.Where(item => item.IsSelected).Select(item => item.Name).ToList()
+            : [SingleDatabaseNameInput.Trim()];
 
         return new SaveDatabaseSourceRequest(
             Id,

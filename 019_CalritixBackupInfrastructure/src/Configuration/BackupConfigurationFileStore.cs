@@ -40,14 +40,23 @@ public sealed class BackupConfigurationFileStore : IBackupConfigurationStore
             var plainBytes = keyDirectory is null
                 ? LocalSecretProtector.Unprotect(Purpose, protectedBytes)
                 : LocalSecretProtector.Unprotect(Purpose, protectedBytes, keyDirectory);
+            BackupConfiguration configuration;
             try
             {
-                return JsonSerializer.Deserialize<BackupConfiguration>(plainBytes, JsonFile.Options) ?? new BackupConfiguration();
+                configuration = JsonSerializer.Deserialize<BackupConfiguration>(plainBytes, JsonFile.Options) ?? new BackupConfiguration();
             }
             catch (JsonException exception)
             {
                 throw new LocalSecretKeyException(LocalSecretKeyFailure.DataCorrupted, "Kayıtlı ayarlar çözüldü ama okunamadı (geçersiz içerik).", exception);
             }
+
+            // A target that uses the general transfer settings gets their current values.
+            foreach (var target in configuration.StorageTargets.Where(target => target.UseGeneralTransferSettings))
+            {
+                target.Transfer = configuration.StorageTargetDefaults.GetTransferDefaults(target.Provider);
+            }
+
+            return configuration;
         }
         finally
         {
