@@ -8,19 +8,24 @@ public sealed partial class KillSwitchBackgroundCheckService
     /// <summary>Product code the applications fall back to when the provisioning file names none.</summary>
     private const string DefaultProductCode = "yedekleme";
 
+    /// <summary>The service's own block while the provisioning file or the service activation is missing.</summary>
+    private const string NotActivatedReason = "Servis etkinleştirilmemiş.";
+
     /// <summary>
     /// Asks the platform (through the enforcer and its policy) whether this installation may go on,
     /// then keeps the service's platform states, the "Platform Depolama" target and the storage usage
     /// in step with the answer. Without the provisioning file or the service activation new backups
-    /// are blocked at once, with no platform call. Without an answer only a block is written: a
-    /// tolerated connection failure never lifts a block the platform set. The failure streak is
-    /// saved after each check. The cloud recovery gate hears about the platform storage after every
-    /// check, also a failed one.
+    /// are blocked at once, with no platform call, the cloud recovery gate is left unresolved and
+    /// false is returned. Without an answer only a block is written: a tolerated connection failure
+    /// never lifts a block the platform set, only the service's own "not activated" block. The
+    /// failure streak is saved after each check. The cloud recovery gate hears about the platform
+    /// storage after every check, also a failed one.
     /// </summary>
-    private async Task RunCheckAsync(CancellationToken cancellationToken)
+    private async Task<bool> RunCheckAsync(CancellationToken cancellationToken)
     {
         ActivationLicenseClaims? storageClaims = null;
         string? clientApiKey = null;
+        var activated = true;
         try
         {
             var general = this.provisioningSettingsReader.TryReadGeneralSettings();
@@ -28,10 +33,18 @@ public sealed partial class KillSwitchBackgroundCheckService
             if (general is null || activation is null)
             {
                 // Nothing to ask the platform about: an install that was never activated makes no new backups.
-                this.logger.LogWarning("Kill-switch: provisioning dosyası veya servis aktivasyonu yok; yeni yedeklemeler engellendi.");
-                this.subscriptionAccessStateStore.Save(new SubscriptionAccessState(true, "Servis etkinleştirilmemiş."));
-                return;
+                activated = false;
+                if (!this.activationMissingReported)
+                {
+                    this.activationMissingReported = true;
+                    this.logger.LogWarning("Kill-switch: provisioning dosyası veya servis aktivasyonu yok; yeni yedeklemeler engellendi.");
+                    this.subscriptionAccessStateStore.Save(new SubscriptionAccessState(true, NotActivatedReason));
+                }
+
+                return false;
             }
+
+            this.activationMissingReported = false;
 
             var productCode = string.IsNullOrWhiteSpace(general.ProductCode) ? DefaultProductCode : general.ProductCode;
             var fingerprint = this.fingerprintProvider.GetFingerprint();
@@ -59,7 +72,8 @@ public sealed partial class KillSwitchBackgroundCheckService
                 this.platformMaintenanceStateStore.Save(new PlatformMaintenanceState(decision.IsPlatformMaintenanceActive, decision.ScheduledPlatformMaintenanceAtUtc, decision.PlatformMaintenanceMessage));
             }
 
-            if (platformAnswered || !decision.ShouldContinue)
+            var notActivatedBlock = this.subscriptionAccessStateStore.TryRead() is { IsNewBackupBlocked: true, Reason: NotActivatedReason };
+            if (platformAnswered || !decision.ShouldContinue || notActivatedBlock)
             {
                 var expired = string.Equals(decision.SubscriptionStatus, "Expired", StringComparison.OrdinalIgnoreCase);
                 var blocked = !decision.ShouldContinue || expired;
@@ -73,7 +87,7 @@ public sealed partial class KillSwitchBackgroundCheckService
 
             if (!platformAnswered || string.IsNullOrWhiteSpace(general.PlatformApiKey))
             {
-                return;
+                return true;
             }
 
             await this.storageTargetReconciler.ReconcileAsync(decision.EncryptedStorageCredentials, general.PlatformApiKey, activation.TenantId, cancellationToken).ConfigureAwait(false);
@@ -107,11 +121,13 @@ public sealed partial class KillSwitchBackgroundCheckService
         }
         finally
         {
-            if (!cancellationToken.IsCancellationRequested)
+            if (activated && !cancellationToken.IsCancellationRequested)
             {
                 await this.cloudRecoveryGate.UsePlatformStorageAsync(storageClaims, clientApiKey, cancellationToken).ConfigureAwait(false);
             }
         }
+
+        return true;
     }
 
     private async Task RefreshStorageUsageAsync(Guid subscriptionId, string fingerprint, CancellationToken cancellationToken)

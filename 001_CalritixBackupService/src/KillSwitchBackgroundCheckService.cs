@@ -16,6 +16,9 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
     /// </summary>
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);
 
+    /// <summary>How often an install that is not activated yet looks for its activation.</summary>
+    private static readonly TimeSpan ActivationPollInterval = TimeSpan.FromSeconds(5);
+
     private readonly IServiceActivationInfoStore serviceActivationInfoStore;
     private readonly IProvisioningSettingsReader provisioningSettingsReader;
     private readonly KillSwitchEnforcer killSwitchEnforcer;
@@ -30,6 +33,7 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
     private readonly IPlatformStorageUsageClient storageUsageClient;
     private readonly IStorageUsageStateStore storageUsageStateStore;
     private readonly ILogger<KillSwitchBackgroundCheckService> logger;
+    private bool activationMissingReported;
 
     public KillSwitchBackgroundCheckService(
         IServiceActivationInfoStore serviceActivationInfoStore,
@@ -65,13 +69,17 @@ public sealed partial class KillSwitchBackgroundCheckService : BackgroundService
 
     /// <summary>
     /// The first check runs before the timer exists, so a shutdown or licence problem is caught at
-    /// startup. If RunCheckAsync throws, the exception leaves ExecuteAsync and no further hourly
-    /// checks run.
+    /// startup. Until the provisioning file and the service activation are both there it looks
+    /// again every few seconds, so an activation made while the service runs takes effect at once.
+    /// If RunCheckAsync throws, the exception leaves ExecuteAsync and no further hourly checks run.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // Run one check right away instead of waiting for the first hourly tick.
-        await RunCheckAsync(stoppingToken).ConfigureAwait(false);
+        while (!await RunCheckAsync(stoppingToken).ConfigureAwait(false))
+        {
+            await Task.Delay(ActivationPollInterval, stoppingToken).ConfigureAwait(false);
+        }
 
         // PeriodicTimer does not queue missed ticks. If a check takes longer than an hour, the
         // next tick fires once rather than several times.

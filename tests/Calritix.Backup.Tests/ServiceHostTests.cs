@@ -102,7 +102,7 @@ public sealed class ServiceHostTests
     }
 
     [Fact]
-    public async Task Run_now_is_refused_while_the_service_is_not_activated()
+    public async Task Run_now_is_refused_while_the_service_is_not_activated_and_accepted_soon_after_activation()
     {
         await using var service = await ServiceUnderTest.StartAsync(activated: false);
 
@@ -110,6 +110,9 @@ public sealed class ServiceHostTests
 
         Assert.False(run.CommandResult.Accepted);
         Assert.Contains("Servis etkinleştirilmemiş.", run.CommandResult.Message);
+        service.Host.Services.GetRequiredService<IServiceActivationInfoStore>().Save(new ServiceActivationInfo(Guid.NewGuid(), "yonetici@ornek.test"));
+        await service.WaitForAsync(new BackupServicePipeRequest(BackupServicePipeCommand.RunNow, RunNow: new BackupServiceRunNowCommand("job-1", "test", false, false)),
+            response => response.CommandResult.Accepted);
     }
 
     [Fact]
@@ -143,8 +146,8 @@ public sealed class ServiceHostTests
         private readonly string socketPath;
 
         /// <summary>
-        /// An activated install has a provisioning file, the service activation and a platform that
-        /// accepts it; without them the licence check blocks new backups.
+        /// The install has a provisioning file and a platform that accepts it; an activated one also
+        /// has the service activation, without which the licence check blocks new backups.
         /// </summary>
         private ServiceUnderTest(Action<IServiceCollection>? configure, bool activated)
         {
@@ -155,13 +158,9 @@ public sealed class ServiceHostTests
                 options.DataRoot = temp.Combine("data");
                 options.SecretKeyDirectory = temp.Combine("keys");
             });
-            if (activated)
-            {
-                builder.Services.AddSingleton<IProvisioningSettingsReader>(new ProvisionedSettings());
-                builder.Services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() =>
-                    new FakePlatform("""{"isValid":true,"message":"Geçerli.","subscriptionStatus":"Active"}""")));
-            }
-
+            builder.Services.AddSingleton<IProvisioningSettingsReader>(new ProvisionedSettings());
+            builder.Services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() =>
+                new FakePlatform("""{"isValid":true,"message":"Geçerli.","subscriptionStatus":"Active"}""")));
             configure?.Invoke(builder.Services);
             Host = builder.Build();
             if (activated)
