@@ -54,18 +54,21 @@ public static class ManualErpExcelParser
         // spreadsheet's own numbering.
         for (var row = 2; row <= lastRow; row++)
         {
-            var values = new object[headers.Count];
+            // A row that only held blank cells is dropped without an error before any conversion.
+            // Emptiness is judged on displayed text, so a cell showing only spaces still counts
+            // as blank.
             var empty = true;
+            for (var col = 0; col < headers.Count && empty; col++)
+                empty = string.IsNullOrWhiteSpace(sheet.Range[row, col + 1].Text);
+            if (empty) continue;
+
+            var values = new object[headers.Count];
             var skipRow = false;
 
             for (var col = 0; col < headers.Count; col++)
             {
                 var cell = sheet.Range[row, col + 1];
                 var header = headers[col];
-
-                // Emptiness is judged on displayed text, so a cell showing only spaces still
-                // counts as blank.
-                if (!string.IsNullOrWhiteSpace(cell.Text)) empty = false;
 
                 if (DecimalHeaders.Contains(header))
                 {
@@ -94,9 +97,8 @@ public static class ManualErpExcelParser
                 else values[col] = cell.Text?.Trim() ?? string.Empty;
             }
 
-            // A row that only held blank cells is dropped without an error; a row that failed
-            // conversion was already reported and is left out of the table.
-            if (!empty && !skipRow) table.Rows.Add(values);
+            // A row that failed conversion was already reported and is left out of the table.
+            if (!skipRow) table.Rows.Add(values);
         }
 
         return new ManualErpParseResult(table, errors, null);

@@ -61,12 +61,12 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
     }
 
     /// <summary>
-    /// Seçili e-Defter mali yılı için içe aktarma sihirbazını açar; aktarma tamamlanırsa listeyi yeniler.
+    /// Seçili e-Defter veya manuel mali yıl için içe aktarma sihirbazını açar; aktarma tamamlanırsa listeyi yeniler.
     /// Diğer durumlarda hiçbir şey yapmaz.
     /// </summary>
     public override async Task ImportEDefterAsync()
     {
-        if (SelectedItem is null || SelectedItem.ErpType != ErpType.EDefter)
+        if (SelectedItem is null || !IsEnteredByHand(SelectedItem))
         {
             return;
         }
@@ -85,7 +85,7 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
     /// </summary>
     public override async Task ShowEDefterHistoryAsync()
     {
-        if (SelectedItem is null || SelectedItem.ErpType != ErpType.EDefter)
+        if (SelectedItem is null || !IsEnteredByHand(SelectedItem))
         {
             return;
         }
@@ -191,9 +191,14 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
         {
             MakeActiveFiscalYearCommand.NotifyCanExecuteChanged();
             var value = SelectedItem;
-            // Import is enabled only for e-Defter rows. The same check is repeated inside the
-            // import methods, so they do nothing for other rows.
-            CanImportEDefter = value is not null && value.ErpType == ErpType.EDefter;
+            // Import is enabled only for rows whose data are entered by hand (e-Defter or manual
+            // mode). The same check is repeated inside the import methods, so they do nothing for
+            // other rows.
+            CanImportEDefter = value is not null && IsEnteredByHand(value);
         }
     }
+
+    // The rule of ErpConnectorFactory.IsManual: such years are read from the imported data.
+    private static bool IsEnteredByHand(FiscalYearErpSetting setting) =>
+        setting.ErpConnectionMode == ErpConnectionMode.Manual || setting.ErpType == ErpType.EDefter;
 }
