@@ -640,6 +640,19 @@ RefreshDocFilter();
                 Calritix.Platform.MessageBox.Ui.AppMessageBox.Show("Evrak silinemedi:\n\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+
+            // Deleting a payment receipt lowers the case's OdenenTutar in the database (trigger);
+            // the field shows the stored amount so that Save does not write the old one back.
+            try
+            {
+                var data = await _dataService.GetDeductionCaseAsync(_icraDosyaId);
+                if (data.Rows.Count > 0) PaidAmountTextBox.Value = ToDouble(data.Rows[0]["OdenenTutar"]);
+                UpdateTotals();
+            }
+            catch (Exception ex)
+            {
+                Calritix.Platform.MessageBox.Ui.AppMessageBox.Show("Dosya bilgileri yüklenirken hata:\n\n" + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         // The row is removed locally only after the server delete has succeeded.
         _docTable.Rows.Remove(drv.Row);
