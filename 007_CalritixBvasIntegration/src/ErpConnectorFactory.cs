@@ -45,6 +45,6 @@ public sealed class ErpConnectorFactory : IErpConnectorFactory
         return _sqlConnectorFactory?.Invoke(setting) ?? new SqlErpConnector(setting);
     }
 
-    internal static bool IsManual(FiscalYearErpSetting setting) =>
+    public static bool IsManual(FiscalYearErpSetting setting) =>
         setting.ErpConnectionMode == ErpConnectionMode.Manual || setting.ErpType == ErpType.EDefter;
 }

@@ -5,6 +5,7 @@ using Calritix.Bvas.Core.Interfaces.Companies;
 using Calritix.Bvas.Core.Interfaces.Persistence;
 using Calritix.Bvas.Core.Interfaces.Settings;
 using Calritix.Bvas.Core.Settings;
+using Calritix.Bvas.Integration;
 using Calritix.Bvas.Ui.Common;
 using Calritix.Bvas.Ui.Dialogs;
 using Calritix.Bvas.Ui.Services;
@@ -66,7 +67,7 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
     /// </summary>
     public override async Task ImportEDefterAsync()
     {
-        if (SelectedItem is null || !IsEnteredByHand(SelectedItem))
+        if (SelectedItem is null || !ErpConnectorFactory.IsManual(SelectedItem))
         {
             return;
         }
@@ -85,7 +86,7 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
     /// </summary>
     public override async Task ShowEDefterHistoryAsync()
     {
-        if (SelectedItem is null || !IsEnteredByHand(SelectedItem))
+        if (SelectedItem is null || !ErpConnectorFactory.IsManual(SelectedItem))
         {
             return;
         }
@@ -194,11 +195,7 @@ public partial class FiscalYearsViewModel : CrudViewModel<FiscalYearErpSetting>
             // Import is enabled only for rows whose data are entered by hand (e-Defter or manual
             // mode). The same check is repeated inside the import methods, so they do nothing for
             // other rows.
-            CanImportEDefter = value is not null && IsEnteredByHand(value);
+            CanImportEDefter = value is not null && ErpConnectorFactory.IsManual(value);
         }
     }
-
-    // The rule of ErpConnectorFactory.IsManual: such years are read from the imported data.
-    private static bool IsEnteredByHand(FiscalYearErpSetting setting) =>
-        setting.ErpConnectionMode == ErpConnectionMode.Manual || setting.ErpType == ErpType.EDefter;
 }
