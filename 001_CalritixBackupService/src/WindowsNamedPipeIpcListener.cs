@@ -7,14 +7,13 @@ namespace Calritix.Backup.Service;
 
 /// <summary>
 /// Windows Named Pipe tabanlı IPC listener.
-/// İlk pipe instance'ı DACL sıkılaştırılmış olarak açılır.
+/// Her pipe instance'ı DACL sıkılaştırılmış olarak açılır.
 /// Pipe ACL: SYSTEM + Administrators tam erişim, Users ReadWrite; kalıtım kapalı.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsNamedPipeIpcListener : IBackupServiceIpcListener
 {
     private const int MaxConcurrentConnections = 16;
-    private int firstInstanceCreated;
 
     public async Task<Stream> AcceptAsync(CancellationToken cancellationToken)
     {
@@ -37,21 +36,8 @@ internal sealed class WindowsNamedPipeIpcListener : IBackupServiceIpcListener
 
     private NamedPipeServerStream CreatePipe()
     {
-        // Exchange makes exactly one caller see 0, so only the first pipe instance is created with
-        // the explicit ACL, even under concurrent accepts.
-        var firstInstance = Interlocked.Exchange(ref this.firstInstanceCreated, 1) == 0;
-        if (!firstInstance)
-        {
-            // Later instances share the name and take their security from the first instance, so
-            // no ACL is passed here.
-            return new NamedPipeServerStream(
-                "Calritix.Backup.Service.Command",
-                PipeDirection.InOut,
-                MaxConcurrentConnections,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous);
-        }
-
+        // Every pipe instance is created with the explicit ACL, so an instance created after all
+        // others have closed does not fall back to default security.
         // Protected DACL with no inherited entries, so only the three rules below apply.
         var ps = new PipeSecurity();
 
@@ -70,12 +56,11 @@ internal sealed class WindowsNamedPipeIpcListener : IBackupServiceIpcListener
             PipeAccessRights.FullControl,
             AccessControlType.Allow));
 
-        // Users — yalnızca veri okuma/yazma + yeni instance oluşturma
+        // Users — yalnızca veri okuma/yazma
         ps.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
             PipeAccessRights.ReadData
             | PipeAccessRights.WriteData
-            | PipeAccessRights.CreateNewInstance
             | PipeAccessRights.ReadExtendedAttributes
             | PipeAccessRights.WriteExtendedAttributes
             | PipeAccessRights.ReadAttributes
