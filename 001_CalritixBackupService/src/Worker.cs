@@ -112,13 +112,13 @@ public class Worker : BackgroundService
 
             // Checks run in order: no jobs configured, then nothing scheduled, then a partial
             // failure, then all jobs scheduled. Example: 3 enabled jobs with 1 failure gives Error
-            // with "scheduled 2, failed 1". If every job fails, the scheduled count is 0, so the
-            // state is Idle, not Error.
+            // with "scheduled 2, failed 1". If every job fails, the state is Error with a
+            // scheduled count of 0.
             if (configuration.Jobs.Count == 0)
             {
                 this.statusStore.SetState(BackupServiceState.Idle, "Yedekleme işi tanımlı değil.");
             }
-            else if (scheduledJobCount == 0)
+            else if (scheduledJobCount == 0 && failedJobCount == 0)
             {
                 this.statusStore.SetState(BackupServiceState.Idle, "Zamanlanmış aktif yedekleme işi yok.");
             }
