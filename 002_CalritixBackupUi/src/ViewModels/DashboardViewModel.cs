@@ -677,11 +677,12 @@ public sealed class DashboardViewModel : ViewModelBase
             RunStatus = result.Message;
             await RefreshAsync(cancellationToken).ConfigureAwait(true);
         }
-        finally
+        catch
         {
-            // The flag is cleared here, but the refresh above may already have set it back from
-            // the service status; this later write wins until the next refresh.
+            // A failed request or refresh clears the flag; otherwise the refresh above sets it
+            // from the service status.
             IsBackupRunning = false;
+            throw;
         }
     }
 
