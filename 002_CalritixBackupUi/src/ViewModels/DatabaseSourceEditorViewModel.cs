@@ -28,6 +28,8 @@ public sealed class DatabaseSourceEditorViewModel : ValidatableViewModelBase
     private bool isTestingConnection;
     private bool? lastConnectionTestSucceeded;
     private string connectionTestMessage = string.Empty;
+    private string? appliedDefaultPort;
+    private string? appliedDefaultUserName;
 
     public IReadOnlyCollection<DatabaseProviderKind> ProviderOptions { get; } = Enum.GetValues<DatabaseProviderKind>();
 
@@ -533,8 +535,9 @@ public sealed class DatabaseSourceEditorViewModel : ValidatableViewModelBase
     }
 
     /// <summary>
-    /// A value is filled in only when its field is blank, so entries the user typed survive a
-    /// provider change. Engines without a known default get nothing.
+    /// A value is filled in only when its field is blank or still holds the previous provider's
+    /// default, so entries the user typed survive a provider change. Engines without a known
+    /// default get nothing.
     /// </summary>
     private void ApplyProviderDefaults(DatabaseProviderKind selectedProvider)
     {
@@ -549,14 +552,16 @@ public sealed class DatabaseSourceEditorViewModel : ValidatableViewModelBase
             _ => new { Port = (int?)null, UserName = (string?)null },
         };
 
-        if (suggestion.Port is not null && string.IsNullOrWhiteSpace(Port))
+        if (suggestion.Port is not null && (string.IsNullOrWhiteSpace(Port) || Port == appliedDefaultPort))
         {
             Port = suggestion.Port.Value.ToString();
+            appliedDefaultPort = Port;
         }
 
-        if (suggestion.UserName is not null && string.IsNullOrWhiteSpace(UserName))
+        if (suggestion.UserName is not null && (string.IsNullOrWhiteSpace(UserName) || UserName == appliedDefaultUserName))
         {
             UserName = suggestion.UserName;
+            appliedDefaultUserName = UserName;
         }
     }
 }
