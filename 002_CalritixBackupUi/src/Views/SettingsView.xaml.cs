@@ -1093,6 +1093,11 @@ public partial class SettingsView : UserControl, INotifyPropertyChanged
                 // fresh Check first.
                 ApplicationBackupRestoreAvailable = false;
                 lastApplicationBackupOffer = null;
+                if (restoreSettings)
+                {
+                    // The restored settings are read back so that a later Save starts from them.
+                    OnLoaded(this, new RoutedEventArgs());
+                }
             }
             else
             {
