@@ -352,7 +352,7 @@ public sealed class EDefterImportService : IEDefterImportService
             // Records the failure with zero written lines and the exception message, then rethrows
             // the original exception.
             await _repository.UpdateBatchResultAsync(companyId, batchId, EDefterImportBatchStatus.Hata,
-                plan.FileInfo.EntryCount, 0, null, ex.Message, ct).ConfigureAwait(false);
+                plan.FileInfo.EntryCount, 0, null, ex.Message, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
