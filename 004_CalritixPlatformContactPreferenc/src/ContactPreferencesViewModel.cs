@@ -67,6 +67,8 @@ public sealed partial class ContactPreferencesViewModel : ViewModelBase
             return;
         }
 
+        Revalidate();
+
         // İlk yüklemeyi fire-and-forget. Yerel veri ve yetki durumu render
         // sonrasında dolar; sunucu değerleri geldiğinde aynı alanlar güncellenir.
         _ = RefreshAsync(CancellationToken.None);
