@@ -23,6 +23,7 @@ public partial class OnlineCheckoutDialog : Syncfusion.Windows.Shared.Chromeless
     private readonly CancellationToken cancellationToken;
     private CancellationTokenRegistration cancellationRegistration;
     private bool outcomeDecided;
+    private bool windowClosing;
 
     public OnlineCheckoutOutcome Outcome { get; private set; } = OnlineCheckoutOutcome.Cancelled;
 
@@ -54,12 +55,22 @@ public partial class OnlineCheckoutDialog : Syncfusion.Windows.Shared.Chromeless
             // The continuation must stay on the UI thread to touch Browser and call Close.
             await Browser.EnsureCoreWebView2Async().ConfigureAwait(true);
         }
-        catch (WebView2RuntimeNotFoundException)
+        catch (Exception)
         {
+            if (windowClosing)
+            {
+                return;
+            }
+
             // This is set before Close so OnWindowClosing keeps Failed instead of Cancelled.
             outcomeDecided = true;
             Outcome = OnlineCheckoutOutcome.Failed;
             Close();
+            return;
+        }
+
+        if (windowClosing)
+        {
             return;
         }
 
@@ -104,6 +115,7 @@ public partial class OnlineCheckoutDialog : Syncfusion.Windows.Shared.Chromeless
     {
         // This stops a later cancellation from queuing Close on this window.
         cancellationRegistration.Dispose();
+        windowClosing = true;
 
         if (!outcomeDecided)
         {
