@@ -31,6 +31,11 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
+        if (!target.HasDonemColumn)
+        {
+            donem = null;
+        }
+
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Only rows of the newest batch for this company, table, year and period count; older
@@ -63,6 +68,11 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
+        if (!target.HasDonemColumn)
+        {
+            donem = null;
+        }
+
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Reads only the newest batch, so an upload replaces earlier data by supersession rather
@@ -139,8 +149,8 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
                 insertBatchCommand.Parameters.AddWithValue("@TableName", target.TableName);
                 insertBatchCommand.Parameters.AddWithValue("@FiscalYear", fiscalYear);
                 // Tables without a period column always store a NULL period on the batch, whatever
-                // the caller passes. Readers of such tables must therefore pass a null period, or
-                // their IS NULL filter will find nothing.
+                // the caller passes. The read methods likewise treat the period as null for such
+                // tables, so they match this batch.
                 insertBatchCommand.Parameters.AddWithValue("@Donem", target.HasDonemColumn && donem.HasValue ? donem.Value : DBNull.Value);
                 insertBatchCommand.Parameters.AddWithValue("@SourceLabel", sourceLabel ?? string.Empty);
                 insertBatchCommand.Parameters.AddWithValue("@RecordCount", rows.Rows.Count);
@@ -185,6 +195,11 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
+        if (!target.HasDonemColumn)
+        {
+            donem = null;
+        }
+
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Newest batch first, matching the order the read methods use to choose the current batch.
