@@ -103,14 +103,19 @@ namespace Calritix.Bvas.Integration.Persistence
                 deactivateCmd.Parameters.AddWithValue("@FiscalYear", fiscalYear);
                 await deactivateCmd.ExecuteNonQueryAsync();
 
-                // This matches on Id and CompanyId only. The fiscalYear passed in must be the year
-                // of this id, or a different year's rows get deactivated.
+                // This matches on Id, CompanyId and FiscalYear. If no row matches, the deactivation
+                // is rolled back and nothing changes.
                 await using var activateCmd = new SqlCommand(
-                    @"UPDATE dbo.NotesDocuments SET IsActive = 1 WHERE Id = @Id AND CompanyId = @CompanyId",
+                    @"UPDATE dbo.NotesDocuments SET IsActive = 1 WHERE Id = @Id AND CompanyId = @CompanyId AND FiscalYear = @FiscalYear",
                     connection, transaction);
                 activateCmd.Parameters.AddWithValue("@Id", id);
                 activateCmd.Parameters.AddWithValue("@CompanyId", companyId);
-                await activateCmd.ExecuteNonQueryAsync();
+                activateCmd.Parameters.AddWithValue("@FiscalYear", fiscalYear);
+                if (await activateCmd.ExecuteNonQueryAsync() == 0)
+                {
+                    await transaction.RollbackAsync();
+                    return;
+                }
 
                 await transaction.CommitAsync();
             }
