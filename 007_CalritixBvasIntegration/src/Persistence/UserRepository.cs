@@ -233,6 +233,7 @@ public sealed class UserRepository : IUserRepository
     public async Task<PasswordResetResult> CompletePasswordResetAsync(string userName, string code, string newPassword)
     {
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync();
+        await using var transaction = connection.BeginTransaction();
 
         int? userId = null;
         string? resetCodeHash = null;
@@ -242,10 +243,10 @@ public sealed class UserRepository : IUserRepository
         await using (var readCommand = new SqlCommand(
                          """
                          SELECT Id, ResetCodeHash, ResetCodeExpiresUtc, ResetCodeAttempts
-                         FROM dbo.Users
+                         FROM dbo.Users WITH (UPDLOCK)
                          WHERE LOWER(UserName) = LOWER(@UserName)
                          """,
-                         connection))
+                         connection, transaction))
         {
             readCommand.Parameters.AddWithValue("@UserName", userName);
             await using var reader = await readCommand.ExecuteReaderAsync();
@@ -273,9 +274,10 @@ public sealed class UserRepository : IUserRepository
                 SET ResetCodeAttempts = ISNULL(ResetCodeAttempts, 0) + 1
                 WHERE Id = @Id
                 """,
-                connection);
+                connection, transaction);
             attemptsCommand.Parameters.AddWithValue("@Id", userId!.Value);
             await attemptsCommand.ExecuteNonQueryAsync();
+            await transaction.CommitAsync();
 
             return PasswordResetResult.Fail("Kod hatalı veya süresi dolmuş.");
         }
@@ -287,10 +289,11 @@ public sealed class UserRepository : IUserRepository
             SET PasswordHash = @PasswordHash, ResetCodeHash = NULL, ResetCodeExpiresUtc = NULL, ResetCodeAttempts = NULL
             WHERE Id = @Id
             """,
-            connection);
+            connection, transaction);
         command.Parameters.AddWithValue("@Id", userId!.Value);
         command.Parameters.AddWithValue("@PasswordHash", BCrypt.Net.BCrypt.HashPassword(newPassword));
         await command.ExecuteNonQueryAsync();
+        await transaction.CommitAsync();
 
         return PasswordResetResult.Ok();
     }
