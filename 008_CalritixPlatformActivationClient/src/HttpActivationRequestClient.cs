@@ -126,7 +126,7 @@ public sealed class HttpActivationRequestClient : IActivationRequestClient
 
         // Hata body'sinde `detail` ya da `title` alanı varsa onu okunabilir mesaj olarak
         // fırlat; aksi hâlde (boş/bilinmeyen body) ham status mesajına düş.
-        if (response.Content.Headers.ContentLength is null or 0)
+        if (response.Content.Headers.ContentLength is 0)
         {
             throw new InvalidOperationException(fallbackMessage);
         }

@@ -57,6 +57,8 @@ public sealed class PlatformClientTests : IDisposable
         var handler = new ScriptedHandler(
             Json($$"""{"requestId":"{{requestId}}","status":"PendingOtp","requiresUserOtp":true}"""),
             Json("""{"title":"Bad Request","detail":"Vergi numarası geçersiz."}""", HttpStatusCode.BadRequest),
+            // A chunked problem body: no content length is known, the details are still read.
+            _ => new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("""{"title":"Bad Request"}""") { Headers = { ContentLength = null } } },
             Json("", HttpStatusCode.Conflict),
             Unreachable);
         var client = new HttpActivationRequestClient(Client(handler));
@@ -71,6 +73,7 @@ public sealed class PlatformClientTests : IDisposable
         Assert.StartsWith("POST /api/activation-requests {\"productCode\":\"BVAS\",\"companyName\":\"Ornek AS\",\"contactEmail\":\"info@example.com\",\"activationKey\":null,", handler.Requests[0]);
         Assert.Contains("\"billingSameAsContactAddress\":true,", handler.Requests[0]);
         Assert.Equal("Vergi numarası geçersiz.", (await Assert.ThrowsAsync<InvalidOperationException>(() => client.SubmitAsync(submission))).Message);
+        Assert.Equal("Bad Request", (await Assert.ThrowsAsync<InvalidOperationException>(() => client.SubmitAsync(submission))).Message);
         Assert.Equal("Platform API isteği reddetti: 409 Conflict", (await Assert.ThrowsAsync<InvalidOperationException>(() => client.SubmitAsync(submission))).Message);
         Assert.StartsWith("Platform API'ye ulaşılamadı (http://platform.test)", (await Assert.ThrowsAsync<InvalidOperationException>(() => client.SubmitAsync(submission))).Message);
     }
