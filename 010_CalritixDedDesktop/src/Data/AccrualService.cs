@@ -418,9 +418,9 @@ public sealed class AccrualService
         else
             kykOrani = 0.10m;
 
-        // Keeps the part above kalemNeti / rate. Example: with no ERP ratio the rate is 0.10, and
-        // 1,000 becomes 1,000 − 10,000 = −9,000.
-        return kalemNeti - (kalemNeti / kykOrani);
+        // Removes the rate's share of kalemNeti. Example: with no ERP ratio the rate is 0.10, and
+        // 1,000 becomes 1,000 − 100 = 900.
+        return kalemNeti - (kalemNeti * kykOrani);
     }
 
     private decimal GetDonemNet(DataTable puantajTable)
