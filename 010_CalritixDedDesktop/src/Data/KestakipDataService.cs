@@ -351,6 +351,9 @@ public sealed class KestakipDataService
             rows.Add((tc, adi, soyadi, ap));
         }
 
+        // A TC may appear only once per merge source, so the last row of each TC is kept.
+        rows = rows.GroupBy(r => r.TC, StringComparer.OrdinalIgnoreCase).Select(g => g.Last()).ToList();
+
         // Rows are merged in batches of 400 with four parameters each, which is 1600 per statement
         // and stays under the SQL Server limit of 2100 parameters per request.
         for (var i = 0; i < rows.Count; i += 400)
