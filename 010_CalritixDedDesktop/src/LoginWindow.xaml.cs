@@ -22,6 +22,7 @@ public partial class LoginWindow : ChromelessWindow
 {
     private readonly ApplicationSettingsStore _settingsStore = new();
     private readonly LegacyDatabaseLoginService _loginService = new LegacyDatabaseLoginService();
+    private bool _loginInProgress;
 
     public LoginWindow()
     {
@@ -118,6 +119,11 @@ public partial class LoginWindow : ChromelessWindow
 
     private async void LoginButton_Click(object sender, RoutedEventArgs e)
     {
+        if (_loginInProgress)
+        {
+            return;
+        }
+
         if (string.IsNullOrWhiteSpace(UserNameTextBox.Text))
         {
             ShowStatus("Kullanıcı adı boş olamaz.", true);
@@ -127,6 +133,7 @@ public partial class LoginWindow : ChromelessWindow
 
         // Inputs are locked during the status update, then unlocked so the admin prompt that may
         // follow can be used.
+        _loginInProgress = true;
         SetBusy(true);
         ShowStatus("Bağlantılar doğrulanıyor...", false);
 
@@ -147,6 +154,7 @@ public partial class LoginWindow : ChromelessWindow
             .ConfigureAwait(true);
 
         SetBusy(false);
+        _loginInProgress = false;
         ShowStatus(result.Message, !result.Success);
 
         if (!result.Success)
