@@ -134,6 +134,7 @@ public sealed class CaseDocumentsTab : UserControl
             // A ".pdf" extension is forced so the shell picks the PDF handler. For example, a name
             // "Fatura" becomes "Fatura.pdf", while "a.PDF" is kept as it is.
             var tempFileName = string.Equals(Path.GetExtension(safeFileName), ".pdf", StringComparison.OrdinalIgnoreCase) ? safeFileName : safeFileName + ".pdf";
+            tempFileName = string.Join("_", tempFileName.Split(Path.GetInvalidFileNameChars()));
             var tempDir = Path.Combine(Path.GetTempPath(), "EvvaTixDED");
             Directory.CreateDirectory(tempDir);
             
