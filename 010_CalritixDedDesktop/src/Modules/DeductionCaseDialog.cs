@@ -766,11 +766,11 @@ RefreshDocFilter();
             await _dataService.UpdateCaseDocumentAsync(
                 Convert.ToInt32(row["ID"]),
                 Convert.ToInt32(row["IcraDosya_ID"]),
-                Convert.ToDateTime(row["Tarih"]),
+                row["Tarih"] == DBNull.Value ? DateTime.Today : Convert.ToDateTime(row["Tarih"]),
                 row["DosyaAdi"].ToString() ?? string.Empty,
-                Convert.ToDecimal(row["Tutar"] ?? 0m),
+                row["Tutar"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Tutar"]),
                 row["Aciklama"].ToString() ?? string.Empty,
-                Convert.ToBoolean(row["PuantajYansit"] ?? false),
+                row["PuantajYansit"] != DBNull.Value && Convert.ToBoolean(row["PuantajYansit"]),
                 fileData);
         }
     }
