@@ -44,8 +44,15 @@ public sealed class KykRulesTab : UserControl
         _dataService = dataService;
         _caseId = caseId;
         Content = CreateContent();
-        // Loads again on every Loaded event, for example each time the tab is shown again.
-        Loaded += async (_, _) => await LoadAsync();
+        // Loads on a Loaded event only while the grid has no source yet, so showing the tab again
+        // keeps unsaved edits; ReloadAsync reloads explicitly.
+        Loaded += async (_, _) =>
+        {
+            if (_grid.ItemsSource == null)
+            {
+                await LoadAsync();
+            }
+        };
     }
 
     public async Task ReloadAsync(int caseId)
@@ -458,9 +465,18 @@ public sealed class KykRulesTab : UserControl
             return;
         }
 
-        // Runs outside any try, so a failure loading the case's rules propagates to the caller of
-        // LoadAsync instead of being reported through LoadError.
-        var dt = await _dataService.GetDeductionRulesAsync(_caseId.Value);
+        // A failure loading the case's rules is reported through LoadError and leaves the grid as
+        // it was.
+        DataTable dt;
+        try
+        {
+            dt = await _dataService.GetDeductionRulesAsync(_caseId.Value);
+        }
+        catch (Exception exception)
+        {
+            LoadError?.Invoke($"KYK kuralları alınamadı: {exception.Message}");
+            return;
+        }
         var mergedDt = new DataTable();
         mergedDt.Columns.Add("ID", typeof(int));
         mergedDt.Columns.Add("IcraDosya_ID", typeof(int));
