@@ -101,16 +101,23 @@ public abstract class ModulePageBase : UserControl
     <Grid Background="Transparent">
         <Track x:Name="PART_Track" IsDirectionReversed="True">
             <Track.DecreaseRepeatButton>
-                <RepeatButton Command="ScrollBar.PageUpCommand" Opacity="0" />
+                <RepeatButton x:Name="PART_DecreaseButton" Command="ScrollBar.PageUpCommand" Opacity="0" />
             </Track.DecreaseRepeatButton>
             <Track.IncreaseRepeatButton>
-                <RepeatButton Command="ScrollBar.PageDownCommand" Opacity="0" />
+                <RepeatButton x:Name="PART_IncreaseButton" Command="ScrollBar.PageDownCommand" Opacity="0" />
             </Track.IncreaseRepeatButton>
             <Track.Thumb>
                 <Thumb />
             </Track.Thumb>
         </Track>
     </Grid>
+    <ControlTemplate.Triggers>
+        <Trigger Property="Orientation" Value="Horizontal">
+            <Setter TargetName="PART_Track" Property="IsDirectionReversed" Value="False" />
+            <Setter TargetName="PART_DecreaseButton" Property="Command" Value="{x:Static ScrollBar.PageLeftCommand}" />
+            <Setter TargetName="PART_IncreaseButton" Property="Command" Value="{x:Static ScrollBar.PageRightCommand}" />
+        </Trigger>
+    </ControlTemplate.Triggers>
 </ControlTemplate>
 """);
 
