@@ -36,7 +36,11 @@ public sealed class AccrualHistoryPage : ModulePageBase
             ("⌕", "ERP Karşılaştırma Raporu", async (_, _) => await ShowComparisonAsync())
         );
         var delPeriod = ActionButton("×", "Dönemi Sil");
-        delPeriod.Click += async (_, _) => await DeletePeriodAsync();
+        delPeriod.Click += async (_, _) =>
+        {
+            try { await DeletePeriodAsync(); }
+            catch (Exception ex) { PublishMessage($"Dönem silme hatası: {ex.Message}"); }
+        };
 
         var layout = Root();
         layout.Children.Add(GridHeader(_searchBox,
@@ -116,8 +120,12 @@ public sealed class AccrualHistoryPage : ModulePageBase
 
     private async Task LoadAsync()
     {
-        BindGrid(_grid, await DataService.GetAccrualHistoryAsync(), _searchBox);
-        PublishMessage("Hakediş geçmişleri yüklendi.");
+        try
+        {
+            BindGrid(_grid, await DataService.GetAccrualHistoryAsync(), _searchBox);
+            PublishMessage("Hakediş geçmişleri yüklendi.");
+        }
+        catch (Exception ex) { PublishMessage($"Hakediş geçmişleri yüklenemedi: {ex.Message}"); }
     }
 
     private static void OnAutoGeneratingColumn(object? sender, AutoGeneratingColumnArgs e)
@@ -279,7 +287,7 @@ public sealed class AccrualHistoryPage : ModulePageBase
         var month = row.Row.Table.Columns.Contains("Ay") ? row["Ay"]?.ToString() ?? "" : "";
         // When year or month does not parse as an integer, the age check is skipped entirely and
         // the delete goes ahead. A parsed month outside 1–12 makes the DateTime constructor throw,
-        // and no try block surrounds this step.
+        // and the click handler catches and reports it.
         if (int.TryParse(year, out var selectedYear) && int.TryParse(month, out var selectedMonth))
         {
             var selectedPeriodStart = new DateTime(selectedYear, selectedMonth, 1);
