@@ -229,7 +229,8 @@ public sealed class EmployeesPage : ModulePageBase
         catch (Exception ex)
         {
             // A failed run is recorded with a count of 0 and the exception message as its detail.
-            await DataService.SaveSyncHistoryAsync(Environment.UserName, start, DateTime.Now, "Hata", ex.Message, 0);
+            try { await DataService.SaveSyncHistoryAsync(Environment.UserName, start, DateTime.Now, "Hata", ex.Message, 0); }
+            catch (Exception) { }
             PublishMessage($"Senkronizasyon hatası: {ex.Message}");
         }
         finally { _overlay.Hide(); }
