@@ -382,6 +382,8 @@ public sealed partial class EnforcementOfficesPage : ModulePageBase
             return;
         }
         var table = await DataService.GetEnforcementOfficeBanksAsync(id);
+        if (_selectedOfficeId != id)
+            return;
         BindGrid(_bankGrid, table, null);
     }
     /// <summary>
