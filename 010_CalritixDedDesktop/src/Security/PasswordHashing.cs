@@ -42,7 +42,7 @@ public static class PasswordHashing
         var legacyMatch = string.Equals(storedValue, providedPassword.Trim(), StringComparison.Ordinal);
         if (!legacyMatch) return false;
 
-        upgradedHash = Hash(providedPassword);
+        upgradedHash = Hash(storedValue);
         return true;
     }
 
