@@ -499,13 +499,13 @@ public partial class App : Application
         killSwitchBackgroundTimer.Start();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         killSwitchBackgroundTimer?.Stop();
 
         if (Host is not null)
         {
-            await Host.StopAsync();
+            Task.Run(() => Host.StopAsync()).GetAwaiter().GetResult();
             Host.Dispose();
         }
 
