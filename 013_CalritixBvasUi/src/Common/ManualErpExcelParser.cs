@@ -115,11 +115,11 @@ public static class ManualErpExcelParser
         }
 
         var text = cell.Text?.Trim();
-        // Invariant culture is tried first, so "1,234.50" reads as 1234.50; only if that fails
-        // does the current culture get a chance, e.g. "1.234,50" as 1234.50 under Turkish
-        // settings.
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value)
-            || decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
+        // The current culture is tried first, so "12,5" reads as 12.5 and "1.234,50" as 1234.50
+        // under Turkish settings; only if that fails does the invariant culture get a chance,
+        // e.g. "1,234.50" as 1234.50.
+        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
+            || decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
     }
 
     private static bool TryReadDate(IRange cell, out DateTime value)
@@ -131,7 +131,7 @@ public static class ManualErpExcelParser
         }
 
         var text = cell.Text?.Trim();
-        return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out value)
-            || DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out value);
+        return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out value)
+            || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out value);
     }
 }
