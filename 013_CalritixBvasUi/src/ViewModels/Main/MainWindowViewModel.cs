@@ -27,6 +27,7 @@ public partial class MainWindowViewModel : ObservableObject
     private readonly ICurrentCompanyContext _companyContext;
     private readonly IUserCompanyRepository _userCompanyRepository;
     private readonly ICompanyPickerDialogService _companyPickerDialogService;
+    private int _refreshVersion;
 
     [ObservableProperty]
     private UserControl? currentView;
@@ -116,6 +117,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         // The list is cleared and the switcher hidden up front, so having no user or a failed load
         // leaves both empty and hidden.
+        var version = ++_refreshVersion;
         AccessibleCompanies.Clear();
         ShowCompanySwitcher = false;
         // A UserId of zero or less means no signed-in user, so no companies are loaded.
@@ -127,6 +129,8 @@ public partial class MainWindowViewModel : ObservableObject
         try
         {
             var list = await _userCompanyRepository.GetCompaniesForUserAsync(_currentUserService.UserId);
+            if (version != _refreshVersion)
+                return;
             foreach (var c in list)
                 AccessibleCompanies.Add(c);
             // The switcher only appears when there is somewhere else to switch to.
