@@ -437,7 +437,7 @@ public partial class ParametersViewModel : BaseViewModel
             if (createResult != MessageDialogResult.Yes)
             {
                 Status = $"'{Settings.Database.DatabaseName}' veritabanı oluşturulmadı.";
-                return true;
+                return false;
             }
 
             try
@@ -518,11 +518,14 @@ public partial class ParametersViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Each known provider gets its standard port, replacing the value entered; any other provider
-    /// keeps its current port.
+    /// When no port is entered, each known provider gets its standard port; an entered port and any
+    /// other provider keep their current port.
     /// </summary>
     private void ApplyApplicationDatabasePortDefault()
     {
+        if (!string.IsNullOrWhiteSpace(Settings.Database.Port))
+            return;
+
         Settings.Database.Port = Settings.Database.Provider switch
         {
             DatabaseProvider.SqlServer => "1433",
