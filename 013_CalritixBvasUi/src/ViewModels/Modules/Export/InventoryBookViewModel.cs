@@ -185,13 +185,13 @@ public partial class InventoryBookViewModel : CrudViewModel<InventoryBookEntry>
 
     private static bool TryReadDecimal(IRange cell, out decimal value)
     {
-        // A numeric cell is converted directly. Text is tried with the invariant culture first and
-        // then the current culture. NumberStyles.Any allows thousands separators, so under the
-        // invariant culture "1,500" reads as 1500 before the current culture is tried.
+        // A numeric cell is converted directly. Text is tried with the current culture first and
+        // then the invariant culture. NumberStyles.Any allows thousands separators, so the current
+        // culture's separators decide how "1,500" is read before the invariant culture is tried.
         if (cell.HasNumber) { value = (decimal)cell.Number; return true; }
         var text = cell.Text?.Trim();
-        return decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value)
-            || decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value);
+        return decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value)
+            || decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value);
     }
 
     [RelayCommand]
