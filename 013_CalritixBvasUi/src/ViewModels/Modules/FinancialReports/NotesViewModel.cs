@@ -181,14 +181,25 @@ public partial class NotesViewModel : BaseViewModel
         IsBusy = true;
         try
         {
-            // The record is removed before the file. If DeleteAsync throws, the file is kept and
-            // the exception leaves this method with only the busy flag reset.
+            // The record is removed before the file. If DeleteAsync throws, the file is kept, the
+            // error is shown and the list is reloaded.
             await _repository.DeleteAsync(_companyContext.CompanyId, SelectedItem.Id);
             if (File.Exists(SelectedItem.FilePath))
             {
                 File.Delete(SelectedItem.FilePath);
             }
             await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            await _dialogService.ShowErrorAsync("CALRITIX BVAS", "Silinemedi: " + ex.Message);
+            try
+            {
+                await RefreshAsync();
+            }
+            catch
+            {
+            }
         }
         finally
         {
