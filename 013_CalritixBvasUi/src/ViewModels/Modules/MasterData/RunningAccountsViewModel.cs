@@ -123,6 +123,12 @@ public partial class RunningAccountsViewModel : CrudViewModel<RunningAccount>
                 });
             }
 
+            if (items.Count == 0)
+            {
+                Status = "ERP'de hesap kodu dolu cari hesap bulunamadı.";
+                return;
+            }
+
             // ReplaceAllAsync overwrites the company's whole account list. Accounts missing from
             // the ERP result are removed.
             await _runningAccountRepository.ReplaceAllAsync(_companyContext.CompanyId, items);
