@@ -262,9 +262,16 @@ public partial class DatabaseSetupViewModel : ObservableObject
                 // erişilebilir hale gelmesini bekleyip bir kez daha denenir.
                 await Task.Delay(3000);
                 // Only the migration is retried, not the creation. If this second attempt throws,
-                // the exception leaves this method without a status update, and the caller only
-                // resets IsBusy.
-                await _databaseProvisioner.MigrateAsync(Settings.Database);
+                // the error is shown in the status and the database is not marked as verified.
+                try
+                {
+                    await _databaseProvisioner.MigrateAsync(Settings.Database);
+                }
+                catch (Exception ex)
+                {
+                    SetStatus($"Veritabanı hazırlanamadı: {ex.Message}", DatabaseSetupStatusSeverity.Error);
+                    return false;
+                }
             }
 
             SetStatus($"'{Settings.Database.DatabaseName}' veritabanı oluşturuldu ve migration'lar uygulandı.", DatabaseSetupStatusSeverity.Success);
