@@ -22,14 +22,16 @@ public partial class NotesView : UserControl
 
     private async void NotesView_Loaded(object sender, RoutedEventArgs e)
     {
+        _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
+        _viewModel.PropertyChanged += ViewModel_PropertyChanged;
         // With no once-only guard here, every Loaded calls InitializeAsync again.
         await _viewModel.InitializeAsync();
     }
 
     private void NotesView_Unloaded(object sender, RoutedEventArgs e)
     {
-        // Subscribed only in the constructor, so after an unload and a reload the preview no
-        // longer follows PreviewSource.
+        // Subscribed again on Loaded, so after an unload and a reload the preview
+        // follows PreviewSource again.
         _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
     }
 
