@@ -145,7 +145,7 @@ public sealed class TenantUsersViewModel : ViewModelBase
                 writer.WriteLine(string.Join(';', CsvField(user.FullName), CsvField(user.Email), CsvField(user.IsTenantAdminText), CsvField(user.IsActiveText), CsvField(user.RegisteredAtUtcText)));
             }
         }
-        catch (IOException exception) { this.ErrorMessage = "Dışa aktarılamadı: " + exception.Message; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { this.ErrorMessage = "Dışa aktarılamadı: " + exception.Message; }
     }
 
     /// <summary>
