@@ -45,7 +45,7 @@ public sealed class BalanceSheetExporter : IBvasTableExporter
         // N-1 year yields an empty map, which later prints as "0", instead of failing.
         var n2 = await LoadYearAsync(fiscalYear - 2, ct);
         var n1 = await LoadYearAsync(fiscalYear - 1, ct);
-        var n = await LoadYearAsync(fiscalYear, ct);
+        var n = await LoadYearAsync(fiscalYear, ct, required: true);
 
         // The group separator is emptied, so 1234567.5 prints without thousands marks, using only
         // the configured decimal separator.
@@ -93,7 +93,7 @@ public sealed class BalanceSheetExporter : IBvasTableExporter
     /// Years before 2000 are never queried. For fiscal year 2001, N-2 is therefore empty and its
     /// column prints "0".
     /// </summary>
-    private async Task<Dictionary<string, BalanceRow>> LoadYearAsync(int year, CancellationToken ct)
+    private async Task<Dictionary<string, BalanceRow>> LoadYearAsync(int year, CancellationToken ct, bool required = false)
     {
         var result = new Dictionary<string, BalanceRow>();
         if (year < 2000)
@@ -102,11 +102,12 @@ public sealed class BalanceSheetExporter : IBvasTableExporter
         IErpConnector connector;
         try
         {
-            // Only InvalidOperationException is treated as an unreachable year. Any other
-            // exception from the factory propagates and fails the whole table.
+            // Only InvalidOperationException is treated as an unreachable year, and only for a year
+            // that is not required. Any other exception from the factory propagates and fails the
+            // whole table.
             connector = await _erpConnectorFactory.CreateAsync(_companyContext.CompanyId, year, ct);
         }
-        catch (InvalidOperationException) // N-2 veya N-1 dönemine ulaşılamıyor — kolona 0 yazılır
+        catch (InvalidOperationException) when (!required) // N-2 veya N-1 dönemine ulaşılamıyor — kolona 0 yazılır
         {
             return result;
         }
