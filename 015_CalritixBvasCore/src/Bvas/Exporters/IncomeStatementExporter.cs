@@ -35,11 +35,12 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
     {
         var settings = _settingsStore.Read();
         var company = await _companyRepository.GetByIdAsync(_companyContext.CompanyId, ct) ?? new Company();
-        // Each year opens its own connector; a year that cannot be connected or is before 2000
-        // contributes an empty set, giving zeros in its column.
+        // Each year opens its own connector; an N-2 or N-1 year that cannot be connected, or any
+        // year before 2000, contributes an empty set, giving zeros in its column. An unreachable
+        // current year fails the table.
         var yearN2 = await LoadYearAsync(fiscalYear - 2, ct);
         var yearN1 = await LoadYearAsync(fiscalYear - 1, ct);
-        var yearN0 = await LoadYearAsync(fiscalYear, ct);
+        var yearN0 = await LoadYearAsync(fiscalYear, ct, required: true);
         // Ordinal-style default string ordering sorts codes, so the row order is by account code
         // text, not by numeric value.
         var allCodes = yearN2.Keys.Union(yearN1.Keys).Union(yearN0.Keys).OrderBy(k => k);
@@ -99,7 +100,7 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
     /// Returns code-to-row for one year; duplicate codes in the query overwrite, so the last row
     /// for a code wins.
     /// </summary>
-    private async Task<Dictionary<string, IncomeRow>> LoadYearAsync(int year, CancellationToken ct)
+    private async Task<Dictionary<string, IncomeRow>> LoadYearAsync(int year, CancellationToken ct, bool required = false)
     {
         var result = new Dictionary<string, IncomeRow>();
         // Years before 2000 are never queried, which also covers N-2 and N-1 for early fiscal
@@ -107,9 +108,9 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
         if (year < 2000) return result;
         IErpConnector connector;
         // Only InvalidOperationException from connector creation is treated as "no data for this
-        // year"; query failures still propagate.
+        // year", and only for a year that is not required; query failures still propagate.
         try { connector = await _erpConnectorFactory.CreateAsync(_companyContext.CompanyId, year, ct); }
-        catch (InvalidOperationException) { return result; }
+        catch (InvalidOperationException) when (!required) { return result; }
         var parameters = new Dictionary<string, object?> { ["yil"] = year };
         var table = await connector.ExecuteQueryAsync("gelir-tablosu", parameters, ct);
         foreach (DataRow row in table.Rows)
