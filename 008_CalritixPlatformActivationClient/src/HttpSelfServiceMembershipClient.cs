@@ -270,10 +270,9 @@ public sealed class HttpSelfServiceMembershipClient : ISelfServiceMembershipClie
         // Gövdesiz ya da uzunluğu bilinmeyen yanıtta genel mesaj; aksi halde JSON gövdedeki
         // "detail", yoksa "title" alanı mesaj olarak kullanılır.
         var fallbackMessage = $"Platform API isteği reddetti: {(int)response.StatusCode} {response.ReasonPhrase}";
-        // A chunked or otherwise length-less error body also reports null here, so it gets the
-        // generic status message even when it carries JSON details; zero length means there is
-        // nothing to parse.
-        if (response.Content.Headers.ContentLength is null or 0)
+        // Zero length means there is nothing to parse; a chunked or otherwise length-less error
+        // body is still read, so its JSON details are not lost.
+        if (response.Content.Headers.ContentLength is 0)
         {
             throw new InvalidOperationException(fallbackMessage);
         }

@@ -88,9 +88,9 @@ public sealed class HttpSelfServiceTenantContactClient : ISelfServiceTenantConta
             $"Platform API isteği reddetti: {(int)response.StatusCode} {response.ReasonPhrase}";
 
         // Bazı red yolları gövde boş + Content-Length 0 ile dönüyor. Gövde
-        // uzunluğu 0 ise (veya bilinmiyorsa) gövde okunup ayrıştırılmadan
-        // doğrudan fallback mesajı atılır.
-        if (response.Content.Headers.ContentLength is null or 0)
+        // uzunluğu 0 ise gövde okunup ayrıştırılmadan doğrudan fallback
+        // mesajı atılır; uzunluğu bilinmeyen (chunked) gövde okunur.
+        if (response.Content.Headers.ContentLength is 0)
         {
             throw new InvalidOperationException(fallbackMessage);
         }

@@ -80,7 +80,7 @@ public sealed class HttpTenantSelfActivationClient : ITenantSelfActivationClient
         // HttpSelfServiceTenantContactClient ile aynı: bazı red yolları gövde
         // boş + Content-Length 0 ile dönüyor; bu durumda gövde
         // okuma/ayrıştırma denemeden doğrudan fallback mesajı atılır.
-        if (response.Content.Headers.ContentLength is null or 0)
+        if (response.Content.Headers.ContentLength is 0)
         {
             throw new InvalidOperationException(fallbackMessage);
         }
