@@ -1524,7 +1524,7 @@ public sealed class MembershipViewModel : ViewModelBase
                 writer.WriteLine(string.Join(';', fields));
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             SubscriptionsErrorMessage = $"Dışa aktarılamadı: {ex.Message}";
         }
