@@ -694,7 +694,7 @@ RefreshDocFilter();
             Directory.CreateDirectory(tmpDir);
             // The GUID prefix gives each preview its own file, so previewing the same file name
             // twice does not overwrite a file that may still be open.
-            _selectedDocPath = Path.Combine(tmpDir, $"{Guid.NewGuid():N}_{fileName}");
+            _selectedDocPath = Path.Combine(tmpDir, $"{Guid.NewGuid():N}_{string.Join("_", (fileName ?? string.Empty).Split(Path.GetInvalidFileNameChars()))}");
             File.WriteAllBytes(_selectedDocPath, fileData);
             PreviewFileName.Text = fileName;
             PreviewFileName.SetResourceReference(TextBlock.ForegroundProperty, "SecondaryTextBrush");
