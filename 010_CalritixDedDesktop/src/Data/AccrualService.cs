@@ -144,7 +144,7 @@ public sealed class AccrualService
     private async Task ProcessIcraAsync(string tc, string yil, string ay, string adSoyad,
         DataTable puantajTable, decimal kalanNet, List<AccrualBaslik> result, CancellationToken cancellationToken, decimal nafakaKesintisi = 0m)
     {
-        // This quarter of kalanNet is overwritten at 155 by the quarter of the rate-rule earnings
+        // This quarter of kalanNet is overwritten below by the quarter of the rate-rule earnings
         // base.
         var icraKesilebilir = Math.Round(kalanNet / 4m, 2);
 
@@ -358,15 +358,15 @@ public sealed class AccrualService
             var kesintiTipId = kt["ID"].ToString() ?? string.Empty;
             var tipAdi = kt["KesintiTip"].ToString() ?? kesintiTipId;
 
-            var sql = await _db.GetExportDataByKesintiTipAsync(kesintiTipId, yil, ay);
+            var exportTable = await _db.GetExportDataByKesintiTipAsync(kesintiTipId, yil, ay);
             // Deduction types with no rows for the period produce no export entry.
-            if (sql.Rows.Count == 0) continue;
+            if (exportTable.Rows.Count == 0) continue;
 
-            var rows = sql.Rows.Cast<DataRow>().Select(row => (
+            var rows = exportTable.Rows.Cast<DataRow>().Select(row => (
                 Isyeri: row["ISYERI"]?.ToString() ?? string.Empty,
                 TC: row["SICILNO"]?.ToString() ?? string.Empty,
                 Tutar: row["Tutar"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Tutar"]),
-                AdSoyad: sql.Columns.Contains("AdSoyad") ? row["AdSoyad"]?.ToString() ?? string.Empty : string.Empty
+                AdSoyad: exportTable.Columns.Contains("AdSoyad") ? row["AdSoyad"]?.ToString() ?? string.Empty : string.Empty
             )).ToList();
 
             exportData.Add((tipAdi, rows));

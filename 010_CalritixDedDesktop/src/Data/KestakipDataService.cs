@@ -453,14 +453,14 @@ public sealed class KestakipDataService
     public async Task<DataTable> GetPersonnelTrackingCasesAsync(bool includeAllEmployees, string? yil = null, string? ay = null)
     {
         var p = new Dictionary<string, object?>();
-        var dateC = string.Empty;
+        var dateFilter = string.Empty;
         if (!string.IsNullOrWhiteSpace(yil))
         {
-            dateC = "where year(cases.Tarih) = try_cast(@yil as int)";
+            dateFilter = "where year(cases.Tarih) = try_cast(@yil as int)";
             p["@yil"] = yil;
             if (!string.IsNullOrWhiteSpace(ay))
             {
-                dateC += " and month(cases.Tarih) = try_cast(@ay as int)";
+                dateFilter += " and month(cases.Tarih) = try_cast(@ay as int)";
                 p["@ay"] = ay;
             }
         }
@@ -493,7 +493,7 @@ public sealed class KestakipDataService
             left join dbo.ATA_T_ICRADAIRESI_KESTAKIP offices on offices.ID = cases.IcraDairesi_ID
             left join dbo.ATA_T_ICRADAIRESIBANKA_KESTAKIP banks on banks.ID = cases.IcraDairesiBanka_ID
             left join dbo.ATA_T_KESINTITIP_KESTAKIP types on types.ID = cases.KesintiTip_ID
-            {dateC}
+            {dateFilter}
             order by cases.Oncelik
             """, p);
 
@@ -1025,7 +1025,7 @@ public sealed class KestakipDataService
 
     public async Task<int> SaveCaseDocumentAsync(int caseId, int type, DateTime? date, string fileName, string filePath, decimal amount, string description, bool reflectToPayroll, Guid? uniqueKey = null)
     {
-        var doc = """
+        var sql = """
             insert into dbo.ATA_T_ICRADOSYAEKBELGE_KESTAKIP
                 (PuantajYansit, IcraDosya_ID, Tarih, [DosyaAdı], DosyaYolu, Aciklama, Tip, Tutar, UniqKey)
             values
@@ -1039,7 +1039,7 @@ public sealed class KestakipDataService
             ["@description"] = description, ["@reflectToPayroll"] = reflectToPayroll,
             ["@uniqueKey"] = uniqueKey ?? Guid.NewGuid()
         };
-        return await ExecuteScalarIntAsync(doc, p);
+        return await ExecuteScalarIntAsync(sql, p);
     }
 
     public Task DeleteCaseDocumentAsync(Guid uniqueKey) =>
@@ -1345,7 +1345,7 @@ public sealed class KestakipDataService
         var id = values.TryGetValue("@id", out var raw) ? Convert.ToInt32(raw ?? 0) : 0;
         // Firma genel parametresi: borcu kalan dosyanın elle "Dosyayı Kapat" ile
         // kapatılmasına izin veriliyor mu?
-        var blockClosingWithDebt = _settingsStore.Read().AllowClosingFileWithRemainingDebt;
+        var allowClosingWithDebt = _settingsStore.Read().AllowClosingFileWithRemainingDebt;
         // The file counts as active only when "@active" is present and is a boxed true; a missing
         // key, null or any non-bool value is treated as closed.
         var selectedActive = values.TryGetValue("@active", out var activeObj)
@@ -1354,7 +1354,7 @@ public sealed class KestakipDataService
         // ManuelKapatildi is true only when the setting is on and the user chose to close the
         // file. In the SQL it lets @active win outright; otherwise a positive debt forces Durum to
         // 1 whatever @active says.
-        values["@manuelKapatildi"] = blockClosingWithDebt && !selectedActive;
+        values["@manuelKapatildi"] = allowClosingWithDebt && !selectedActive;
 
         if (id <= 0)
         {
