@@ -191,8 +191,8 @@ public partial class LoginWindow : ChromelessWindow
     private void ForgotPasswordButton_Click(object sender, RoutedEventArgs e)
     {
         // A single data service instance serves both the recovery step and the reset step.
-        var gatewayFactory = new Data.KestakipDataService(null);
-        var stepDialog = new Modules.ForgotPasswordDialog(gatewayFactory)
+        var dataService = new Data.KestakipDataService(null);
+        var stepDialog = new Modules.ForgotPasswordDialog(dataService)
         {
             Owner = this
         };
@@ -203,7 +203,7 @@ public partial class LoginWindow : ChromelessWindow
             return;
         }
 
-        var resetDialog = new Modules.PasswordResetDialog(gatewayFactory, stepDialog.PendingUserName)
+        var resetDialog = new Modules.PasswordResetDialog(dataService, stepDialog.PendingUserName)
         {
             Owner = this
         };

@@ -38,7 +38,7 @@ public sealed class ErpConnectorTests : IDisposable
         Assert.Contains("yok-boyle-sorgu", ex.Message);
     }
 
-    private static IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> ExportData() =>
+    private static IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)> ExportData() =>
     [
         ("Nafaka", [("IS01", "1001", 1234.5m, "Ali Veli Yılmaz"), ("IS02", "1002", 10m, "Ayşe")]),
         ("Icra", []),

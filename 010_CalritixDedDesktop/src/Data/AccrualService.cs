@@ -351,7 +351,7 @@ public sealed class AccrualService
         var outputRoot = Path.Combine(settings.DocumentStoragePath, "DonemCikti", ay + yil);
         Directory.CreateDirectory(outputRoot);
 
-        var exportData = new List<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)>();
+        var exportData = new List<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)>();
 
         foreach (DataRow kt in kesintilerTable.Rows)
         {
@@ -364,7 +364,7 @@ public sealed class AccrualService
 
             var rows = exportTable.Rows.Cast<DataRow>().Select(row => (
                 Isyeri: row["ISYERI"]?.ToString() ?? string.Empty,
-                TC: row["SICILNO"]?.ToString() ?? string.Empty,
+                SicilNo: row["SICILNO"]?.ToString() ?? string.Empty,
                 Tutar: row["Tutar"] == DBNull.Value ? 0m : Convert.ToDecimal(row["Tutar"]),
                 AdSoyad: exportTable.Columns.Contains("AdSoyad") ? row["AdSoyad"]?.ToString() ?? string.Empty : string.Empty
             )).ToList();

@@ -358,10 +358,10 @@ public sealed class KykRulesTab : UserControl
     {
         // Counts are taken over the whole bound view; before the first load there is no DataView
         // and all buttons that need rows stay disabled.
-        var isChecked = _grid.ItemsSource is DataView checkedView
-            ? checkedView.Cast<DataRowView>().ToList()
+        var viewRows = _grid.ItemsSource is DataView boundView
+            ? boundView.Cast<DataRowView>().ToList()
             : null;
-        var rows = isChecked ?? new List<DataRowView>();
+        var rows = viewRows ?? new List<DataRowView>();
 
         var hasRows = rows.Count > 0;
         var selectedCount = rows.Count(r => r.Row.Table.Columns.Contains("Secim") && r["Secim"] != DBNull.Value && Convert.ToBoolean(r["Secim"], CultureInfo.CurrentCulture));

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Calritix.Ded.Desktop.Data;
 using Calritix.Ded.Desktop.Security;
-using MsMessageBox = Calritix.Platform.MessageBox.Ui.AppMessageBox;
+using AppMessageBox = Calritix.Platform.MessageBox.Ui.AppMessageBox;
 using WpfButton = System.Windows.Controls.Button;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfOrientation = System.Windows.Controls.Orientation;
@@ -198,7 +198,7 @@ public sealed class PasswordResetDialog : Syncfusion.Windows.Shared.ChromelessWi
             // stays open.
             await _dataService.CompletePasswordResetAsync(_pendingUserName, newPassword);
             SuccessUserName = _pendingUserName;
-            MsMessageBox.Show("Parolanız sıfırlandı. Yeni parolanızla giriş yapabilirsiniz.", "Başarılı", WpfWindows.MessageBoxButton.OK, WpfMessageBoxImage.Information);
+            AppMessageBox.Show("Parolanız sıfırlandı. Yeni parolanızla giriş yapabilirsiniz.", "Başarılı", WpfWindows.MessageBoxButton.OK, WpfMessageBoxImage.Information);
             DialogResult = true;
         }
         finally

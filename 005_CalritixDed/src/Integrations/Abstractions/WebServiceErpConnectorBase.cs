@@ -50,7 +50,7 @@ public abstract class WebServiceErpConnectorBase : Calritix.Bvas.Integration.Abs
     public virtual Task CreateErpExportFilesAsync(
         string yil,
         string ay,
-        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
+        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)> data,
         string outputRoot,
         string separator,
         string sayisalAyrac)

@@ -261,7 +261,7 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
     public Task CreateErpExportFilesAsync(
         string yil,
         string ay,
-        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
+        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)> data,
         string outputRoot,
         string separator,
         string sayisalAyrac)
@@ -271,7 +271,7 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
         LogoJhrExportSettings exportSettings,
         string yil,
         string ay,
-        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data,
+        IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)> data,
         string outputRoot,
         string separator,
         string sayisalAyrac)
@@ -290,7 +290,7 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
         // Writes one CSV file per KesintiTipAdi group, named month + year + group. For example,
         // ay "03", yil "2024" and group "A" give "032024A.csv". A group with no rows still gets a
         // header-only file.
-        foreach (var (duzenlemeZamani, rows) in data)
+        foreach (var (kesintiTipAdi, rows) in data)
         {
             var lines = new List<string>();
             lines.Add(string.Join(separator, new[]
@@ -312,7 +312,7 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
                 "NR - Normal Mesai",
                 "GÜN",
                 "SAAT",
-                $"{duzenlemeZamani} TUTAR"
+                $"{kesintiTipAdi} TUTAR"
             }));
 
             foreach (var (isyeriKodu, sicilNo, tutar, adSoyad) in rows)
@@ -346,7 +346,7 @@ public sealed class LogoJHROnPremiseErpConnector : IErpConnector
                 }));
             }
 
-            var filePath = Path.Combine(outputRoot, $"{ay}{yil}{duzenlemeZamani}.csv");
+            var filePath = Path.Combine(outputRoot, $"{ay}{yil}{kesintiTipAdi}.csv");
             // Existing files with the same name are overwritten.
             await File.WriteAllLinesAsync(filePath, lines, Encoding.UTF8);
         }

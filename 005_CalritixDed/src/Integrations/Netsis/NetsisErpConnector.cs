@@ -75,7 +75,7 @@ public sealed class NetsisErpConnector : IErpConnector
     /// "032024KES.txt"; an existing file with that name is overwritten, and an empty item list
     /// still writes an empty file.
     /// </summary>
-    public async Task CreateErpExportFilesAsync(string yil, string ay, IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string TC, decimal Tutar, string AdSoyad)> Rows)> data, string outputRoot, string separator, string sayisalAyrac)
+    public async Task CreateErpExportFilesAsync(string yil, string ay, IReadOnlyList<(string KesintiTipAdi, IReadOnlyList<(string Isyeri, string SicilNo, decimal Tutar, string AdSoyad)> Rows)> data, string outputRoot, string separator, string sayisalAyrac)
     {
         Directory.CreateDirectory(outputRoot);
 
@@ -87,9 +87,9 @@ public sealed class NetsisErpConnector : IErpConnector
                 var amountStr = s.Tutar.ToString("F8", CultureInfo.InvariantCulture)
                     .Replace(".", sayisalAyrac)
                     .Replace(",", sayisalAyrac);
-                // Workplace and TC are written as they are, so a separator inside either field
-                // shifts the columns of the import line.
-                return $"{s.Isyeri}{separator}{s.TC}{separator}{amountStr}";
+                // Workplace and registry number are written as they are, so a separator inside
+                // either field shifts the columns of the import line.
+                return $"{s.Isyeri}{separator}{s.SicilNo}{separator}{amountStr}";
             }).ToList();
 
             // Month comes before year in the name; keep this order if the ERP import side depends
