@@ -54,8 +54,8 @@ public partial class DeductionCaseDialog : ChromelessWindow
         _persistedId = id;
         InitializeComponent();
 
-        EmployeeTcBox.Filter = (SfTextBoxExt.SuggestionPredicate<object>)EmployeeSuggestionFilter;
-        EmployeeNameBox.Filter = (SfTextBoxExt.SuggestionPredicate<object>)EmployeeSuggestionFilter;
+        EmployeeTcBox.Filter = EmployeeSuggestionFilter;
+        EmployeeNameBox.Filter = EmployeeSuggestionFilter;
 
         // These become available only after the wizard's template has been applied;
         // refresh the nav buttons once it is.

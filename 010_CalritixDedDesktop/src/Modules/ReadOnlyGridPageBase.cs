@@ -16,7 +16,7 @@ public abstract class ReadOnlyGridPageBase:ModulePageBase
   /// LeftButtons runs inside this constructor, so overrides must not use fields the derived
   /// constructor sets. Loaded can fire more than once, reloading each time.
   /// </summary>
-  protected ReadOnlyGridPageBase(KestakipDataService ds,Action<string> pub,string title,Func<Task<DataTable>> loader):base(ds,pub){_loader=loader;_title=title;var c=Root();c.Children.Add(GridHeader(_searchBox,LeftButtons(),new UIElement[]{ColumnButton(_grid),PrintButton(_grid,_title),ExportButton(_grid,_title),RefreshButton(LoadAsync)}));Grid.SetRow(_grid,1);c.Children.Add(_grid);Content=c;Loaded+=async(_,_)=>await LoadAsync();}
+  protected ReadOnlyGridPageBase(KestakipDataService ds,Action<string> pub,string title,Func<Task<DataTable>> loader):base(ds,pub){_loader=loader;_title=title;var root=Root();root.Children.Add(GridHeader(_searchBox,LeftButtons(),new UIElement[]{ColumnButton(_grid),PrintButton(_grid,_title),ExportButton(_grid,_title),RefreshButton(LoadAsync)}));Grid.SetRow(_grid,1);root.Children.Add(_grid);Content=root;Loaded+=async(_,_)=>await LoadAsync();}
   /// <summary>
   /// Failures are published as a message, not thrown.
   /// </summary>

@@ -21,6 +21,6 @@ public sealed class LogoJHRConnector : WebServiceErpConnectorBase
     protected override string? GetTokenUrl()
     {
         // Logo j-HR bulut: BaseUrl zaten https://erpapi.logo.com.tr ise tam URL'yi verelim
-        return string.IsNullOrWhiteSpace(BaseUrl) ? (string?)null : $"{BaseUrl}/oauth/token";
+        return string.IsNullOrWhiteSpace(BaseUrl) ? null : $"{BaseUrl}/oauth/token";
     }
 }

@@ -47,18 +47,18 @@ public sealed class AccrualHistoryPage : ModulePageBase
             new UIElement[] { exportDropDown, delPeriod },
             new UIElement[] { ColumnButton(_grid), PrintButton(_grid, "HakedisGecmisleri"), ExportButton(_grid, "HakedisGecmisleri"), RefreshButton(LoadAsync) }));
 
-        var splitter = new Grid();
+        var splitLayout = new Grid();
         // The period list and the preview share the width 4:6, with a fixed 5-pixel column holding
         // the splitter.
-        splitter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4, GridUnitType.Star) });
-        splitter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
-        splitter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6, GridUnitType.Star) });
+        splitLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4, GridUnitType.Star) });
+        splitLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
+        splitLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6, GridUnitType.Star) });
         Grid.SetColumn(_grid, 0);
-        splitter.Children.Add(_grid);
-        var gs = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Stretch };
-        gs.SetResourceReference(BackgroundProperty, "BorderBrush");
-        Grid.SetColumn(gs, 1);
-        splitter.Children.Add(gs);
+        splitLayout.Children.Add(_grid);
+        var splitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Stretch };
+        splitter.SetResourceReference(BackgroundProperty, "BorderBrush");
+        Grid.SetColumn(splitter, 1);
+        splitLayout.Children.Add(splitter);
 
         var payPanel = new DockPanel();
         var payLabel = new TextBlock { Text = "Ödeme Listesi Önizlemesi", FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
@@ -79,10 +79,10 @@ public sealed class AccrualHistoryPage : ModulePageBase
         payPanel.Children.Add(previewHeader);
         payPanel.Children.Add(_previewGrid);
         Grid.SetColumn(payPanel, 2);
-        splitter.Children.Add(payPanel);
+        splitLayout.Children.Add(payPanel);
 
-        Grid.SetRow(splitter, 1);
-        layout.Children.Add(splitter);
+        Grid.SetRow(splitLayout, 1);
+        layout.Children.Add(splitLayout);
         Content = layout;
 
         // All period actions start disabled and follow the selection in the handler below.

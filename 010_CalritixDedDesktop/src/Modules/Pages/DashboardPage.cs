@@ -147,13 +147,13 @@ public sealed class DashboardPage : ModulePageBase
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         }
 
-        var t1 = new TextBlock { Text = label, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 16, 8) };
-        var t2 = new TextBlock { Text = value, Margin = new Thickness(0, 0, 0, 8) };
-        Grid.SetRow(t1, row);
-        grid.Children.Add(t1);
-        Grid.SetRow(t2, row);
-        Grid.SetColumn(t2, 1);
-        grid.Children.Add(t2);
+        var labelText = new TextBlock { Text = label, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 16, 8) };
+        var valueText = new TextBlock { Text = value, Margin = new Thickness(0, 0, 0, 8) };
+        Grid.SetRow(labelText, row);
+        grid.Children.Add(labelText);
+        Grid.SetRow(valueText, row);
+        Grid.SetColumn(valueText, 1);
+        grid.Children.Add(valueText);
     }
 
     private static TextBlock SectionTitle(string t) =>

@@ -235,11 +235,11 @@ order by doc.Tarih desc
         // The name shown comes from the grid row's AdSoyad. The summary's TC is used only when
         // there is no selected row view or the value is null; an empty string from DBNull still
         // wins.
-        var registryName = (_grid.SelectedItem as DataRowView)?["AdSoyad"]?.ToString()
+        var personName = (_grid.SelectedItem as DataRowView)?["AdSoyad"]?.ToString()
                            ?? row["TC"]?.ToString()
                            ?? string.Empty;
         _summaryContent.Children.Clear();
-        AddSummaryLine(_summaryContent, "Personel", registryName, emphasize: true);
+        AddSummaryLine(_summaryContent, "Personel", personName, emphasize: true);
         AddSummaryLine(_summaryContent, "Dosya No",       row["DosyaNo"],  emphasize: true);
         // Oncelik is optional in the summary result, and a missing column or DBNull shows "-". The
         // other fields are read without that check, so a missing column throws and the catch in

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
@@ -51,7 +50,7 @@ public sealed class WorkplaceMappingPage : ModulePageBase
     private async Task EditAsync()
     {
         // Çoklu seçim: SelectedItems önce; yoksa tek SelectedItem'a düş.
-        var rows = ((ObservableCollection<object>)_grid.SelectedItems).OfType<DataRowView>().ToList();
+        var rows = _grid.SelectedItems.OfType<DataRowView>().ToList();
         // Falls back to the current item when the extended selection is empty, so a single focused
         // row can still be edited.
         if (rows.Count == 0 && _grid.SelectedItem is DataRowView cur) rows.Add(cur);
