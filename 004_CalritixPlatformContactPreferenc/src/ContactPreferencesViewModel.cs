@@ -376,7 +376,7 @@ public sealed partial class ContactPreferencesViewModel : ViewModelBase
             ValidationMessage = null;
         }
 
-        ((AsyncRelayCommand)SaveCommand).RaiseCanExecuteChanged();
+        SaveCommand.RaiseCanExecuteChanged();
     }
 
     /// <summary>

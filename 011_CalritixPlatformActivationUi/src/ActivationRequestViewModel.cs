@@ -887,11 +887,11 @@ public sealed partial class ActivationRequestViewModel : ViewModelBase
 
         try
         {
-            var options = await requestClient.GetTenantSubscriptionsAsync(tenantId, this.options.ProductCode, cancellationToken).ConfigureAwait(true);
+            var subscriptions = await requestClient.GetTenantSubscriptionsAsync(tenantId, this.options.ProductCode, cancellationToken).ConfigureAwait(true);
             // The list is cleared only after the fetch succeeds. If the fetch fails, the previous
             // options stay visible and only the status message changes.
             SubscriptionOptions.Clear();
-            foreach (var o in options)
+            foreach (var o in subscriptions)
                 SubscriptionOptions.Add(new TenantSubscriptionOptionViewModel(o));
             OnPropertyChanged(nameof(HasSubscriptionOptions));
             OnPropertyChanged(nameof(HasNoSubscriptionOptions));

@@ -85,10 +85,10 @@ public partial class OtpCodeInput : UserControl
 			{
 				// Characters past the sixth are dropped. Boxes past the end of a shorter code are
 				// cleared.
-				string str = ((i < code.Length) ? code[i].ToString() : string.Empty);
-				if (boxes[i].Text != str)
+				string digit = ((i < code.Length) ? code[i].ToString() : string.Empty);
+				if (boxes[i].Text != digit)
 				{
-					boxes[i].Text = str;
+					boxes[i].Text = digit;
 				}
 			}
 		}
@@ -170,12 +170,12 @@ public partial class OtpCodeInput : UserControl
 			{
 				// Cancels the normal paste so the text does not land in one single-character box.
 				e.CancelCommand();
-				string text2 = ((text.Length > boxes.Length) ? text.Substring(0, boxes.Length) : text);
-				Code = text2;
+				string pastedCode = ((text.Length > boxes.Length) ? text.Substring(0, boxes.Length) : text);
+				Code = pastedCode;
 				// Focuses the box after the last digit, capped at the last box: 3 digits focus box
 				// 3; 6 or more focus box 5.
-				int num = Math.Min(text2.Length, boxes.Length - 1);
-				boxes[num].Focus();
+				int focusIndex = Math.Min(pastedCode.Length, boxes.Length - 1);
+				boxes[focusIndex].Focus();
 			}
 		}
 	}

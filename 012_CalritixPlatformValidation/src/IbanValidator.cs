@@ -7,7 +7,7 @@ public static class IbanValidator
     /// <summary>Removes whitespace and uppercases the result.</summary>
     public static string Normalize(string value)
     {
-        var span = new char[value.Length];
+        var buffer = new char[value.Length];
         var n = 0;
         foreach (var ch in value)
         {
@@ -16,10 +16,10 @@ public static class IbanValidator
                 continue;
             }
 
-            span[n++] = char.ToUpperInvariant(ch);
+            buffer[n++] = char.ToUpperInvariant(ch);
         }
 
-        return new string(span, 0, n);
+        return new string(buffer, 0, n);
     }
 
     /// <summary>Returns true when the IBAN conforms to ISO 13616 mod-97 rules for any country (2-letter country code, 2-digit checksum, alphanumeric BBAN).</summary>
@@ -30,30 +30,30 @@ public static class IbanValidator
             return false;
         }
 
-        var n = Normalize(value);
+        var normalized = Normalize(value);
         // The length range covers every country; the exact per-country length is checked only for
         // Turkey.
-        if (n.Length is < 15 or > 34)
+        if (normalized.Length is < 15 or > 34)
         {
             return false;
         }
 
-        if (!char.IsLetter(n[0]) || !char.IsLetter(n[1]) || !char.IsDigit(n[2]) || !char.IsDigit(n[3]))
+        if (!char.IsLetter(normalized[0]) || !char.IsLetter(normalized[1]) || !char.IsDigit(normalized[2]) || !char.IsDigit(normalized[3]))
         {
             return false;
         }
 
         // Remaining characters must be alphanumeric (letters and/or digits only).
-        for (var i = 4; i < n.Length; i++)
+        for (var i = 4; i < normalized.Length; i++)
         {
-            if (!char.IsLetterOrDigit(n[i]))
+            if (!char.IsLetterOrDigit(normalized[i]))
             {
                 return false;
             }
         }
 
         // Mod-97 runs over the BBAN followed by the country code and check digits.
-        var rearranged = n[4..] + n[..4];
+        var rearranged = normalized[4..] + normalized[..4];
         var remainder = 0;
         foreach (var c in rearranged)
         {
@@ -84,7 +84,7 @@ public static class IbanValidator
         }
 
         // Normalizing again keeps the length check free of spaces, matching what IsValid measured.
-        var n = Normalize(value);
-        return n.Length == 26 && n.StartsWith("TR", StringComparison.Ordinal);
+        var normalized = Normalize(value);
+        return normalized.Length == 26 && normalized.StartsWith("TR", StringComparison.Ordinal);
     }
 }

@@ -146,13 +146,13 @@ public sealed partial class ApplicationConfigCloudBackupService
         CancellationToken cancellationToken = default)
         where TConfig : class
     {
-        var paintext = await DownloadRawAsync(claims, applicationSegment, clientApiKey, cancellationToken)
+        var plaintext = await DownloadRawAsync(claims, applicationSegment, clientApiKey, cancellationToken)
             .ConfigureAwait(false);
         // JSON errors from Deserialize are not caught and reach the caller. A body holding JSON
         // null also yields null.
-        return paintext is null
+        return plaintext is null
             ? null
-            : JsonSerializer.Deserialize<TConfig>(paintext, SerializerOptions);
+            : JsonSerializer.Deserialize<TConfig>(plaintext, SerializerOptions);
     }
 
     public async Task<byte[]?> DownloadRawAsync(

@@ -172,15 +172,16 @@ public static class LocalSecretProtector
 
     private static byte[] UnprotectV1(byte[] key, byte[] envelope)
     {
-        // 28 is the 12-byte nonce plus the 16-byte tag. v1 has no header and no associated data.
-        if (envelope.Length < 28)
+        // v1 is the nonce and the tag followed by the ciphertext, with no header and no associated
+        // data.
+        if (envelope.Length < NonceSizeBytes + TagSizeBytes)
         {
             throw new LocalSecretKeyException(LocalSecretKeyFailure.DataCorrupted, "Korumalı veri bozuk - beklenenden kısa.");
         }
 
         var nonce = envelope.AsSpan(0, NonceSizeBytes);
         var tag = envelope.AsSpan(NonceSizeBytes, TagSizeBytes);
-        var ciphertext = envelope.AsSpan(28);
+        var ciphertext = envelope.AsSpan(NonceSizeBytes + TagSizeBytes);
         var plainBytes = new byte[ciphertext.Length];
 
         try
