@@ -249,7 +249,7 @@ public static class DependencyInjection
         services.AddTransient<Platform.Membership.Ui.ICheckoutDialogThemeApplier, Activation.BvasCheckoutDialogThemeApplier>();
         services.AddTransient<Platform.Membership.Ui.IOnlineCheckoutPresenter, Platform.Membership.Ui.WebView2OnlineCheckoutPresenter>();
 
-        // M-008: Platform.Update.Ui güncelleme denetimi uçları.
+        // Platform.Update.Ui güncelleme denetimi uçları.
         services.AddUpdateCheckUi(provider => new Platform.Update.Ui.UpdateCheckOptions(
             resolveFeedBaseUrl: () => new Activation.BvsaProvisioningSettingsReader()
                 .TryReadGeneralSettings()?.VelopackUpdateFeedUrl,
@@ -266,7 +266,7 @@ public static class DependencyInjection
 
         services.AddSingleton<Calritix.Platform.Common.Email.IEmailSender, Calritix.Platform.Common.Email.MailKitEmailSender>();
 
-        // K-35 Live BVAS kill-switch.
+        // Live BVAS kill-switch.
         services.AddSingleton<Calritix.Platform.ActivationClient.IActivationRuntimeStateStore, Calritix.Bvas.Ui.Activation.BvsaActivationRuntimeStateStore>();
         services.AddSingleton<Calritix.Platform.ActivationClient.IActivationOfflineDeliveryService, Calritix.Bvas.Ui.Activation.BvsaActivationOfflineDeliveryService>();
         services.AddSingleton<Calritix.Platform.ActivationClient.IServiceActivationInfoStore, Calritix.Bvas.Ui.Activation.BvsaServiceActivationInfoStore>();
@@ -295,7 +295,7 @@ public static class DependencyInjection
 
         services.AddSingleton<Calritix.Platform.Common.Activation.ActivationClaimsCache>();
 
-        // K-39 ApplicationConfig cloud backup.
+        // ApplicationConfig cloud backup.
         services.AddSingleton<Calritix.Platform.Common.Backup.ApplicationConfigCloudBackupService>();
 
         services.AddHttpClient<Platform.ActivationClient.IProvisioningUpdateClient, Platform.ActivationClient.HttpProvisioningUpdateClient>(client =>
