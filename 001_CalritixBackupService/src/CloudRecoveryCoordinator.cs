@@ -213,12 +213,12 @@ public sealed class CloudRecoveryCoordinator : ICloudRecoveryGate
         }
 
         var configuration = await this.configurationStore.LoadAsync(cancellationToken).ConfigureAwait(false);
-        var settings = await this.cloudBackupService.UploadAsync(claims, SettingsSegment, apiKey, configuration, cancellationToken).ConfigureAwait(false);
+        var settingsResult = await this.cloudBackupService.UploadAsync(claims, SettingsSegment, apiKey, configuration, cancellationToken).ConfigureAwait(false);
         var history = await this.historyStore.GetRecentAsync(int.MaxValue, cancellationToken).ConfigureAwait(false);
         var historyResult = await this.cloudBackupService.UploadAsync(claims, HistorySegment, apiKey, history, cancellationToken).ConfigureAwait(false);
-        if (!settings.Succeeded || !historyResult.Succeeded)
+        if (!settingsResult.Succeeded || !historyResult.Succeeded)
         {
-            this.logger.LogWarning("Bulut yedeği güncellenemedi: {Message}", settings.Message ?? historyResult.Message);
+            this.logger.LogWarning("Bulut yedeği güncellenemedi: {Message}", settingsResult.Message ?? historyResult.Message);
         }
     }
 

@@ -100,8 +100,8 @@ public static class RestoreItemTreeBuilder
         }
 
         // The '/' check keeps "a/bc.txt" from counting as content of folder "a/b".
-        var missingFolders = folders.Where(folder => !presentFiles.Any(file => file.Length > folder.Length && file.StartsWith(folder, StringComparison.OrdinalIgnoreCase) && file[folder.Length] == '/')).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
-        return new(presentFiles.OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray(), missingFolders);
+        var emptyFolders = folders.Where(folder => !presentFiles.Any(file => file.Length > folder.Length && file.StartsWith(folder, StringComparison.OrdinalIgnoreCase) && file[folder.Length] == '/')).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
+        return new(presentFiles.OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray(), emptyFolders);
     }
 
     /// <summary>

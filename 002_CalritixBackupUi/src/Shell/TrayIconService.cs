@@ -354,7 +354,6 @@ public sealed class TrayIconService : IDisposable
         dispatcher.Invoke(() =>
         {
             item.Header = text;
-            return (object?)text;
         });
     }
 

@@ -502,10 +502,9 @@ public sealed class BackupRunOrchestrator : IBackupRunOrchestrator
         {
             var encryptedZip = Path.Combine(Path.GetDirectoryName(path)!, "aes-" + Path.GetFileName(path));
             await ZipAesEncryptor.EncryptZipAsync(path, encryptedZip, encryption.Password, cancellationToken).ConfigureAwait(false);
-            var finalPath = path;
             File.Delete(path);
-            File.Move(encryptedZip, finalPath);
-            return finalPath;
+            File.Move(encryptedZip, path);
+            return path;
         }
 
         var encryptedPath = path + BackupFileEncryptor.FileExtension;

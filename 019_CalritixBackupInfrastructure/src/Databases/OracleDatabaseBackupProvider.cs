@@ -41,9 +41,9 @@ public sealed class OracleDatabaseBackupProvider : DatabaseBackupProviderBase
         }
 
         var fileName = DatabaseToolProcess.BuildFileName(databaseName, ".dmp");
-        var connection2 = source.Connection;
+        var credentials = source.Connection;
         var parameters =
-            $"userid='{connection2.UserName}/\"{connection2.Password}\"@{EasyConnect(source, databaseName)}'\n" +
+            $"userid='{credentials.UserName}/\"{credentials.Password}\"@{EasyConnect(source, databaseName)}'\n" +
             $"full=y\ndirectory=DATA_PUMP_DIR\ndumpfile={fileName}\nlogfile={Path.ChangeExtension(fileName, ".log")}\n";
         var parameterFile = DatabaseToolProcess.WriteSecretFile(workingDirectory, ".par", parameters);
         try
