@@ -175,8 +175,8 @@ public partial class App : Application
             if (!dbResult.Success)
             {
                 var dbWindow = Host.Services.GetRequiredService<DatabaseSetupWindow>();
-                var dbResult2 = dbWindow.ShowDialog();
-                if (dbResult2 != true)
+                var setupResult = dbWindow.ShowDialog();
+                if (setupResult != true)
                 {
                     Shutdown();
                     return;

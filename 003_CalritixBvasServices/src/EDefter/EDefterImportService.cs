@@ -59,10 +59,10 @@ public sealed class EDefterImportService : IEDefterImportService
 
         // The match uses the start and end of the period, not the document id. A new file for the
         // same range therefore counts as the same period even if its UniqueId differs.
-        EDefterImportedDocumentSummary? sameFileMatch =
+        EDefterImportedDocumentSummary? samePeriodMatch =
             FindMatchingPeriodSummary(summaries, fileInfo, progress, ct);
 
-        if (sameFileMatch == null)
+        if (samePeriodMatch == null)
         {
             return new EDefterImportPlan
             {
@@ -77,7 +77,7 @@ public sealed class EDefterImportService : IEDefterImportService
 
         // An unsigned earlier import is replaced whatever the new file's own status is. So every
         // parsed line goes into LinesToInsert.
-        if (sameFileMatch.BeratStatus == EDefterBeratStatus.Taslak)
+        if (samePeriodMatch.BeratStatus == EDefterBeratStatus.Taslak)
         {
             return new EDefterImportPlan
             {
@@ -85,8 +85,8 @@ public sealed class EDefterImportService : IEDefterImportService
                 FileInfo = fileInfo,
                 FiscalYear = fiscalYear,
                 FileName = fileName,
-                PreviousDocumentUniqueId = sameFileMatch.DocumentUniqueId,
-                PreviousLineCount = sameFileMatch.LineCount,
+                PreviousDocumentUniqueId = samePeriodMatch.DocumentUniqueId,
+                PreviousLineCount = samePeriodMatch.LineCount,
                 NewLineCount = fileInfo.Lines.Count,
                 LinesToInsert = fileInfo.Lines
             };
@@ -112,7 +112,7 @@ public sealed class EDefterImportService : IEDefterImportService
         // Both sides are signed. Only the line-by-line comparison decides between appending
         // missing lines and a conflict.
         return await CompareAgainstBeratliAsync(
-            companyId, fiscalYear, fileName, fileInfo, sameFileMatch.DocumentUniqueId, progress, ct)
+            companyId, fiscalYear, fileName, fileInfo, samePeriodMatch.DocumentUniqueId, progress, ct)
             .ConfigureAwait(false);
     }
 

@@ -49,7 +49,7 @@ public sealed class EDefterImportDialogService : IEDefterImportDialogService
     // Centre on screen only when a loaded main window exists and is not this dialog; otherwise the
     // default startup location stays.
     if (!ReferenceEquals(Application.Current.MainWindow, dialog) &&
-        (Application.Current.MainWindow as FrameworkElement)?.IsLoaded == true)
+        Application.Current.MainWindow?.IsLoaded == true)
     {
       dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
     }

@@ -139,9 +139,9 @@ public partial class InventoryBookEntryEditViewModel : ObservableObject
             ItemType = entity.ItemType;
             // Values are compared as doubles in HasChanges, so the originals below are captured
             // after this conversion, not from the entity's own values.
-            Quantity = (double?)entity.Quantity ?? 0;
-            UnitPrice = (double?)entity.UnitPrice ?? 0;
-            Amount = (double?)entity.Amount ?? 0;
+            Quantity = (double)entity.Quantity;
+            UnitPrice = (double)entity.UnitPrice;
+            Amount = (double)entity.Amount;
             Notes = entity.Notes ?? string.Empty;
         }
 

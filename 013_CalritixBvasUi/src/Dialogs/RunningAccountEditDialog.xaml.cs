@@ -50,7 +50,7 @@ public sealed class RunningAccountEditDialogService : IRunningAccountEditDialogS
         dialog.Initialize(viewModel);
 
         if (!ReferenceEquals(Application.Current.MainWindow, dialog) &&
-            Application.Current.MainWindow is FrameworkElement { IsLoaded: true })
+            Application.Current.MainWindow is { IsLoaded: true })
         {
             dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }

@@ -45,7 +45,7 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
         // text, not by numeric value.
         var allCodes = yearN2.Keys.Union(yearN1.Keys).Union(yearN0.Keys).OrderBy(k => k);
 
-        var nf = new NumberFormatInfo { NumberDecimalSeparator = settings.BvasDecimalSeparator, NumberGroupSeparator = string.Empty };
+        var numberFormat = new NumberFormatInfo { NumberDecimalSeparator = settings.BvasDecimalSeparator, NumberGroupSeparator = string.Empty };
         // Blank group codes are dropped; when a code repeats (case-insensitively) the last
         // configured name wins.
         var groupNames = settings.IncomeStatementGroupNames
@@ -57,9 +57,9 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
         {
             // Name and group come from the newest year that has the code, so a renamed account
             // shows its current name.
-            var r0 = yearN0.GetValueOrDefault(kodu) ?? yearN1.GetValueOrDefault(kodu) ?? yearN2.GetValueOrDefault(kodu);
-            if (r0 is null) continue;
-            var grupAdi = r0.GrupAdi;
+            var latestRow = yearN0.GetValueOrDefault(kodu) ?? yearN1.GetValueOrDefault(kodu) ?? yearN2.GetValueOrDefault(kodu);
+            if (latestRow is null) continue;
+            var grupAdi = latestRow.GrupAdi;
             // Only a blank group from the data is replaced, using the first two characters of the
             // account code as the group key.
             if (string.IsNullOrWhiteSpace(grupAdi) && kodu.Length >= 2 && groupNames.TryGetValue(kodu[..2], out var fallbackGroupName))
@@ -67,13 +67,13 @@ public sealed class IncomeStatementExporter : IBvasTableExporter
                 grupAdi = fallbackGroupName;
             }
             // A code missing from a year shows 0 for that year rather than an empty cell.
-            var r2 = yearN2.GetValueOrDefault(kodu)?.Tutar ?? 0m;
-            var r1 = yearN1.GetValueOrDefault(kodu)?.Tutar ?? 0m;
+            var amountN2 = yearN2.GetValueOrDefault(kodu)?.Tutar ?? 0m;
+            var amountN1 = yearN1.GetValueOrDefault(kodu)?.Tutar ?? 0m;
             rows.Add([fiscalYear.ToString(), company.CompanyName, company.InstitutionCode,
-                grupAdi, kodu, r0.HesapAdi,
-                r2.ToString("0.##", nf),
-                r1.ToString("0.##", nf),
-                (yearN0.GetValueOrDefault(kodu)?.Tutar ?? 0m).ToString("0.##", nf)]);
+                grupAdi, kodu, latestRow.HesapAdi,
+                amountN2.ToString("0.##", numberFormat),
+                amountN1.ToString("0.##", numberFormat),
+                (yearN0.GetValueOrDefault(kodu)?.Tutar ?? 0m).ToString("0.##", numberFormat)]);
         }
 
         return new BvasTableData(Headers, rows);

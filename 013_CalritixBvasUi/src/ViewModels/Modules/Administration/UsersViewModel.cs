@@ -158,7 +158,7 @@ public partial class UsersViewModel : CrudViewModel<User>
         {
             var userName = sheet.Range[row, 1].Text?.Trim();
             var password = sheet.Range[row, 2].Text?.Trim();
-            var isAdmin = sheet.Range[row, 3].Text?.Trim();
+            var adminText = sheet.Range[row, 3].Text?.Trim();
             // A row with both user name and password blank is skipped silently, with no error. A
             // row missing only one of them is reported.
             if (string.IsNullOrWhiteSpace(userName) && string.IsNullOrWhiteSpace(password)) continue;
@@ -176,8 +176,8 @@ public partial class UsersViewModel : CrudViewModel<User>
 
             // Only "E" or "Evet" (case-insensitive) grants admin. Any other value, including an
             // empty cell, imports a non-admin user.
-            var admin = string.Equals(isAdmin, "E", System.StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(isAdmin, "Evet", System.StringComparison.OrdinalIgnoreCase);
+            var admin = string.Equals(adminText, "E", System.StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(adminText, "Evet", System.StringComparison.OrdinalIgnoreCase);
             dataRows.Add((row, userName, password, admin));
         }
 

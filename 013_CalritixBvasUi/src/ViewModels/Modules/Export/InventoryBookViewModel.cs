@@ -121,7 +121,7 @@ public partial class InventoryBookViewModel : CrudViewModel<InventoryBookEntry>
         // to 12 follow the same order as that header list.
         for (var row = 2; row <= lastRow; row++)
         {
-            var pAt = sheet.Range[row, 1];
+            var dateCell = sheet.Range[row, 1];
             var name = sheet.Range[row, 2].Text?.Trim();
             var code = sheet.Range[row, 3].Text?.Trim();
             var detail1 = sheet.Range[row, 4].Text?.Trim();
@@ -141,7 +141,7 @@ public partial class InventoryBookViewModel : CrudViewModel<InventoryBookEntry>
 
             // The checks run in a fixed order and stop at the first failure, so each row gets at
             // most one error message. Date errors take precedence over name and code errors.
-            if (!TryReadDate(pAt, out var recordDate)) { errors.Add(new ImportRowError { RowNumber = row, Message = "Düzenleme tarihi geçersiz." }); continue; }
+            if (!TryReadDate(dateCell, out var recordDate)) { errors.Add(new ImportRowError { RowNumber = row, Message = "Düzenleme tarihi geçersiz." }); continue; }
             if (string.IsNullOrWhiteSpace(name)) { errors.Add(new ImportRowError { RowNumber = row, Message = "Hesap adı boş olamaz." }); continue; }
             if (string.IsNullOrWhiteSpace(code)) { errors.Add(new ImportRowError { RowNumber = row, Message = "Hesap kodu boş olamaz." }); continue; }
             if (!TryReadDecimal(qtyCell, out var qty)) { errors.Add(new ImportRowError { RowNumber = row, Message = "Envanter miktarı geçersiz." }); continue; }
