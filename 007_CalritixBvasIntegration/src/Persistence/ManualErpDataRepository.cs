@@ -31,11 +31,7 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
-        if (!target.HasDonemColumn)
-        {
-            donem = null;
-        }
-
+        donem = target.BatchDonem(donem);
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Only rows of the newest batch for this company, table, year and period count; older
@@ -68,11 +64,7 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
-        if (!target.HasDonemColumn)
-        {
-            donem = null;
-        }
-
+        donem = target.BatchDonem(donem);
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Reads only the newest batch, so an upload replaces earlier data by supersession rather
@@ -151,7 +143,7 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
                 // Tables without a period column always store a NULL period on the batch, whatever
                 // the caller passes. The read methods likewise treat the period as null for such
                 // tables, so they match this batch.
-                insertBatchCommand.Parameters.AddWithValue("@Donem", target.HasDonemColumn && donem.HasValue ? donem.Value : DBNull.Value);
+                insertBatchCommand.Parameters.AddWithValue("@Donem", (object?)target.BatchDonem(donem) ?? DBNull.Value);
                 insertBatchCommand.Parameters.AddWithValue("@SourceLabel", sourceLabel ?? string.Empty);
                 insertBatchCommand.Parameters.AddWithValue("@RecordCount", rows.Rows.Count);
                 batchId = (int)await insertBatchCommand.ExecuteScalarAsync(ct);
@@ -195,11 +187,7 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
         CancellationToken ct = default)
     {
         var target = ResolveTarget(queryId);
-        if (!target.HasDonemColumn)
-        {
-            donem = null;
-        }
-
+        donem = target.BatchDonem(donem);
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync(CancellationToken.None);
 
         // Newest batch first, matching the order the read methods use to choose the current batch.
@@ -438,5 +426,9 @@ public sealed class ManualErpDataRepository : IManualErpDataRepository
 
     private sealed record ColumnMap(string Header, string DbColumn, Type ClrType);
 
-    private sealed record Target(string TableName, bool HasDonemColumn, string SelectList, IReadOnlyList<ColumnMap> Columns);
+    private sealed record Target(string TableName, bool HasDonemColumn, string SelectList, IReadOnlyList<ColumnMap> Columns)
+    {
+        /// <summary>The period a batch of this table is stored and read under: none without a period column.</summary>
+        public int? BatchDonem(int? donem) => HasDonemColumn ? donem : null;
+    }
 }
