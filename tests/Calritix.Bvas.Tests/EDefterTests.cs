@@ -165,12 +165,17 @@ public sealed class EDefterTests : IDisposable
     public async Task Commit_failure_marks_the_batch_as_error_and_a_conflict_plan_is_refused()
     {
         var repository = new EDefterImportRepositoryDouble { InsertLinesFailure = new IOException("disk") };
+        repository.Summaries.Add(Summary("DRAFT", EDefterBeratStatus.Taslak));
+        repository.StoredLines.Add(Line("DRAFT", "1", 10m));
         var service = new EDefterImportService(repository, new AggregationDouble());
         var plan = await service.PreviewAsync(7, 2024, WriteLedger("YEV1", false, JanuaryLines));
 
         await Assert.ThrowsAsync<IOException>(() => service.CommitAsync(7, plan, "admin"));
         Assert.Equal("UpdateBatch:42:Hata:0:disk", repository.Calls[^1]);
+        // The replaced draft's lines are deleted in the same transaction as the failed insert.
+        Assert.Equal("DRAFT", Assert.Single(repository.StoredLines).DocumentUniqueId);
 
+        repository.Summaries.Clear();
         repository.Summaries.Add(Summary("OLD", EDefterBeratStatus.Beratli));
         var conflict = await service.PreviewAsync(7, 2024, WriteLedger("YEV3", false, JanuaryLines));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.CommitAsync(7, conflict, "admin"));

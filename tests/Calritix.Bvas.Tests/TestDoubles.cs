@@ -1,4 +1,5 @@
 using System.Data;
+using System.Transactions;
 using Calritix.Bvas.Core.EDefter;
 using Calritix.Bvas.Core.Entities;
 using Calritix.Bvas.Core.Enums;
@@ -116,6 +117,14 @@ internal sealed class EDefterImportRepositoryDouble : IEDefterImportRepository
     public Task DeleteLinesByDocumentAsync(int companyId, string documentUniqueId, CancellationToken ct = default)
     {
         Calls.Add($"DeleteLines:{documentUniqueId}");
+        var removed = StoredLines.Where(l => l.DocumentUniqueId == documentUniqueId).ToList();
+        StoredLines.RemoveAll(removed.Contains);
+        // Like the database, a delete inside an ambient transaction is undone when it rolls back.
+        if (Transaction.Current is { } transaction)
+            transaction.TransactionCompleted += (_, e) =>
+            {
+                if (e.Transaction!.TransactionInformation.Status == TransactionStatus.Aborted) StoredLines.AddRange(removed);
+            };
         return Task.CompletedTask;
     }
 

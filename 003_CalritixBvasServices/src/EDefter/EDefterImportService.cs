@@ -2,6 +2,7 @@ using Calritix.Bvas.Core.EDefter;
 using Calritix.Bvas.Core.Enums;
 using Calritix.Bvas.Core.Interfaces.EDefter;
 using Calritix.Bvas.Core.Interfaces.Persistence;
+using System.Transactions;
 
 namespace Calritix.Bvas.Services.EDefter;
 
@@ -302,36 +303,42 @@ public sealed class EDefterImportService : IEDefterImportService
 
         try
         {
-            // The earlier unsigned document's lines are deleted before the new ones are inserted.
-            // This keeps two versions of the same period from being stored together. This method
-            // does not restore those lines if a later step fails.
-            if (plan.Kind == EDefterImportPlanKind.TaslakDegistiriliyor && plan.PreviousDocumentUniqueId != null)
-            {
-                await _repository.DeleteLinesByDocumentAsync(companyId, plan.PreviousDocumentUniqueId, ct)
-                    .ConfigureAwait(false);
-            }
-
             IReadOnlyList<EDefterLedgerLine> lines = plan.LinesToInsert;
-            int total = lines.Count;
-            // This loop only reports progress. All lines are written by the single call below, so
-            // the display reaches 100% before the write begins.
-            for (int i = 0; i < total; i++)
+            // The earlier unsigned document's lines are deleted before the new ones are inserted.
+            // This keeps two versions of the same period from being stored together. The delete
+            // and the insert share one transaction, so a failed insert leaves the earlier lines.
+            using (var scope = new TransactionScope(TransactionScopeOption.Required,
+                       new TransactionOptions { IsolationLevel = IsolationLevel.ReadCommitted },
+                       TransactionScopeAsyncFlowOption.Enabled))
             {
-                ct.ThrowIfCancellationRequested();
-                EDefterLedgerLine line = lines[i];
-                progress?.Report(new EDefterImportProgress
+                if (plan.Kind == EDefterImportPlanKind.TaslakDegistiriliyor && plan.PreviousDocumentUniqueId != null)
                 {
-                    Phase = EDefterImportPhase.Aktariliyor,
-                    Processed = i + 1,
-                    Total = total,
-                    CurrentEntryNumber = line.EntryNumber,
-                    CurrentAccountCode = line.HesapKodu,
-                    CurrentAccountName = line.AccountMainDescription
-                });
-            }
+                    await _repository.DeleteLinesByDocumentAsync(companyId, plan.PreviousDocumentUniqueId, ct)
+                        .ConfigureAwait(false);
+                }
 
-            await _repository.InsertLinesAsync(companyId, plan.FiscalYear, plan.FileInfo.BeratStatus,
-                batchId, lines, ct).ConfigureAwait(false);
+                int total = lines.Count;
+                // This loop only reports progress. All lines are written by the single call below, so
+                // the display reaches 100% before the write begins.
+                for (int i = 0; i < total; i++)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    EDefterLedgerLine line = lines[i];
+                    progress?.Report(new EDefterImportProgress
+                    {
+                        Phase = EDefterImportPhase.Aktariliyor,
+                        Processed = i + 1,
+                        Total = total,
+                        CurrentEntryNumber = line.EntryNumber,
+                        CurrentAccountCode = line.HesapKodu,
+                        CurrentAccountName = line.AccountMainDescription
+                    });
+                }
+
+                await _repository.InsertLinesAsync(companyId, plan.FiscalYear, plan.FileInfo.BeratStatus,
+                    batchId, lines, ct).ConfigureAwait(false);
+                scope.Complete();
+            }
 
             // Aggregates are rebuilt for the whole fiscal year after every import, not only for
             // the imported period.

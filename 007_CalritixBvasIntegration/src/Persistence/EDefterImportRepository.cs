@@ -272,8 +272,9 @@ public sealed class EDefterImportRepository : IEDefterImportRepository
             bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName);
         }
 
-        // No transaction is passed to SqlBulkCopy, so each 1000-row batch commits on its own. A
-        // failure midway can leave the earlier batches stored.
+        // No transaction is passed to SqlBulkCopy, so outside the caller's transaction scope each
+        // 1000-row batch commits on its own, and a failure midway can leave the earlier batches
+        // stored.
         await bulkCopy.WriteToServerAsync(table, ct);
     }
 
