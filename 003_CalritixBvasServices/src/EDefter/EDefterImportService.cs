@@ -1,8 +1,8 @@
+using System.Transactions;
 using Calritix.Bvas.Core.EDefter;
 using Calritix.Bvas.Core.Enums;
 using Calritix.Bvas.Core.Interfaces.EDefter;
 using Calritix.Bvas.Core.Interfaces.Persistence;
-using System.Transactions;
 
 namespace Calritix.Bvas.Services.EDefter;
 
